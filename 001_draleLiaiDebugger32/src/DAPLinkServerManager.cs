@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
 using IESDebugger;
 using draleLia.iDebugger32.MI;
 using draleLia.iDebugger32.MICmd;
@@ -92,8 +93,8 @@ namespace draleLia.iDebugger32
                     // sector_addr is relative to the image, so the helper lands at ram_start + 16
                     // + sector_addr; with ram_start 0x20000000 and sector_addr 0x400 this writes
                     // to 0x20000410.
-                    para_mem_wr.Add(CmdParaType.CPT_address, "0x" + Convert.ToString(iap_info.ram_start + 16 + sector_addr, 16));
-                    para_mem_wr.Add(CmdParaType.CPT_content, para_wr_str);
+                    para_mem_wr.Add(ParaType.PT_address, "0x" + Convert.ToString(iap_info.ram_start + 16 + sector_addr, 16));
+                    para_mem_wr.Add(ParaType.PT_content, para_wr_str);
 
                     cmd = CmdGen.Create(CmdKind.CK_data_write_memory_bytes, para_mem_wr);
 
@@ -121,8 +122,8 @@ namespace draleLia.iDebugger32
                     para_wr_str += Convert.ToString(bit, 16).PadLeft(2, '0');
                 }
 
-                para_mem_wr.Add(CmdParaType.CPT_address, "0x" + Convert.ToString(p.address, 16));
-                para_mem_wr.Add(CmdParaType.CPT_content, para_wr_str);
+                para_mem_wr.Add(ParaType.PT_address, "0x" + Convert.ToString(p.address, 16));
+                para_mem_wr.Add(ParaType.PT_content, para_wr_str);
 
                 cmd = CmdGen.Create(CmdKind.CK_data_write_memory_bytes, para_mem_wr);
 
@@ -228,7 +229,7 @@ namespace draleLia.iDebugger32
 
             //, r0 = 0x1
             CmdPara para_init = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_init.Add(CmdParaType.CPT_expression, "$r0 = 0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_init.Add(ParaType.PT_expression, "$r0 = 0x1"));
 
             if (my_gdb.SynSend(cmd) != 0)
             {
@@ -239,7 +240,7 @@ namespace draleLia.iDebugger32
             para_init.Clear();
             // The stack pointer sits 512 bytes above the end of the helper. The stack grows down,
             // so it uses the 512 bytes just past iap_end_addr.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_init.Add(CmdParaType.CPT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_init.Add(ParaType.PT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -248,7 +249,7 @@ namespace draleLia.iDebugger32
 
             para_init.Clear();
             // For example, with ram_start 0x20000000 and iap_init 0x40, pc becomes 0x20000050.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_init.Add(CmdParaType.CPT_expression, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_init, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_init.Add(ParaType.PT_expression, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_init, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -258,7 +259,7 @@ namespace draleLia.iDebugger32
             para_init.Clear();
             // lr = ram_start + 1 makes the helper return to ram_start with bit 0 set for Thumb
             // state. That return address lies in the 16 bytes kept below the helper image.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_init.Add(CmdParaType.CPT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_init.Add(ParaType.PT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -304,7 +305,7 @@ namespace draleLia.iDebugger32
 
             //, r0 = 0x1
             CmdPara para_erase = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(CmdParaType.CPT_expression, "$r0 = 0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$r0 = 0x1"));
 
             if (my_gdb.SynSend(cmd) != 0)
             {
@@ -313,7 +314,7 @@ namespace draleLia.iDebugger32
             }
 
             para_erase.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(CmdParaType.CPT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -321,7 +322,7 @@ namespace draleLia.iDebugger32
             }
 
             para_erase.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(CmdParaType.CPT_expression, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_erase, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_erase, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -329,7 +330,7 @@ namespace draleLia.iDebugger32
             }
 
             para_erase.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(CmdParaType.CPT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -371,7 +372,7 @@ namespace draleLia.iDebugger32
             Command cmd = null;
 
             CmdPara para_erase = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(CmdParaType.CPT_expression, "$r0 = 0x" + Convert.ToString(address, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$r0 = 0x" + Convert.ToString(address, 16)));
 
             if (my_gdb.SynSend(cmd) != 0)
             {
@@ -380,7 +381,7 @@ namespace draleLia.iDebugger32
             }
 
             para_erase.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(CmdParaType.CPT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -389,7 +390,7 @@ namespace draleLia.iDebugger32
 
             para_erase.Clear();
             uint eraseSectoradddr = iap_info.ram_start + 16 + iap_info.iap_erase_sector;
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(CmdParaType.CPT_expression, "$pc = 0x" + Convert.ToString(eraseSectoradddr, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$pc = 0x" + Convert.ToString(eraseSectoradddr, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -397,7 +398,7 @@ namespace draleLia.iDebugger32
             }
 
             para_erase.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(CmdParaType.CPT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -441,7 +442,7 @@ namespace draleLia.iDebugger32
 
             //, r0 = 0x1
             CmdPara para_uninit = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_uninit.Add(CmdParaType.CPT_expression, "$r0 =0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_uninit.Add(ParaType.PT_expression, "$r0 =0x1"));
 
             if (my_gdb.SynSend(cmd) != 0)
             {
@@ -450,7 +451,7 @@ namespace draleLia.iDebugger32
             }
 
             para_uninit.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_uninit.Add(CmdParaType.CPT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_uninit.Add(ParaType.PT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -458,7 +459,7 @@ namespace draleLia.iDebugger32
             }
 
             para_uninit.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_uninit.Add(CmdParaType.CPT_expression, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_uninit, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_uninit.Add(ParaType.PT_expression, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_uninit, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -466,7 +467,7 @@ namespace draleLia.iDebugger32
             }
 
             para_uninit.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_uninit.Add(CmdParaType.CPT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_uninit.Add(ParaType.PT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -548,7 +549,7 @@ namespace draleLia.iDebugger32
 
             CmdPara para_reset = new CmdPara();
             // A monitor command is passed straight to the gdbserver, which performs the reset.
-            cmd = CmdGen.Create(CmdKind.CK_monitor, para_reset.Add(CmdParaType.CPT_MonitorCmd, "reset"));
+            cmd = CmdGen.Create(CmdKind.CK_monitor, para_reset.Add(ParaType.PT_MonitorCmd, "reset"));
 
             if (my_gdb.SynSend(cmd) != 0)
             {
@@ -587,8 +588,8 @@ namespace draleLia.iDebugger32
             para.Clear();
             // The frame buffer starts right where the helper ends, so iap_end_addr must leave room
             // for the frame plus 512 bytes of stack in RAM.
-            para.Add(CmdParaType.CPT_address, "0x" + Convert.ToString(iap_info.iap_end_addr, 16));
-            para.Add(CmdParaType.CPT_content, str);
+            para.Add(ParaType.PT_address, "0x" + Convert.ToString(iap_info.iap_end_addr, 16));
+            para.Add(ParaType.PT_content, str);
             if (my_gdb.SynSend(CmdGen.Create(CmdKind.CK_data_write_memory_bytes, para)) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_data_write_memory_bytes[WriteMemory]");
@@ -596,7 +597,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdParaType.CPT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(ParaType.PT_expression, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -604,7 +605,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdParaType.CPT_expression, "$r0 = 0x" + Convert.ToString(start_addr, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(ParaType.PT_expression, "$r0 = 0x" + Convert.ToString(start_addr, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -612,7 +613,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdParaType.CPT_expression, "$r1 = 0x" + Convert.ToString(buf.Length, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(ParaType.PT_expression, "$r1 = 0x" + Convert.ToString(buf.Length, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -620,7 +621,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdParaType.CPT_expression, "$r2 = 0x" + Convert.ToString(iap_info.iap_end_addr, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(ParaType.PT_expression, "$r2 = 0x" + Convert.ToString(iap_info.iap_end_addr, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -630,7 +631,7 @@ namespace draleLia.iDebugger32
             para.Clear();
             // The stack moves above the buffer so that it cannot overwrite the data being
             // programmed. With iap_end_addr 0x20001000 and a 1024-byte frame, sp is 0x20001600.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdParaType.CPT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + buf.Length + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(ParaType.PT_expression, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + buf.Length + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -638,7 +639,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdParaType.CPT_expression, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_program_page, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(ParaType.PT_expression, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_program_page, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -828,6 +829,7 @@ namespace draleLia.iDebugger32
             // --reset-break makes resets halt the core, and --persist keeps the server alive
             // between GDB connections.
             gdbserver_handle.StartInfo.Arguments = "-S pyocd gdbserver --persist --target cortex_m --step-into-interrupts --reset-break --port 3333";
+            port = "3333";
             gdbserver_handle.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             gdbserver_handle.StartInfo.UseShellExecute = false;
             gdbserver_handle.StartInfo.RedirectStandardInput = true;
@@ -1008,7 +1010,7 @@ namespace draleLia.iDebugger32
 
             Command cmd = null;
             CmdPara para = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_target_remote, para.Add(CmdParaType.CPT_tcp_port, "3333"));
+            cmd = CmdGen.Create(CmdKind.CK_target_remote, para.Add(ParaType.PT_tcp_port, "3333"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_target_remote[Initialize]");
@@ -1016,7 +1018,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_monitor, para.Add(CmdParaType.CPT_MonitorCmd, "reset"));
+            cmd = CmdGen.Create(CmdKind.CK_monitor, para.Add(ParaType.PT_MonitorCmd, "reset"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Initialize]");
@@ -1033,7 +1035,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_other, para.Add(CmdParaType.CPT_OtherCmd, "disconnect"));
+            cmd = CmdGen.Create(CmdKind.CK_other, para.Add(ParaType.PT_OtherCmd, "disconnect"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_other[disconnect]");

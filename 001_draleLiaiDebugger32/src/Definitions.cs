@@ -57,6 +57,7 @@ namespace draleLia.iDebugger32
     enum ErrorType
     {
         S_None = 0,
+        S_OK = 0,
         S_InvalidLineNum = 0x3000,
         S_InitFail = 0x01,
         S_CommFail = 0x02,
@@ -79,5 +80,6 @@ namespace draleLia.iDebugger32
         S_DebugBitCheckFailed = 0x3001,
         S_BreakpointOverflow = 0x3002,
         S_SymbolFail = 0x3003,
+        S_NotSupport = 0x3004,
     };
 }

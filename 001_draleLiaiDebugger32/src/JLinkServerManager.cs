@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 
 using draleLia.iDebugger32.MICmd;
 using draleLia.iDebugger32.MI;
+using System.Windows.Forms;
 using IESDebugger;
 
 namespace draleLia.iDebugger32
@@ -119,8 +120,8 @@ namespace draleLia.iDebugger32
                         // "0a", as -data-write-memory-bytes expects.
                         data += Convert.ToString(b, 16).PadLeft(2, '0');
                     }
-                    cmd_para.Add(CmdParaKind.CPK_address, "0x" + Convert.ToString(iap_info.ram_start + 16 + frame_addr, 16))
-                                .Add(CmdParaKind.CPK_mem_contents, data);
+                    cmd_para.Add(ParaType.PT_address, "0x" + Convert.ToString(iap_info.ram_start + 16 + frame_addr, 16))
+                                .Add(ParaType.PT_mem_contents, data);
                     cmd = CmdGen.Create(CmdKind.CK_data_write_memory_bytes, cmd_para);
                     if (my_gdb.SynSend(cmd) != 0)
                     {
@@ -141,8 +142,8 @@ namespace draleLia.iDebugger32
                 {
                     data += Convert.ToString(b, 16).PadLeft(2, '0');
                 }
-                cmd_para.Add(CmdParaKind.CPK_address, "0x" + Convert.ToString(iap.address, 16))
-                            .Add(CmdParaKind.CPK_mem_contents, data);
+                cmd_para.Add(ParaType.PT_address, "0x" + Convert.ToString(iap.address, 16))
+                            .Add(ParaType.PT_mem_contents, data);
                 cmd = CmdGen.Create(CmdKind.CK_data_write_memory_bytes, cmd_para);
                 if (my_gdb.SynSend(cmd) != 0)
                 {
@@ -175,7 +176,7 @@ namespace draleLia.iDebugger32
         bool StoreMetadata(Metadata metadata)
         {
             object val = null;
-            metadata.GetMetadata(MetadataKind.HexFile, ref val);
+            metadata.GetMetadata("HexFile", ref val);
             if (val != null)
             {
                 hex_filename = (string)val;
@@ -186,7 +187,7 @@ namespace draleLia.iDebugger32
             }
 
             val = null;
-            metadata.GetMetadata(MetadataKind.RomSize, ref val);
+            metadata.GetMetadata("RomSize", ref val);
             if (val != null)
             {
                 // The ROM size arrives boxed as an int, so it is unboxed as int first and then
@@ -199,11 +200,11 @@ namespace draleLia.iDebugger32
             }
 
             val = null;
-            metadata.GetMetadata(MetadataKind.SkipDownloadHex, ref val);
+            metadata.GetMetadata("SkipDownloadHex", ref val);
             erase_type = (int)val;
 
             val = null;
-            metadata.GetMetadata(MetadataKind.IAP, ref val);
+            metadata.GetMetadata("IAP", ref val);
             if (val != null)
             {
                 iap_info.filename = (string)val;
@@ -218,7 +219,7 @@ namespace draleLia.iDebugger32
                 return false;
             }
 
-            metadata.GetMetadata(MetadataKind.ProgressCallback, ref val);
+            metadata.GetMetadata("ProgressCallback", ref val);
             if (val != null)
             {
                 progress_callback = val as OnProgressCallback;
@@ -233,7 +234,7 @@ namespace draleLia.iDebugger32
             // Every helper call follows the same order: set the argument registers, sp, pc and lr,
             // continue, wait for the stop, then read r0. Here r0 = 1 is the argument passed to the
             // init routine.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$r0 = 0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$r0 = 0x1"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -243,7 +244,7 @@ namespace draleLia.iDebugger32
             cmd_para.Clear();
             // The stack starts 512 bytes past the end of the helper image. For example,
             // iap_end_addr 0x20000800 gives sp 0x20000a00.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -253,7 +254,7 @@ namespace draleLia.iDebugger32
             cmd_para.Clear();
             // Helper entry points are offsets from the image base, which is loaded at ram_start +
             // 16. For example, ram_start 0x20000000 and iap_init 0x40 give pc 0x20000050.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_init, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_init, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -265,7 +266,7 @@ namespace draleLia.iDebugger32
             // address, so the helper returns to ram_start rather than ram_start + 1. That area
             // below the +16 offset is written separately in download_iap. The wait below relies on
             // the target stopping there after the return.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -307,7 +308,7 @@ namespace draleLia.iDebugger32
         {
             Command cmd = null;
             CmdPara cmd_para = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$r0 = 0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$r0 = 0x1"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -315,7 +316,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -323,7 +324,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_erase, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_erase, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -331,7 +332,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -370,7 +371,7 @@ namespace draleLia.iDebugger32
             CmdPara cmd_para = new CmdPara();
             // r0 carries the sector address to the erase-sector routine, unlike the fixed value 1
             // passed to the other routines.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$r0 = 0x" + Convert.ToString(address, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$r0 = 0x" + Convert.ToString(address, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -378,7 +379,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -387,7 +388,7 @@ namespace draleLia.iDebugger32
 
             cmd_para.Clear();
             UInt32 pc = iap_info.ram_start + 16 + iap_info.iap_erase_sector;
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$pc = 0x" + Convert.ToString(pc, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$pc = 0x" + Convert.ToString(pc, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -395,7 +396,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -433,7 +434,7 @@ namespace draleLia.iDebugger32
         {
             Command cmd = null;
             CmdPara cmd_para = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$r0 =0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$r0 =0x1"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -442,7 +443,7 @@ namespace draleLia.iDebugger32
 
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -450,7 +451,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_uninit, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_uninit, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -458,7 +459,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -535,7 +536,7 @@ namespace draleLia.iDebugger32
         {
             Command cmd = null;
             CmdPara cmd_para = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_monitor, cmd_para.Add(CmdParaKind.CPK_monitor_cmd, "reset"));
+            cmd = CmdGen.Create(CmdKind.CK_monitor, cmd_para.Add(ParaType.PT_monitor_cmd, "reset"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Initialize]");
@@ -574,8 +575,8 @@ namespace draleLia.iDebugger32
             cmd_para.Clear();
             // The data goes to the staging buffer, not to its flash address. Only the helper
             // writes flash.
-            cmd_para.Add(CmdParaKind.CPK_address, "0x" + Convert.ToString(iap_info.iap_end_addr, 16))
-                        .Add(CmdParaKind.CPK_mem_contents, data);
+            cmd_para.Add(ParaType.PT_address, "0x" + Convert.ToString(iap_info.iap_end_addr, 16))
+                        .Add(ParaType.PT_mem_contents, data);
             if (my_gdb.SynSend(CmdGen.Create(CmdKind.CK_data_write_memory_bytes, cmd_para)) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_data_write_memory_bytes[WriteMemory]");
@@ -583,7 +584,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -591,7 +592,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$r0 = 0x" + Convert.ToString(start_addr, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$r0 = 0x" + Convert.ToString(start_addr, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -599,7 +600,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$r1 = 0x" + Convert.ToString(buf.Length, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$r1 = 0x" + Convert.ToString(buf.Length, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -607,7 +608,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$r2 = 0x" + Convert.ToString(iap_info.iap_end_addr, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$r2 = 0x" + Convert.ToString(iap_info.iap_end_addr, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -617,7 +618,7 @@ namespace draleLia.iDebugger32
             cmd_para.Clear();
             // The stack sits 512 bytes above the staged data so that calls cannot overwrite it.
             // For example, iap_end_addr 0x20000800 and a 0x400-byte frame give sp 0x20000e00.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + buf.Length + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + buf.Length + 512, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -625,7 +626,7 @@ namespace draleLia.iDebugger32
             }
 
             cmd_para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(CmdParaKind.CPK_reg_kind, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_program_page, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, cmd_para.Add(ParaType.PT_reg_kind, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_program_page, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -932,7 +933,7 @@ namespace draleLia.iDebugger32
             Command cmd = null;
             CmdPara cmd_para = new CmdPara();
             Logger.Log("target remote");
-            cmd = CmdGen.Create(CmdKind.CK_target_remote, cmd_para.Add(CmdParaKind.CPK_file_path, port));
+            cmd = CmdGen.Create(CmdKind.CK_target_remote, cmd_para.Add(ParaType.PT_file_path, port));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 Logger.Log("发送命令失败CK_target_remote[Initialize]");
@@ -942,7 +943,7 @@ namespace draleLia.iDebugger32
 
             cmd_para.Clear();
             Logger.Log("reset");
-            cmd = CmdGen.Create(CmdKind.CK_monitor, cmd_para.Add(CmdParaKind.CPK_monitor_cmd, "reset"));
+            cmd = CmdGen.Create(CmdKind.CK_monitor, cmd_para.Add(ParaType.PT_monitor_cmd, "reset"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 Logger.Log("发送命令失败CK_monitor_reset[Initialize]");

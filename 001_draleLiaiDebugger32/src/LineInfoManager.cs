@@ -74,10 +74,10 @@ namespace draleLia.iDebugger32
         {
             MIInfoLine info_line = null;
             CmdPara para = new CmdPara();
-            para.Add(CmdPara.Key.FILE_NAME, file).Add(CmdPara.Key.LINE_NUM, line);
+            para.Add(ParaType.PT_FILE_NAME, file).Add(ParaType.PT_LINE_NUM, line);
             Command  cmd = CmdGen.Create(CmdKind.CK_info_line, para);
 
-            if (my_device.SynSend(cmd, 10000) != ErrorType.S_OK)
+            if (my_device.SynSend(cmd, 10000) != (int)ErrorType.S_OK)
             {
                 ErrorInfo.SetLastError(ErrorType.S_InvalidLineNum, "");
                 return null;
@@ -116,10 +116,10 @@ namespace draleLia.iDebugger32
 
             MIInfoLine info_line = null;
             CmdPara para = new CmdPara();
-            para.Add(CmdPara.Key.CURRENT_ADDRESS, address);
+            para.Add(ParaType.PT_CURRENT_ADDRESS, address);
             Command cmd = CmdGen.Create(CmdKind.CK_info_line, para);
 
-            if (my_device.SynSend(cmd, 10000) != ErrorType.S_OK)
+            if (my_device.SynSend(cmd, 10000) != (int)ErrorType.S_OK)
             {
                 info_line = (MIInfoLine)cmd.my_mi_info;
                 // Only a "no line" reply is cached as a miss; other failures are retried on the
@@ -146,10 +146,10 @@ namespace draleLia.iDebugger32
         {
             MIInfoLine info_line = null;
             CmdPara para = new CmdPara();
-            para.Add(CmdPara.Key.FUNCTION_NAME, function);
+            para.Add(ParaType.PT_FUNCTION_NAME, function);
             Command cmd = CmdGen.Create(CmdKind.CK_info_line, para);
 
-            if (my_device.SynSend(cmd, 10000) != ErrorType.S_OK)
+            if (my_device.SynSend(cmd, 10000) != (int)ErrorType.S_OK)
             {
                 ErrorInfo.SetLastError(ErrorType.S_InvalidLineNum, "");
                 return null;
@@ -196,7 +196,7 @@ namespace draleLia.iDebugger32
         internal uint GetRealStartAddress(uint address)
         {
             Dictionary<uint, byte[]> data_map = new Dictionary<uint, byte[]>();
-            if (my_device.ReadMemory(address, 128, ref data_map) != ErrorType.S_OK)
+            if (my_device.ReadMemory(address, 128, ref data_map) != (int)ErrorType.S_OK)
             {
                 return address;
             }
@@ -261,13 +261,13 @@ namespace draleLia.iDebugger32
             tmp_address = GetRealStartAddress(tmp_address);
 
             CmdPara para = new CmdPara();
-            para.Add(CmdPara.Key.ASM_START_ADDRESS, (int)tmp_address);
+            para.Add(ParaType.PT_ASM_START_ADDRESS, (int)tmp_address);
             // Disassembles an 80-byte window, and every instruction in it is cached. Later
             // requests inside the window are served without a command.
-            para.Add(CmdPara.Key.ASM_END_ADDRESS, (int)(tmp_address + 80));
+            para.Add(ParaType.PT_ASM_END_ADDRESS, (int)(tmp_address + 80));
             Command cmd = CmdGen.Create(CmdKind.CK_data_disassemble, para);
 
-            if (my_device.SynSend(cmd, 10000) != ErrorType.S_OK)
+            if (my_device.SynSend(cmd, 10000) != (int)ErrorType.S_OK)
             {
                 return null;
             }
@@ -338,7 +338,7 @@ namespace draleLia.iDebugger32
                 key = loc;
             }
 
-            if (breakpoint_map.ContainsKey(loc))
+            if (breakpoint_map.ContainsKey(key))
             {
                 return (int)ErrorType.S_OK;
             }
@@ -356,15 +356,15 @@ namespace draleLia.iDebugger32
             // are passed as they are.
             if (loc.IndexOf(':') != -1)
             {
-                para.Add(CmdPara.Key.FUNCLINE, "'" + loc + "'");
+                para.Add(ParaType.PT_FUNCLINE, "'" + loc + "'");
             }
             else
             {
-                para.Add(CmdPara.Key.FUNCLINE, loc);
+                para.Add(ParaType.PT_FUNCLINE, loc);
             }
             Command cmd = CmdGen.Create(CmdKind.CK_break_insert, para);
 
-            if (my_device.SynSend(cmd, 10000) != ErrorType.S_OK)
+            if (my_device.SynSend(cmd, 10000) != (int)ErrorType.S_OK)
             {
                 // Send failures return -1 rather than an ErrorType value.
                 return -1;
@@ -421,10 +421,10 @@ namespace draleLia.iDebugger32
             int number = bp_list[0].GetNumber();
 
             CmdPara para = new CmdPara();
-            para.Add(CmdPara.Key.BKPNO, number);
+            para.Add(ParaType.PT_BKPNO, number);
             Command  cmd = CmdGen.Create(CmdKind.CK_break_delete, para);
 
-            if (my_device.SynSend(cmd, 10000) != ErrorType.S_OK)
+            if (my_device.SynSend(cmd, 10000) != (int)ErrorType.S_OK)
             {
                 return -1;
             }

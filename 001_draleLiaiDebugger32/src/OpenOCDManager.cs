@@ -27,7 +27,7 @@ namespace draleLia.iDebugger32
 
         DeviceController my_gdb = null;
 
-        string server_path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8)), "openocd\\bin\\openocd.exe");
+        string server_path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "openocd\\bin\\openocd.exe");
         string port = "";
         Process server_handle = null;
 
@@ -46,7 +46,7 @@ namespace draleLia.iDebugger32
             {"Olimex ARM-USB-Tiny-H", "interface/ftdi/olimex-arm-usb-tiny-h.cfg"},
             {"JLink", "interface/jlink.cfg"},
         };
-        string device_file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8)), "openocd\\devices.ini");
+        string device_file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "openocd\\devices.ini");
         Regex device_regex = new Regex(@"(?<device>\S+)[ ]*=[ ]*(?<cfg>\S+)", RegexOptions.Compiled);
         string server_args = null;
 
@@ -253,8 +253,8 @@ namespace draleLia.iDebugger32
             CmdPara para = new CmdPara();
 
             Logger.Log("CK_target_remote");
-            cmd = CmdGen.Create(CmdKind.CK_target_remote, para.Add(CmdPara.Key.PORT, port));
-            if (my_gdb.SynSend(cmd, -1) != ErrorType.S_OK)
+            cmd = CmdGen.Create(CmdKind.CK_target_remote, para.Add(ParaType.PT_PORT, port));
+            if (my_gdb.SynSend(cmd, -1) != (int)ErrorType.S_OK)
             {
                 Logger.Log("发送命令失败CK_target_remote[DebugInitialize]");
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_target_remote[DebugInitialize]");
@@ -270,7 +270,7 @@ namespace draleLia.iDebugger32
             {
                 Logger.Log("CK_target_download");
                 cmd = CmdGen.Create(CmdKind.CK_target_download, para);
-                if (my_gdb.SynSend(cmd, -1) != ErrorType.S_OK)
+                if (my_gdb.SynSend(cmd, -1) != (int)ErrorType.S_OK)
                 {
                     Logger.Log("发送命令失败CK_load[DebugInitialize]");
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_load[DebugInitialize]");

@@ -1,5 +1,6 @@
 using System.Threading;
 
+using System.Windows.Forms;
 using IESDebugger;
 
 namespace draleLia.iDebugger32

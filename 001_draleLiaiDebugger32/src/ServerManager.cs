@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Windows.Forms;
 using IESDebugger;
 using Microsoft.Win32;
 
@@ -125,6 +126,9 @@ namespace draleLia.iDebugger32
                 ErrorInfo.SetLastError(ErrorType.S_InitFail, "TargetFile参数无效");
                 return false;
             }
+            tmp = null;
+            metadata.GetMetadata("ProgressCallback", ref tmp);
+            progress_callback = tmp as OnProgressCallback;
             return true;
         }
 

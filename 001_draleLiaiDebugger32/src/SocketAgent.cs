@@ -367,7 +367,7 @@ namespace draleLia.iDebugger32
 
                 gdb_server_comm = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 gdb_server_comm.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
-                IPEndPoint serv_ep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), Convert.ToInt32("3333"));
+                IPEndPoint serv_ep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), Convert.ToInt32(jlink_port));
                 gdb_server_comm.Connect(serv_ep);
                 // An initial ack is sent to the server before relaying begins.
                 gdb_server_comm.Send(Encoding.ASCII.GetBytes("+"));

@@ -158,16 +158,20 @@ namespace draleLia.iDebugger32
         {
             SymbolInfo symbol = new SymbolInfo();
             //name, fullname ,type
-            CreateVarInfo(mi_info);
             symbol.Name = mi_info.GetName();
             symbol.FullName = mi_info.GetName();
 
             // A global whose name matches a current local gets a placeholder value and no type,
-            // and it is returned before any type or value query is sent.
+            // and it is returned before any variable object is created.
             if (this.ExistInLocals(mi_info))
             {
                 symbol.Value = "Conflict with locals";
                 return symbol;
+            }
+
+            if (CreateVarInfo(mi_info) == -1)
+            {
+                return null;
             }
 
             string var_name = var_info_map[mi_info.GetName()].GetName();

@@ -1,4 +1,4 @@
-using DAP;
+using static DebugServerConsole.DAP;
 using Configuration;
 using System;
 using System.Collections.Generic;
@@ -108,7 +108,7 @@ namespace DebugServerConsole
 
                 // breaklist has one entry per requested line, in request order, and
                 // ApplyBreakpoints returns one Breakpoint per entry in the same order. Lines that
-                // cannot be mapped still get an entry, with Address -1 and type Unresolved.
+                // cannot be mapped still get an entry, with Address -1 (BT_Address in a .dasm view, BT_Line in a source file).
                 IESDebugger.BreakpointInfo[] breaklist = new IESDebugger.BreakpointInfo[request.arguments.breakpoints.Count()];
                 for (int i = 0; i < request.arguments.breakpoints.Count(); i++)
                 {
@@ -123,7 +123,7 @@ namespace DebugServerConsole
                             breaklist[i].FileName = request.arguments.source.path;
                             breaklist[i].LineNo = request.arguments.breakpoints[i].line;
                             breaklist[i].Address = address;
-                            breaklist[i].Type = BreakpointInfo.BreakpointType.Resolved;
+                            breaklist[i].Type = BreakpointInfo.BreakpointType.BT_Address;
                         }
                         else
                         {
@@ -131,7 +131,7 @@ namespace DebugServerConsole
                             breaklist[i].FileName = request.arguments.source.path;
                             breaklist[i].LineNo = request.arguments.breakpoints[i].line;
                             breaklist[i].Address = -1;
-                            breaklist[i].Type = BreakpointInfo.BreakpointType.Unresolved;
+                            breaklist[i].Type = BreakpointInfo.BreakpointType.BT_Address;
                         }
                     }
                     else
@@ -145,7 +145,7 @@ namespace DebugServerConsole
                             breaklist[i].FileName = request.arguments.source.path;
                             breaklist[i].LineNo = request.arguments.breakpoints[i].line;
                             breaklist[i].Address = -1;
-                            breaklist[i].Type = BreakpointInfo.BreakpointType.Unresolved;
+                            breaklist[i].Type = BreakpointInfo.BreakpointType.BT_Line;
                         }
                         else
                         {
@@ -153,7 +153,7 @@ namespace DebugServerConsole
                             breaklist[i].FileName = request.arguments.source.path;
                             breaklist[i].LineNo = request.arguments.breakpoints[i].line;
                             breaklist[i].Address = lineInfo.StartAddress;
-                            breaklist[i].Type = BreakpointInfo.BreakpointType.Resolved;
+                            breaklist[i].Type = BreakpointInfo.BreakpointType.BT_Line;
                         }
 
                     }
@@ -820,7 +820,7 @@ namespace DebugServerConsole
                 imetadata.SetMetadata("TargetFile", debug_config.TargetFile);
                 ApplyChipInfo(imetadata);
 
-                imetadata.GetMetadata("DataWatchPoint", out datatmp);
+                imetadata.GetMetadata("DataWatchPoint", ref datatmp);
 
                 imetadata.SetMetadata("ProgressCallback", progress_callback);
 
@@ -942,7 +942,8 @@ namespace DebugServerConsole
                     return ret;
                 }
                 //set ConditionBreakpoint
-                imetadata.GetMetadata("ConditionBreakpoint", out var condition_bk);
+                object condition_bk = null;
+                imetadata.GetMetadata("ConditionBreakpoint", ref condition_bk);
                 var condition_breakpoint = condition_bk as string;
                 // Spaces are removed from the condition breakpoint string before the debugger sees
                 // it. A missing or empty value skips this step.
@@ -1008,13 +1009,14 @@ namespace DebugServerConsole
         /// </summary>
         private void ApplyChipInfo(IESDebugger.Metadata imetadata)
         {
-            imetadata.GetMetadata("ChipName", out var tmp);
+            object tmp = null;
+            imetadata.GetMetadata("ChipName", ref tmp);
             string chipname = tmp as string;
             debug_config.SetChipInfo(chipname);
             var c_info = chip_config.GetChipInfo(chipname);
             var ct_info = chip_config.GetChipTimingInfo(chipname);
 
-            imetadata.GetMetadata("DebuggerType", out tmp);
+            imetadata.GetMetadata("DebuggerType", ref tmp);
             int type = (int)tmp;
             imetadata.SetMetadata("RomSize", debug_config.RomSize);
             imetadata.SetMetadata("RamSize", (uint)debug_config.RamSize);
@@ -1064,7 +1066,7 @@ namespace DebugServerConsole
 
                 // These cores get one hardware breakpoint fewer than the chip table lists.
                 BreakpointManager.MaxHWBPNumber = Int32.Parse(c_info[3]) - 1;
-                imetadata.GetMetadata("HexFile", out tmp);
+                imetadata.GetMetadata("HexFile", ref tmp);
                 string HexFile = tmp as string;
                 // The ELF is taken from beside the hex file: "out/app.hex" gives "out/app.elf".
                 imetadata.SetMetadata("ElfFile", Path.ChangeExtension(HexFile, ".elf"));
@@ -1100,7 +1102,7 @@ namespace DebugServerConsole
                 imetadata.SetMetadata("MaxPoint", debug_config.MaxBreakpoints);
 
 
-                imetadata.GetMetadata("ConfigWord", out tmp);
+                imetadata.GetMetadata("ConfigWord", ref tmp);
                 string str = tmp as string;
                 string config_value = "";
 
@@ -1137,9 +1139,9 @@ namespace DebugServerConsole
 
             // Register lists come from the launch metadata. A missing entry, or one of another
             // type, is passed on as null.
-            imetadata.GetMetadata("CoreRegList", out tmp);
+            imetadata.GetMetadata("CoreRegList", ref tmp);
             var core_reglist = tmp as Dictionary<string, int>;
-            imetadata.GetMetadata("CSRList", out tmp);
+            imetadata.GetMetadata("CSRList", ref tmp);
             var csr_reglist = tmp as Dictionary<string, int>;
 
 
@@ -1184,12 +1186,12 @@ namespace DebugServerConsole
             response.request_seq = request.seq;
             response.command = request.command;
 
-            var step_type = IESDebugger.StepType.STEP_OVER;
+            var step_type = IESDebugger.StepType.ST_StepOver;
 
             // Instruction-step mode replaces line stepping with single-instruction stepping.
             if (instruction_step)
             {
-                step_type = IESDebugger.StepType.INSTRUCTION_STEP_OVER;
+                step_type = IESDebugger.StepType.ST_StepInstructionOver;
             }
 
             // The lock keeps a step from running while variables are read under the same lock.
@@ -1230,11 +1232,11 @@ namespace DebugServerConsole
             response.request_seq = request.seq;
             response.command = request.command;
 
-            var step_type = IESDebugger.StepType.STEP_INTO;
+            var step_type = IESDebugger.StepType.ST_StepIn;
 
             if (instruction_step)
             {
-                step_type = IESDebugger.StepType.INSTRUCTION_STEP_INTO;
+                step_type = IESDebugger.StepType.ST_StepInstructionIn;
             }
 
             lock (debugger_lock)
@@ -1272,11 +1274,11 @@ namespace DebugServerConsole
             response.request_seq = request.seq;
             response.command = request.command;
 
-            var step_type = IESDebugger.StepType.STEP_OUT;
+            var step_type = IESDebugger.StepType.ST_StepOut;
 
             if (instruction_step)
             {
-                step_type = IESDebugger.StepType.INSTRUCTION_STEP_OUT;
+                step_type = IESDebugger.StepType.ST_StepInstructionOut;
             }
            
             var ret = debugger.Step(step_type);
@@ -1358,7 +1360,7 @@ namespace DebugServerConsole
             var response = new ResetResponse();
             response.request_seq = request.seq;
             response.command = request.command;
-            draleLia.iDebugger32.DebugProcessControl.Instance.VirtualStep = VirtualStepType.VST_RESET;
+            draleLia.iDebugger32.DebugProcessControl.Instance.VirtualStep = VirtualStepType.VST_reset;
 
             int ret = debugger.Reset();
             if (ret == iConstants.S_OK)

@@ -132,7 +132,7 @@ namespace DebugServerConsole
         public void UpdateStackFrames()
         {
             // On failure the frame list becomes empty instead of keeping the frames from before.
-            if (debugger.GetStackInfo(ref frames) != iConstants.S_OK)
+            if (debugger.GetStackInfo(out frames) != iConstants.S_OK)
             {
                 frames = new FrameInfo[0];
             }

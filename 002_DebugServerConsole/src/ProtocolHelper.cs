@@ -396,7 +396,7 @@ namespace DebugServerConsole
         {
             lock (log_lock)
             {
-                if (File.Exists(sdtin_log))
+                if (File.Exists(sdtout_log))
                 {
                     File.AppendAllText(sdtout_log, GetCurrentTime() + ":\r\n");
                     File.AppendAllText(sdtout_log, content + "\r\n");

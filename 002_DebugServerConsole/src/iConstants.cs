@@ -316,7 +316,7 @@ namespace DebugServerConsole
 
 
             MessageTable.Add(S_DebugBitCheckFailed, Program.Resource.GetString("S_DebugBitCheckFailed"));
-            MessageTable.Add(S_Metadatainvalid, Program.Resource.GetString("S_Metadatainvalid "));
+            MessageTable.Add(S_Metadatainvalid, Program.Resource.GetString("S_Metadatainvalid"));
             MessageTable.Add(S_StartGDBServerFail, Program.Resource.GetString("S_StartGDBServerFail"));
 
 

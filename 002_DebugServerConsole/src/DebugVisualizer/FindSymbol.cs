@@ -174,7 +174,7 @@ namespace DebugServerConsole.DebugVisualizer
                     }
                     else
                     {
-                        child_node.label = child_full.Name + ": unknown";
+                        child_node.label = child.Name + ": unknown";
                         child_node.color = "lightgray";
                         Utils.nodes_map.Add(child, child_node);
                         nodes.Add(child_node);

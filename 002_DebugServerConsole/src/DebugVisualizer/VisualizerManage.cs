@@ -3,7 +3,6 @@ using IESDebugger;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
-using System.Runtime.Loader;
 using Newtonsoft.Json.Linq;
 
 namespace DebugServerConsole.DebugVisualizer

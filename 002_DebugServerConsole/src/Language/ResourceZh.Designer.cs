@@ -46,9 +46,9 @@ namespace DebugServerConsole.Language {
             }
         }
         
-        internal static string clientIDerror {
+        internal static string clientIDError {
             get {
-                return ResourceManager.GetString("clientIDerror", resourceCulture);
+                return ResourceManager.GetString("clientIDError", resourceCulture);
             }
         }
         
