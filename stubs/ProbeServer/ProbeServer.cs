@@ -112,11 +112,16 @@ namespace ProbeServer
             }
         }
 
+        [DllImport("libc", EntryPoint = "_exit")]
+        static extern void _exit(int code);
+
+        /// <summary>Ends at once (Mono's Environment.Exit can take a while); QEMU goes with it.</summary>
         internal static void Exit(int code)
         {
             QemuTarget t = target;
             if (t != null) t.Kill();
-            Environment.Exit(code);
+            Console.Out.Flush();
+            _exit(code);
         }
 
         /// <summary>
@@ -553,7 +558,7 @@ namespace ProbeServer
             string file = FlashFile();
             if (!File.Exists(file)) return;
             byte[] data = File.ReadAllBytes(file);
-            const int chunk = 1024;
+            const int chunk = 0x7c0;   // an M packet stays within QEMU's PacketSize (0x1000)
             for (int a = 0; a < data.Length && a < CodeSize; a += chunk)
             {
                 int n = Math.Min(chunk, data.Length - a);
@@ -848,13 +853,9 @@ namespace ProbeServer
             }
             if (k == 'D')
             {
-                // Detach lets the core run.
-                if (!running)
-                {
-                    t.SaveFlash();
-                    t.Send("c");
-                    running = true;
-                }
+                // Detach leaves the core as it is. It is not resumed: a core left half set up
+                // (e.g. after a download, before a reset) locks up, and QEMU aborts on lockup.
+                if (!running) t.SaveFlash();
                 pendingStop = null;
                 virtualStop = false;
                 live.Send("OK");
