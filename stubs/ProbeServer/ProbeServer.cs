@@ -380,7 +380,8 @@ namespace ProbeServer
             Request("qSupported:xmlRegisters=arm");
             // Register access by number (p/P) works only after the register description was read.
             Request("qXfer:features:read:target.xml:0,ffb");
-            if (loaderFile == null) RestoreFlash();
+            // A chip programmed earlier starts from its own reset vector.
+            if (loaderFile == null && RestoreFlash()) SystemReset();
             EnsureThumb();
         }
 
@@ -471,7 +472,7 @@ namespace ProbeServer
             return p.Length > 0 && "TSWX".IndexOf(p[0]) >= 0;
         }
 
-        static bool IsConsole(string p)
+        internal static bool IsConsole(string p)
         {
             return p.Length > 1 && p[0] == 'O' && p.Skip(1).All(Uri.IsHexDigit);
         }
@@ -513,9 +514,14 @@ namespace ProbeServer
         internal void Reset()
         {
             SaveFlash();
+            SystemReset();
+            EnsureThumb();
+        }
+
+        void SystemReset()
+        {
             string r = Request("qRcmd," + Hex("system_reset"));
             if (r != "OK") throw new Exception("system_reset answered " + r);
-            EnsureThumb();
         }
 
         /// <summary>
@@ -553,10 +559,10 @@ namespace ProbeServer
             }
         }
 
-        void RestoreFlash()
+        bool RestoreFlash()
         {
             string file = FlashFile();
-            if (!File.Exists(file)) return;
+            if (!File.Exists(file)) return false;
             byte[] data = File.ReadAllBytes(file);
             const int chunk = 0x7c0;   // an M packet stays within QEMU's PacketSize (0x1000)
             for (int a = 0; a < data.Length && a < CodeSize; a += chunk)
@@ -570,6 +576,7 @@ namespace ProbeServer
                 Request(sb.ToString());
             }
             Program.Log("flash restored from " + file);
+            return true;
         }
     }
 
@@ -759,11 +766,16 @@ namespace ProbeServer
         void OnTargetPacket(string p)
         {
             if (p == QemuTarget.Eof) throw new TargetLostException("QEMU is gone");
-            if (running && QemuTarget.IsStop(p))
+            if (QemuTarget.IsConsole(p))
             {
+                live?.Send(p);
+            }
+            else if (running)
+            {
+                // A stop, or QEMU refusing the resume packet (then the core did not start).
                 running = false;
                 if (live == null) return;
-                if (virtualStop) pendingStop = p;
+                if (virtualStop && QemuTarget.IsStop(p)) pendingStop = p;
                 else TellStop(p);
             }
             else

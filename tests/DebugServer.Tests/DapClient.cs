@@ -53,8 +53,10 @@ namespace DebugServerConsole.Tests
                 foreach (var pair in env)
                     info.EnvironmentVariables[pair.Key] = pair.Value;
             Server = Process.Start(info);
-            Server.OutputDataReceived += (s, e) => { };
-            Server.ErrorDataReceived += (s, e) => { };
+            // The server's own output goes to a log beside the temporary files, for a failed test.
+            StreamWriter log = new StreamWriter(Path.Combine(Path.GetTempPath(), "dap-server-" + Port + ".log")) { AutoFlush = true };
+            Server.OutputDataReceived += (s, e) => { lock (log) log.WriteLine(e.Data); };
+            Server.ErrorDataReceived += (s, e) => { lock (log) log.WriteLine(e.Data); };
             Server.BeginOutputReadLine();
             Server.BeginErrorReadLine();
             Connect();
@@ -108,10 +110,9 @@ namespace DebugServerConsole.Tests
             JObject msg = new JObject { ["seq"] = s, ["type"] = "request", ["command"] = command };
             if (arguments != null)
                 msg["arguments"] = JToken.FromObject(arguments);
+            // The server decodes a frame only when header and body arrive together: one write.
             byte[] body = Encoding.UTF8.GetBytes(msg.ToString(Formatting.None));
-            byte[] header = Encoding.ASCII.GetBytes("Content-Length: " + body.Length + "\r\n\r\n");
-            stream.Write(header, 0, header.Length);
-            stream.Write(body, 0, body.Length);
+            SendRaw(Encoding.ASCII.GetBytes("Content-Length: " + body.Length + "\r\n\r\n").Concat(body).ToArray());
             return s;
         }
 
