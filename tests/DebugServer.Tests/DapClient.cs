@@ -249,6 +249,16 @@ namespace DebugServerConsole.Tests
             return Array.FindIndex(lines, l => l.Contains(marker)) + 1;
         }
 
+        /// <summary>
+        /// Drops the connection; Connect makes a new one to the same server.
+        /// </summary>
+        public void Close()
+        {
+            client.Close();
+            reader.Join(5000);
+            lock (messages) messages.Clear();
+        }
+
         public void Dispose()
         {
             try
