@@ -1040,8 +1040,9 @@ namespace draleLia.iDebugger32
                         if ((temp_recieve != null) && (temp_recieve != ""))
                         {
                             // A stopped record always sends an empty line back to GDB. A stop
-                            // without a frame that arrives while a synchronous command is still
-                            // waiting is held in stop_cache, so it is not parsed as part of that
+                            // with a reason (all but the bare "*stopped,frame=" that a connect
+                            // prints) that arrives while a synchronous command is still waiting
+                            // is held in stop_cache, so it is not parsed as part of that
                             // command's reply.
                             if (temp_recieve.StartsWith("*stopped"))
                             {
