@@ -57,9 +57,9 @@ namespace DebugServerConsole.Tests
             Assert.False(more);
             Assert.Equal(100, percent);
 
-            File.WriteAllText(path, ":0400000001020304F3\n");
-            Assert.False(new HexFile().load_hex(path, 0x20000, 0xFF, 0, 0x20000, 64));
-            File.Delete(path);
+            string bad = Path.GetTempFileName();
+            File.WriteAllText(bad, ":0400000001020304F3\n");
+            Assert.False(new HexFile().load_hex(bad, 0x20000, 0xFF, 0, 0x20000, 64));
         }
 
         [Fact]
