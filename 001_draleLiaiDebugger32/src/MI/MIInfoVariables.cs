@@ -179,7 +179,9 @@ namespace draleLia.iDebugger32.MI
 
                             if(count == 0)
                             {
-                                MIGlobalVariable gv = new MIGlobalVariable(value);
+                                // GDB 13 starts each declaration with its line number, as in
+                                // "4:\tstatic int s;\n" with the escapes as two characters.
+                                MIGlobalVariable gv = new MIGlobalVariable(Regex.Replace(value, @"^\d+:\\t", ""));
                                 if(gv.GetName() != "")
                                 {
                                     gv.SetFile(file);
