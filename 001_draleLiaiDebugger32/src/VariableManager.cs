@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace draleLia.iDebugger32
 {
@@ -140,9 +141,9 @@ namespace draleLia.iDebugger32
                 {
                     if (var.IsStatic())
                     {
-                        // This is an exact, case-sensitive match against the file string reported
-                        // for the variable.
-                        if (String.Equals(file, var.GetFile()))
+                        // The stop location holds GDB's full path, the variables listing the
+                        // name the file was compiled under, so their file names are compared.
+                        if (String.Equals(Path.GetFileName(file), Path.GetFileName(var.GetFile())))
                         {
                             SymbolInfo info = this.CreateGlobalVariable(var);
                             global_symbols.Add(info);
