@@ -32,7 +32,7 @@ namespace draleLia.iDebugger32
         private Dictionary<string, SymbolInfo> symbol_buffer = new Dictionary<string, SymbolInfo>();
         private Dictionary<string, string> real_types = new Dictionary<string, string>();
 
-        private static Regex index_regex = new Regex(@"(?<=[\w\]\)])\.\$?(?<index>\d+)(?=[.\[)\s]|$)", RegexOptions.Compiled);
+        private static Regex index_regex = new Regex(@"(?<=[A-Za-z_]\w*|[\]\)])\.\$?(?<index>\d+)(?=[.\[)\s]|$)", RegexOptions.Compiled);
         private static Regex integer_regex = new Regex(@"^(?<value>-?\d+)( '.*')?$", RegexOptions.Compiled);
 
         internal SymbolManager(DeviceController device)
@@ -283,7 +283,7 @@ namespace draleLia.iDebugger32
         }
 
         /// <summary>
-        /// A child name back in C: "a.$3.b" and "a.3.b" give "a[3].b".
+        /// A child name back in C: "a.$3.b" and "a.3.b" give "a[3].b"; a number such as 1.5 stays.
         /// </summary>
         internal static string GetExpression(string name)
         {
