@@ -293,7 +293,7 @@ namespace draleLia.iDebugger32
         private static bool IsPointer(SymbolInfo symbol)
         {
             string type = symbol.RealType != "" ? symbol.RealType : symbol.Type;
-            return type.TrimEnd().EndsWith("*");
+            return type.TrimEnd().EndsWith("*") || type.Contains("(*)");
         }
 
         /// <summary>
