@@ -155,7 +155,8 @@ namespace DebugServerConsole.DebugVisualizer
                     {
                         size = size.Split(' ')[0];
                     }
-                    length = Convert.ToInt32(size);
+                    // In hexadecimal display the size comes as "0x18".
+                    length = Convert.ToInt32(size, size.StartsWith("0x") ? 16 : 10);
                 }
             }
             return true;
