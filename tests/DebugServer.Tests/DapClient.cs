@@ -53,10 +53,8 @@ namespace DebugServerConsole.Tests
                 foreach (var pair in env)
                     info.EnvironmentVariables[pair.Key] = pair.Value;
             Server = Process.Start(info);
-            // The server's own output goes to a log beside the temporary files, for a failed test.
-            StreamWriter log = new StreamWriter(Path.Combine(Path.GetTempPath(), "dap-server-" + Port + ".log")) { AutoFlush = true };
-            Server.OutputDataReceived += (s, e) => { lock (log) log.WriteLine(e.Data); };
-            Server.ErrorDataReceived += (s, e) => { lock (log) log.WriteLine(e.Data); };
+            Server.OutputDataReceived += (s, e) => { };
+            Server.ErrorDataReceived += (s, e) => { };
             Server.BeginOutputReadLine();
             Server.BeginErrorReadLine();
             Connect();
