@@ -46,7 +46,7 @@ namespace draleLia.iDebugger32
             {"Olimex ARM-USB-Tiny-H", "interface/ftdi/olimex-arm-usb-tiny-h.cfg"},
             {"JLink", "interface/jlink.cfg"},
         };
-        string device_file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "openocd\\devices.ini");
+        string device_file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "openocd/devices.ini");
         Regex device_regex = new Regex(@"(?<device>\S+)[ ]*=[ ]*(?<cfg>\S+)", RegexOptions.Compiled);
         string server_args = null;
 
