@@ -95,8 +95,10 @@ namespace draleLia.iDebugger32.MI
                             }
 
 
-                            // Only the first ten characters are read, enough for "0x" plus eight
-                            // digits. For example, "0x0000000100000002" reads as 0x00000001.
+                            // Only the first field (the hex form) is kept, and of it only the
+                            // first ten characters, enough for "0x" plus eight digits. For example,
+                            // "0x1  1" reads as 0x1 and "0x0000000100000002" as 0x00000001.
+                            value = value.Split(' ')[0];
                             if (value.Length > 10)
                             {
                                 regValue = Convert.ToUInt32(value.Substring(0, 10), 16);
