@@ -297,6 +297,7 @@ namespace draleLia.iDebugger32
                     dasm_info.FileName = pline.FileName;
                     dasm_info.LineNo = pline.LineNo;
                     dasm_info.ByteOffset = dasm_info.Address - pline.StartAddress;
+                    dasm_info.HasSource = true;
                 }
 
                 addr_to_asm[dasm_info.Address] = dasm_info;
