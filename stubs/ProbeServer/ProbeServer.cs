@@ -8,7 +8,8 @@
 // Between the GDB client (GDB or the library's SocketAgent) and QEMU's gdb stub it relays remote
 // serial protocol packets and plays what a probe does and QEMU does not: "monitor reset" resets the
 // core and leaves it halted, BKPT halfwords the client writes halt the core, memory and registers
-// are served while the core runs, the newest client connection is the live one.
+// are served while the core runs, the M-profile system registers (msp, psp, primask, basepri,
+// faultmask, control) are shown, the newest client connection is the live one.
 // Environment: PROBE_DEVICES (default mode probe names, comma separated), PROBESERVER_LOG (log
 // file), PROBESERVER_STATE (folder for the emulated chip's flash), PROBESERVER_QEMU (qemu binary).
 using System;
@@ -519,6 +520,44 @@ namespace ProbeServer
         }
 
         /// <summary>
+        /// A probe shows GDB the M-profile system registers; QEMU 7.2 does not. They follow xpsr as
+        /// registers 26 to 31 and are read or written by one MRS r0 / MSR r0 run at the halted pc,
+        /// then pc, r0 and the code there are put back (unavailable where pc is not readable).
+        /// </summary>
+        static readonly string[] SysRegNames = { "msp", "psp", "primask", "basepri", "faultmask", "control" };
+        static readonly int[] SysRegSysm = { 8, 9, 16, 17, 19, 20 };
+
+        internal static string SystemRegistersXml()
+        {
+            return string.Concat(SysRegNames.Select((n, i) => "<reg name=\"" + n + "\" bitsize=\"32\" regnum=\"" + (26 + i) + "\"/>"));
+        }
+
+        internal static int SystemRegisterIndex(string p)
+        {
+            int end = p.IndexOf('=');
+            int n = Convert.ToInt32(end < 0 ? p.Substring(1) : p.Substring(1, end - 1), 16) - 26;
+            return n < SysRegNames.Length ? n : -1;
+        }
+
+        internal string SystemRegister(int n, string value)
+        {
+            string pc = Request("pf"), r0 = Request("p0");
+            string at = BitConverter.ToUInt32(Enumerable.Range(0, 4).Select(i => Convert.ToByte(pc.Substring(i * 2, 2), 16)).ToArray(), 0).ToString("x");
+            string code = Request("m" + at + ",4");
+            if (code.Length != 8) return "xxxxxxxx";
+            // MRS r0, <reg> is f3ef 80xx; MSR <reg>, r0 is f380 88xx (xx = SYSm), little-endian.
+            if (value != null) Request("P0=" + value);
+            Request("M" + at + ",4:" + (value == null ? "eff3" + SysRegSysm[n].ToString("x2") + "80" : "80f3" + SysRegSysm[n].ToString("x2") + "88"));
+            Send("s");
+            while (!IsStop(Take(10000))) { }
+            string reply = value == null ? Request("p0") : "OK";
+            Request("M" + at + ",4:" + code);
+            Request("Pf=" + pc);
+            Request("P0=" + r0);
+            return reply;
+        }
+
+        /// <summary>
         /// Erased flash reads 0xFF, so a blank chip's reset vector has the Thumb bit set; QEMU's
         /// blank memory is zero. As a probe does, leave the core able to run code the debugger
         /// starts by setting pc: set the Thumb bit of xPSR (register 25) when reset left it clear.
@@ -888,6 +927,14 @@ namespace ProbeServer
             else if (p.StartsWith("qSupported"))
             {
                 reply = FilterFeatures(t.Request(FilterFeatures(p)));
+            }
+            else if (p.StartsWith("qXfer:features:read:system-registers.xml:"))
+            {
+                reply = t.Request(p).Replace("></feature>", ">" + QemuTarget.SystemRegistersXml() + "</feature>");
+            }
+            else if ((k == 'p' || k == 'P') && QemuTarget.SystemRegisterIndex(p) >= 0)
+            {
+                reply = t.SystemRegister(QemuTarget.SystemRegisterIndex(p), k == 'P' ? p.Substring(p.IndexOf('=') + 1) : null);
             }
             else
             {
