@@ -110,8 +110,9 @@ namespace DebugServerConsole.Tests
                 msg["arguments"] = JToken.FromObject(arguments);
             byte[] body = Encoding.UTF8.GetBytes(msg.ToString(Formatting.None));
             byte[] header = Encoding.ASCII.GetBytes("Content-Length: " + body.Length + "\r\n\r\n");
-            stream.Write(header, 0, header.Length);
-            stream.Write(body, 0, body.Length);
+            // One write: the server decodes a frame only when header and body come in one read.
+            byte[] frame = header.Concat(body).ToArray();
+            stream.Write(frame, 0, frame.Length);
             return s;
         }
 
