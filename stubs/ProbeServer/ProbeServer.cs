@@ -511,6 +511,12 @@ namespace ProbeServer
             return string.Concat(BitConverter.GetBytes(v).Select(b => b.ToString("x2")));
         }
 
+        /// <summary>A register value as the remote protocol sends it (little-endian hex).</summary>
+        internal static uint FromLeHex(string r)
+        {
+            return BitConverter.ToUInt32(Enumerable.Range(0, 4).Select(i => Convert.ToByte(r.Substring(i * 2, 2), 16)).ToArray(), 0);
+        }
+
         /// <summary>"monitor reset": QEMU's system_reset; the core stays halted at the reset vector.</summary>
         internal void Reset()
         {
@@ -548,7 +554,7 @@ namespace ProbeServer
         internal string SystemRegister(int n, string value)
         {
             string pc = Request("pf"), r0 = Request("p0");
-            string at = BitConverter.ToUInt32(Enumerable.Range(0, 4).Select(i => Convert.ToByte(pc.Substring(i * 2, 2), 16)).ToArray(), 0).ToString("x");
+            string at = FromLeHex(pc).ToString("x");
             string code = Request("m" + at + ",4");
             if (code.Length != 8) return "xxxxxxxx";
             // MRS r0, <reg> is f3ef 80xx; MSR <reg>, r0 is f380 88xx (xx = SYSm), little-endian.
@@ -572,7 +578,7 @@ namespace ProbeServer
         {
             string r = Request("p19");
             if (r.Length != 8) return;
-            uint v = BitConverter.ToUInt32(Enumerable.Range(0, 4).Select(i => Convert.ToByte(r.Substring(i * 2, 2), 16)).ToArray(), 0);
+            uint v = FromLeHex(r);
             if ((v & 0x01000000) == 0) Request("P19=" + LeHex(v | 0x01000000));
         }
 
