@@ -35,7 +35,7 @@ namespace DebugServerConsole
             SendStoppedEvent();
             
             SendUpdateMemoryEvent();
-           
+            reset_stopped.Set();
         }
         /// <summary>
         /// Variables reference for the register list, kept apart from scope ids 1 to 3 and from
@@ -54,6 +54,7 @@ namespace DebugServerConsole
 
         }
         AutoResetEvent launching = new AutoResetEvent(false);
+        AutoResetEvent reset_stopped = new AutoResetEvent(false);
         AutoResetEvent queryselection = new AutoResetEvent(false);
         AutoResetEvent burner_event = new AutoResetEvent(false);
         static DeviceCompare device_compare = new DeviceCompare();       
@@ -730,7 +731,7 @@ namespace DebugServerConsole
 
         /// <summary>
         /// Reports the launch result and sends the initialized event only on success, so
-        /// configuration requests follow an opened probe.
+        /// configuration requests follow an opened probe that has halted after its reset.
         /// </summary>
         void Launch(LaunchRequest request)
         {
@@ -742,11 +743,14 @@ namespace DebugServerConsole
 
             string msg = "";
           
+            reset_stopped.Reset();
             int ret = LaunchDevice(imetadata, request.arguments, out debugger);
             if (ret == iConstants.S_OK)
             {
                 breakpointManager.debugger = debugger;
-
+                // The launch is answered once the reset's stop is reported: until then the chip
+                // counts as terminated, and a breakpoint set then would wait for the next reset.
+                reset_stopped.WaitOne();
             }
             else
             {

@@ -63,10 +63,10 @@ namespace DebugServerConsole.Tests
             int cBody = DapClient.Line("LINE_C_BODY"), noCode = DapClient.Line("LINE_A_BODY") + 1, counter = DapClient.Line("LINE_COUNTER");
             using (DapClient dap = new DapClient())
             {
-                dap.Launch();
-
-                // Each line resolves to its address; a line with no code is not set.
-                JArray bps = SetBreakpoints(dap, cBody, noCode, counter);
+                // The breakpoints go out as soon as initialized arrives. Each line resolves to its
+                // address; a line with no code is not set.
+                JArray bps = null;
+                dap.Launch(initialized: () => bps = SetBreakpoints(dap, cBody, noCode, counter));
                 Assert.True((bool)bps[0]["verified"]);
                 Assert.False((bool)bps[1]["verified"]);
                 Assert.Equal(-1, (int)bps[1]["id"]);

@@ -226,14 +226,18 @@ namespace DebugServerConsole.Tests
         }
 
         /// <summary>
-        /// Handshake, launch and the first halt; returns the launch response.
+        /// Handshake, launch and the first halt; returns the launch response. As an editor does,
+        /// the configuration requests (the initialized action) and configurationDone follow the
+        /// initialized event at once, without waiting for the halt.
         /// </summary>
-        public JObject Launch(Dictionary<string, object> extra = null, int seconds = 90)
+        public JObject Launch(Dictionary<string, object> extra = null, int seconds = 90, Action initialized = null)
         {
             Initialize();
             JObject response = Request("launch", new { metadatas = Metadata(extra) }, seconds);
             Assert.True((bool)response["success"], response.ToString());
             WaitEvent("initialized");
+            initialized?.Invoke();
+            Request("configurationDone");
             WaitEvent("stopped", seconds);
             return response;
         }

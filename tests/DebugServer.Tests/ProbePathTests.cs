@@ -33,7 +33,11 @@ namespace DebugServerConsole.Tests
             };
             using (DapClient dap = new DapClient())
             {
-                dap.Launch(extra);
+                // The breakpoint goes out as soon as initialized arrives.
+                int line = DapClient.Line("LINE_C_BODY");
+                JObject set = null;
+                dap.Launch(extra, initialized: () => set = dap.Request("setBreakpoints", new { source = new { path = DapClient.MainC }, breakpoints = new[] { new { line } } }));
+                Assert.True((bool)set["body"]["breakpoints"][0]["verified"], set.ToString());
                 if (programsThroughTheHelper)
                 {
                     Assert.Contains(dap.Messages, m => (string)m["event"] == "progressUpdated" && ((string)m["body"]["title"]).Contains("IAP"));
@@ -41,9 +45,6 @@ namespace DebugServerConsole.Tests
                 }
                 Assert.Contains("Reset_Handler", (string)Top(dap)["name"]);
 
-                int line = DapClient.Line("LINE_C_BODY");
-                JObject set = dap.Request("setBreakpoints", new { source = new { path = DapClient.MainC }, breakpoints = new[] { new { line } } });
-                Assert.True((bool)set["body"]["breakpoints"][0]["verified"], set.ToString());
                 int count = dap.Count;
                 dap.Request("continue", new { threadId = 1 });
                 dap.WaitEvent("stopped", 60, count);
