@@ -488,14 +488,14 @@ namespace DebugServerConsole
             {
                 SetVariableArguments args = (msg as SetVariableRequest).arguments;
                 string symbolname;
-                if (args.VariablesReference == 1 || args.VariablesReference == 2)
+                if (args.VariablesReference == 1 || args.VariablesReference == 2 || args.VariablesReference == 3)
                 {
                     symbolname = args.name;
                 }
                 else
                 {
-                    // Locals and globals are set by plain name. Children of an expanded symbol use
-                    // its full name, then ".", then the member name.
+                    // Locals, globals and file statics are set by plain name. Children of an
+                    // expanded symbol use its full name, then ".", then the member name.
                     symbolname = debugger_info.VarRefDict[args.VariablesReference].FullName + "." + args.name;
 
                 }

@@ -108,11 +108,16 @@ namespace DebugServerConsole.Tests
             {
                 StopAtCReturn(dap);
 
-                // setVariable: a local, a global and a nested member, each answered as read back.
+                // setVariable: a local, a global, a file static and a nested member, each answered
+                // as read back.
                 JObject local = dap.Request("setVariable", new { variablesReference = 1, name = "c_local", value = "77" });
                 Assert.Equal("77", (string)local["body"]["value"]);
                 JObject global = dap.Request("setVariable", new { variablesReference = 2, name = "g_int", value = "-5" });
                 Assert.Equal("-5", (string)global["body"]["value"]);
+                JObject file_static = dap.Request("setVariable", new { variablesReference = 3, name = "s_main_static", value = "7" });
+                Assert.True((bool)file_static["success"], file_static.ToString());
+                Assert.Equal("7", (string)file_static["body"]["value"]);
+                Assert.Equal("7", (string)Named(Variables(dap, 3), "s_main_static")["value"]);
                 int config = (int)Named(Variables(dap, 2), "g_config")["variablesReference"];
                 int origin = (int)Named(Variables(dap, config), "origin")["variablesReference"];
                 JObject member = dap.Request("setVariable", new { variablesReference = origin, name = "x", value = "11" });
