@@ -63,7 +63,11 @@ namespace draleLia.iDebugger32
             }
 
             HexFile iap_file = new HexFile();
-            iap_file.load_hex(iap_info.filename, 65536, 0xff, 0x00, 65536, 1024);
+            if (!iap_file.load_hex(iap_info.filename, 65536, 0xff, 0x00, 65536, 1024))
+            {
+                ErrorInfo.SetLastError(ErrorType.S_InitFail, "Load IAP program failed");
+                return -1;
+            }
             iap_file.fill_jlink_buf();
             iap_info.LoadSectors(iap_file);
 
@@ -799,11 +803,8 @@ namespace draleLia.iDebugger32
         /// </summary>
         private bool DownloadHex()
         {
-            if (progress_callback != null)
-            {
-                progress_frm = new ProgressBar("DAPLink GDB Server 初始化", false);
-                (progress_frm as ProgressBar).SetCallback(progress_callback);
-            }
+            progress_frm = new ProgressBar("DAPLink GDB Server 初始化", false);
+            (progress_frm as ProgressBar).SetCallback(progress_callback);
 
             // The state is reset on every call, so each download starts again from loading the hex
             // file.
@@ -836,6 +837,8 @@ namespace draleLia.iDebugger32
             try
             {
                 gdbserver_handle.Start();
+                gdbserver_handle.StandardInput.WriteLine(V);
+                gdbserver_handle.StandardInput.Flush();
             }
             catch (System.Exception ex)
             {
@@ -870,7 +873,8 @@ namespace draleLia.iDebugger32
         /// </summary>
         public string[] GetDeviceList()
         {
-            gdbserver_handle = new Process();
+            // A handle of its own, so a running gdbserver's handle is kept for Terminate.
+            Process gdbserver_handle = new Process();
             ProcessStartInfo pg = new ProcessStartInfo();
             try
             {
@@ -973,6 +977,7 @@ namespace draleLia.iDebugger32
             metadata.SetMetadata("SkipDownloadHex", 2);
             if (!DebugInitialize(metadata))
             {
+                metadata.SetMetadata("SkipDownloadHex", erase_type_bak);
                 return false;
             }
             metadata.SetMetadata("SkipDownloadHex", erase_type_bak);
@@ -1014,6 +1019,7 @@ namespace draleLia.iDebugger32
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_target_remote[Initialize]");
+                my_gdb.Terminate();
                 return false;
             }
 
@@ -1022,6 +1028,7 @@ namespace draleLia.iDebugger32
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Initialize]");
+                my_gdb.Terminate();
                 return false;
             }
 
@@ -1030,6 +1037,7 @@ namespace draleLia.iDebugger32
             {
                 if (!DownloadHex())
                 {
+                    my_gdb.Terminate();
                     return false;
                 }
             }
@@ -1039,11 +1047,13 @@ namespace draleLia.iDebugger32
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_other[disconnect]");
+                my_gdb.Terminate();
                 return false;
             }
 
             my_gdb.Terminate();
             // Balanced by the loop in Terminate.
+            timeBeginPeriod(1);
             time_count++;
 
             return true;

@@ -59,7 +59,7 @@ namespace draleLia.iDebugger32
                     word_index *= 4;
                     // The read needs characters word_index to word_index+3. Anything shorter is
                     // reported as a failed check rather than thrown from Substring.
-                    if ((word_index + 4) >= config_word.Length)
+                    if ((word_index + 4) > config_word.Length)
                     {
                         ErrorInfo.SetLastError(ErrorType.S_DebugBitCheckFailed, "");
                         return (int)ErrorType.S_DebugBitCheckFailed;
@@ -111,7 +111,7 @@ namespace draleLia.iDebugger32
                         int bit_index = Convert.ToInt32(bit.Substring(bit.IndexOf(',') + 1).Trim());
 
                         word_index *= 4;
-                        if ((word_index + 4) >= config_word.Length)
+                        if ((word_index + 4) > config_word.Length)
                         {
                             ErrorInfo.SetLastError(ErrorType.S_DebugBitCheckFailed, "");
                             return (int)ErrorType.S_DebugBitCheckFailed;
@@ -219,6 +219,9 @@ namespace draleLia.iDebugger32
         public int RemoveBreakpoint(BreakpointInfo iBreakpointInfo)
         {
             iBreakpointInfo.FileName = Path.GetFileName(iBreakpointInfo.FileName);
+            if (my_device_object.IsChipTerminated())
+                return my_device_object.PreRemoveBreakpoint(iBreakpointInfo);
+
             if (!my_device_object.IsChipStopped())
             {
                 ErrorInfo.SetLastError(ErrorType.S_RunStateError, "");
@@ -554,7 +557,7 @@ namespace draleLia.iDebugger32
         public int CommandString(string command, out string result)
         {
             result = my_device_object.CommandString(command);
-            return 0;
+            return result == null ? -1 : 0;
         }
     }
 }

@@ -86,15 +86,18 @@ namespace draleLia.iDebugger32
             /// </summary>
             internal int GetSynCount()
             {
-                int count = 0;
-                foreach (KeyValuePair<int, ReceiveInfo> var in this.syn_info)
+                lock (this.syn_info)
                 {
-                    if (var.Value.syn_output == null)
+                    int count = 0;
+                    foreach (KeyValuePair<int, ReceiveInfo> var in this.syn_info)
                     {
-                        count++;
+                        if (var.Value.syn_output == null)
+                        {
+                            count++;
+                        }
                     }
+                    return count;
                 }
-                return count;
             }
         }
         private class DeviceStatus
@@ -804,6 +807,11 @@ namespace draleLia.iDebugger32
             }
 
             Logger.Log("StoreMetadata完成");
+            // The memory callback thread serves this session until Terminate clears its flag.
+            this.mem_call_back_flag = true;
+            Thread mem_thread = new Thread(new ThreadStart(this.mem_call_back_process));
+            mem_thread.IsBackground = true;
+            mem_thread.Start();
             metadata.GetMetadata("Processor", ref obj);
             // RV32I is checked before RV32E, and any other processor, or none, gets the Cortex-M0
             // register set.
@@ -1037,6 +1045,11 @@ namespace draleLia.iDebugger32
                     if (asyn == 0)
                     {
                         String temp_recieve = this.rd_stream.ReadLine();
+                        // The stream ends when its GDB exits; a restarted GDB gets its own reader.
+                        if (temp_recieve == null)
+                        {
+                            break;
+                        }
                         if ((temp_recieve != null) && (temp_recieve != ""))
                         {
                             // A stopped record always sends an empty line back to GDB. A stop
@@ -1389,13 +1402,15 @@ namespace draleLia.iDebugger32
             }
             if (cmd != null)
             {
+                // The chip counts as running from the moment the step goes out, so a stop event
+                // handled before the reply is taken is not overwritten. The matching stop event
+                // sets it back to stopped, and a refused step restores it.
+                dev_status.SetChipStatus(ChipStatus.CS_Runing);
                 if (this.SynSend(cmd, -1) == 0)
                 {
-                    // The chip counts as running once the step command is accepted. The matching
-                    // stop event sets it back to stopped.
-                    dev_status.SetChipStatus(ChipStatus.CS_Runing);
                     return 0;
                 }
+                dev_status.SetChipStatus(ChipStatus.CS_Stopped);
             }
 
             ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败step[Step]");
@@ -1579,17 +1594,19 @@ namespace draleLia.iDebugger32
         public int Execute(bool vbreak_flag = false)
         {
             Command cmd = CmdGen.Create(CmdKind.CK_exec_continue, null);
+            // The status becomes running as the continue goes out, so a quick stop is not
+            // overwritten; a refused continue restores it. The virtual break is left only after
+            // GDB accepts the continue.
+            dev_status.SetChipStatus(ChipStatus.CS_Runing);
             if (this.SynSend(cmd, -1) == 0)
             {
-                // The status becomes running only after GDB accepts the continue, and the virtual
-                // break is left only after that.
-                dev_status.SetChipStatus(ChipStatus.CS_Runing);
                 if (vbreak_flag)
                 {
                     this.ExitVirtualBreak();
                 }
                 return 0;
             }
+            dev_status.SetChipStatus(ChipStatus.CS_Stopped);
             ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_exec_continue[Execute]");
             return -1;
         }
@@ -1610,6 +1627,10 @@ namespace draleLia.iDebugger32
                     this.virtual_break_call_back_event.WaitOne(-1, true);
                 }
                 return 0;
+            }
+            if (vbreak_flag)
+            {
+                this.ExitVirtualBreak();
             }
             ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_exec_interrupt[CauseBreak]");
             return -1;
@@ -1794,6 +1815,8 @@ namespace draleLia.iDebugger32
                 this.gdb_handle = null;
             }
             this.dev_status.SetChipStatus(ChipStatus.CS_Terminated);
+            this.mem_call_back_flag = false;
+            this.mem_call_back_event.Set();
             Logger.Log("close");
 
             this.Close();
@@ -1881,6 +1904,25 @@ namespace draleLia.iDebugger32
                 }
             }
             return -1;
+        }
+
+        /// <summary>
+        /// Drops a line breakpoint queued by PreSetBreakpoint, with its hardware slot. One that is
+        /// not queued is not an error.
+        /// </summary>
+        public int PreRemoveBreakpoint(BreakpointInfo breakpoint_info)
+        {
+            BreakpointInfo queued = this.breakpoint_pool.Find(b => b.FileName == breakpoint_info.FileName && b.LineNo == breakpoint_info.LineNo);
+            if (queued != null)
+            {
+                this.breakpoint_pool.Remove(queued);
+                Line temp = this.line_manager.GetLineInfo(queued.FileName, queued.LineNo);
+                if (temp != null && (uint)temp.StartAddress < 0x20000000)
+                {
+                    this.hw_breakpoint_pool.RemoveAt(0);
+                }
+            }
+            return 0;
         }
 
         public int SetBreakpoint(BreakpointInfo breakpoint_info)
@@ -2020,8 +2062,8 @@ namespace draleLia.iDebugger32
             Command cmd = CmdGen.Create(CmdKind.CK_other, cp.Add((uint)ParaType.PT_str, str));
 
             SynSend(cmd, -1);
-            // Returns GDB's raw text for the command.
-            return cmd.my_mi_output.GetOriTxt();
+            // Returns GDB's raw text for the command, or null when no reply was parsed.
+            return cmd.my_mi_output?.GetOriTxt();
         }
 
         public int SetVarFormat(VarFormat format)

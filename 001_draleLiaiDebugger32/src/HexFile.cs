@@ -128,6 +128,7 @@ namespace draleLia.iDebugger32
                     }
                     m_src_buf.Add(get_data(line.Substring(1)));
                 }
+                reader.Close();
                 m_position = 0;
                 m_rom_size = rom_size;
                 m_fill = fill;
@@ -146,8 +147,8 @@ namespace draleLia.iDebugger32
         }
         /// <summary>
         /// Needs at least one data record, because key 0 must exist. Buffer index = address minus
-        /// the lowest record address, and -1 marks bytes not to program. Bytes at index m_rom_size
-        /// or beyond are dropped.
+        /// the lowest record address aligned down to 4, and -1 marks bytes not to program. Bytes at
+        /// index m_rom_size or beyond are dropped.
         /// </summary>
         public void fill_jlink_buf()
         {
@@ -157,6 +158,12 @@ namespace draleLia.iDebugger32
                 m_jlink_buf[i] = -1; // no need to update
             }
             m_jlink_start_addr = m_program_data[0].address;
+            // The start is aligned down to 4 before the buffer is indexed from it, e.g. 0x1002
+            // gives 0x1000.
+            while (m_jlink_start_addr % 4 != 0)
+            {
+                m_jlink_start_addr--;
+            }
             m_jlink_end_addr = m_jlink_start_addr;
             foreach (Part part in m_program_data.Values)
             {
@@ -169,13 +176,9 @@ namespace draleLia.iDebugger32
                     }
                 }
             }
-            // End becomes one past the last stored byte. Both bounds are then aligned to 4, e.g.
-            // start 0x1002 and last byte 0x1005 give 0x1000 and 0x1008.
+            // End becomes one past the last stored byte, then aligned up to 4, e.g. last byte
+            // 0x1005 gives 0x1008.
             m_jlink_end_addr += 1;
-            while (m_jlink_start_addr % 4 != 0)
-            {
-                m_jlink_start_addr--;
-            }
             while (m_jlink_end_addr % 4 != 0)
             {
                 m_jlink_end_addr++;

@@ -148,6 +148,7 @@ namespace draleLia.iDebugger32
                         break;
                 }
             }
+            reader.Close();
             if (state != 2)
             {
                 return false;
@@ -199,7 +200,7 @@ namespace draleLia.iDebugger32
                         one_sector = new Tuple<uint, uint>(start_addr, end_addr);
                         sectors.Add(one_sector);
                         n++;
-                    } while (one_sector.Item2 < it.Current.Item2);
+                    } while (one_sector.Item2 + 1 < it.Current.Item2);
                     one_info = it.Current;
                 }
                 n = 0;

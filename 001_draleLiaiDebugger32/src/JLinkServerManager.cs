@@ -95,7 +95,11 @@ namespace draleLia.iDebugger32
             }
 
             HexFile iap_hex = new HexFile();
-            iap_hex.load_hex(iap_info.filename, 0x10000, 0xff, 0, 0x10000, 1024);
+            if (!iap_hex.load_hex(iap_info.filename, 0x10000, 0xff, 0, 0x10000, 1024))
+            {
+                ErrorInfo.SetLastError(ErrorType.S_InitFail, "Load IAP program failed");
+                return -1;
+            }
             iap_hex.fill_jlink_buf();
 
             // Sector layout is taken from the helper image. The sector-erase path uses it later to
@@ -783,11 +787,8 @@ namespace draleLia.iDebugger32
         /// </summary>
         bool DownloadHex()
         {
-            if (progress_callback != null)
-            {
-                progress_frm = new ProgressBar("JLink GDB Server 初始化", false);
-                ((ProgressBar)progress_frm).SetCallback(progress_callback);
-            }
+            progress_frm = new ProgressBar("JLink GDB Server 初始化", false);
+            ((ProgressBar)progress_frm).SetCallback(progress_callback);
             programming_state = 0;
             Thread th = new Thread(new ThreadStart(DownloadHexThread));
             th.Start();
@@ -938,6 +939,7 @@ namespace draleLia.iDebugger32
             {
                 Logger.Log("发送命令失败CK_target_remote[Initialize]");
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_target_remote[Initialize]");
+                my_gdb.Terminate();
                 return false;
             }
 
@@ -948,6 +950,7 @@ namespace draleLia.iDebugger32
             {
                 Logger.Log("发送命令失败CK_monitor_reset[Initialize]");
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Initialize]");
+                my_gdb.Terminate();
                 return false;
             }
             // erase_type 2 connects and resets without programming.
@@ -956,6 +959,7 @@ namespace draleLia.iDebugger32
                 Logger.Log("DownloadHex");
                 if (!DownloadHex())
                 {
+                    my_gdb.Terminate();
                     return false;
                 }
             }

@@ -212,7 +212,7 @@ namespace draleLia.iDebugger32
 
                 for (int j = 0; j < arr.Length; ++j)
                 {
-                    if (sp + j - address > 128)
+                    if (sp + j - address >= 128)
                     {
                         continue;
                     }

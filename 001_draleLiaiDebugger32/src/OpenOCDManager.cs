@@ -334,6 +334,7 @@ namespace draleLia.iDebugger32
             {
             }
 
+            server_handle?.Dispose();
             server_handle = null;
         }
     }

@@ -6,8 +6,7 @@ using IESDebugger;
 namespace draleLia.iDebugger32
 {
     /// <summary>
-    /// title and can_cancel are ignored. A callback must be set before UpdateState, since it is
-    /// invoked unconditionally.
+    /// title and can_cancel are ignored. Without a callback, UpdateState only records the state.
     /// </summary>
     class ProgressBar : IProgressBar
     {
@@ -37,20 +36,19 @@ namespace draleLia.iDebugger32
             // These five states are final: they report value 0 and release ShowDialog.
             if (state == "Error" || state == "Cancel" || state == "Complete" || state == "error" || state == "done")
             {
-                callback(state, 0);
+                callback?.Invoke(state, 0);
                 autoResetEvent.Set();
             }
             else
-                callback(state, value);
+                callback?.Invoke(state, value);
         }
 
         /// <summary>
-        /// Blocks the caller until a final state arrives. Reset discards a completion signalled
-        /// earlier, so this must be entered before the work finishes. The result is always OK.
+        /// Blocks the caller until a final state arrives; one that arrived before this is entered
+        /// returns at once. The result is always OK.
         /// </summary>
         public DialogResult ShowDialog()
         {
-            autoResetEvent.Reset();
             autoResetEvent.WaitOne();
             return DialogResult.OK;
         }

@@ -191,6 +191,8 @@ namespace draleLia.iDebugger32
             rd_stream = gdbserver_handle.StandardOutput;
             // Cleared before the reader starts so a reply from an earlier run cannot be matched.
             receive_buf.Clear();
+            // StopReadThread of an earlier run cleared flag; the new reader needs it set.
+            flag = true;
             read_thread = new Thread(new ThreadStart(OnReceived));
             read_thread.Start();
             return true;
@@ -252,6 +254,7 @@ namespace draleLia.iDebugger32
                 ErrorInfo.SetLastError(ErrorType.S_InitFail, "GDB Server已退出");
                 return false;
             }
+            syn_cmd_event.Reset();
             WriteLine("($send) startup");
             foreach (string tmp in args)
             {
@@ -270,7 +273,6 @@ namespace draleLia.iDebugger32
             }
             WriteLine("($send end)");
             is_continue_read = true;
-            syn_cmd_event.Reset();
             if (syn_cmd_event.WaitOne(5000, false))
             {
                 if (receive_buf.Count == 3)
@@ -336,10 +338,10 @@ namespace draleLia.iDebugger32
             progress_frm.UpdateState("初始化", 0);
             while (true)
             {
+                syn_cmd_event.Reset();
                 WriteLine("($send) status");
                 WriteLine("($send end)");
                 is_continue_read = true;
-                syn_cmd_event.Reset();
                 if (syn_cmd_event.WaitOne(100, false))
                 {
                     if (receive_buf.Count == 3)
@@ -382,22 +384,16 @@ namespace draleLia.iDebugger32
 
         private bool UpdateStatus(bool is_reset)
         {
-            // A new dialog is built only when progress_callback is set.
+            // A new dialog is built for each startup; progress_callback may be null.
             if (is_reset == true)
             {
-                if (progress_callback != null)
-                {
-                    progress_frm = new ProgressBar("正在复位GDB及目标机状态", false);
-                    ((ProgressBar)progress_frm).SetCallback(progress_callback);
-                }
+                progress_frm = new ProgressBar("正在复位GDB及目标机状态", false);
+                ((ProgressBar)progress_frm).SetCallback(progress_callback);
             }
             else
             {
-                if (progress_callback != null)
-                {
-                    progress_frm = new ProgressBar("GDB Server初始化", true);
-                    ((ProgressBar)progress_frm).SetCallback(progress_callback);
-                }
+                progress_frm = new ProgressBar("GDB Server初始化", true);
+                ((ProgressBar)progress_frm).SetCallback(progress_callback);
             }
             // The poller must start before ShowDialog, which blocks until the dialog closes. Only
             // DialogResult.OK counts as success.
@@ -423,10 +419,10 @@ namespace draleLia.iDebugger32
         /// </summary>
         private bool QueryDebugDevice()
         {
+            syn_cmd_event.Reset();
             WriteLine("($send) query_device");
             WriteLine("($send end)");
             is_continue_read = true;
-            syn_cmd_event.Reset();
             if (syn_cmd_event.WaitOne(-1, false))
             {
                 if (receive_buf.Count >= 3)

@@ -40,6 +40,7 @@ namespace draleLia.iDebugger32
                     }
                     break;
                 }
+                comm.Close();
                 stopped_event.Set();
             }
 
@@ -280,8 +281,9 @@ namespace draleLia.iDebugger32
         }
 
         /// <summary>
-        /// Accepts a gdb connection whenever none is connected, so gdb can reconnect. Each read is
-        /// copied to its exact length before forwarding. Any exception ends the thread.
+        /// Accepts a gdb connection whenever none is connected, so gdb can reconnect: a zero-byte
+        /// read means gdb closed its end, and that connection is closed. Each read is copied to
+        /// its exact length before forwarding. Any exception ends the thread.
         /// </summary>
         private void gdb_fork()
         {
@@ -301,6 +303,11 @@ namespace draleLia.iDebugger32
                         Byte[] tmp = new Byte[ret];
                         Array.Copy(buf, tmp, ret);
                         gdb_server_send(tmp);
+                    }
+                    else
+                    {
+                        gdb_comm.Close();
+                        gdb_comm = null;
                     }
                 }
             }
@@ -395,29 +402,33 @@ namespace draleLia.iDebugger32
             flag = false;
             try
             {
-                // Teardown runs only while the accept thread is alive. An exception stops it at
-                // that step and is logged.
-                if (gdb_thread != null && gdb_thread.IsAlive)
+                // Teardown runs once a listener was made, whether or not gdb or the server ever
+                // connected. An exception stops it at that step and is logged.
+                if (socket_agent != null)
                 {
-                    gdb_comm.Close();
-                    gdb_comm.Shutdown(SocketShutdown.Both);
+                    gdb_comm?.Shutdown(SocketShutdown.Both);
+                    gdb_comm?.Close();
                     gdb_comm = null;
                     Logger.Log("gdb_comm close");
-                    gdb_server_comm.Shutdown(SocketShutdown.Both);
+                    if (gdb_server_comm?.Connected == true)
+                    {
+                        gdb_server_comm.Shutdown(SocketShutdown.Both);
+                    }
+                    gdb_server_comm?.Close();
                     gdb_server_comm = null;
                     Logger.Log("gdb_server_comm close");
-                    socket_agent.Shutdown(SocketShutdown.Both);// 及时关闭Listener，下次连接端口才不至于被占用
+                    socket_agent.Close();// 及时关闭Listener，下次连接端口才不至于被占用
                     socket_agent = null;
                     Logger.Log("socket_agent close");
 
-                    if (gdb_server_thread.IsAlive)
+                    if (gdb_server_thread != null && gdb_server_thread.IsAlive)
                     {
                         gdb_server_thread.Abort();
                     }
                     gdb_server_thread = null;
                     Logger.Log("gdb_server_thread close");
 
-                    if (gdb_thread.IsAlive)
+                    if (gdb_thread != null && gdb_thread.IsAlive)
                     {
                         gdb_thread.Abort();
                     }

@@ -224,7 +224,7 @@ namespace draleLia.iDebugger32
         /// <summary>
         /// The variable object is created once per global name, then updated and its children
         /// listed. This returns -1 if any step fails. If the create succeeds but a later step
-        /// fails, the map entry remains, so later calls skip all three steps.
+        /// fails, the map entry is dropped, so a later call runs all three steps again.
         /// </summary>
         private int CreateVarInfo(MIGlobalVariable mi_info)
         {
@@ -248,11 +248,13 @@ namespace draleLia.iDebugger32
                 //just update when var_info exists.
                 if (UpdateVar(mi_info) == -1)
                 {
+                    var_info_map.Remove(mi_info.GetName());
                     return -1;
                 }
 
                 if (CreateChildInfo(mi_info) == -1)
                 {
+                    var_info_map.Remove(mi_info.GetName());
                     return -1;
                 }
             }

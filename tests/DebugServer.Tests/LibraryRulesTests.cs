@@ -10,15 +10,19 @@ namespace DebugServerConsole.Tests
     {
         /// <summary>
         /// SepcialDebugEnable "w,b;w,b|values" combines the picked bits, first pair highest, and
-        /// accepts only the listed values; a missing or too short ConfigWord fails.
+        /// accepts only the listed values; DebugBit "word;bit" needs the bit clear. The last word
+        /// of ConfigWord can be picked; a missing or too short ConfigWord fails.
         /// </summary>
         [Theory]
         [InlineData("01000000", "1,0;1,1|2", null, true)]
         [InlineData("03000000", "1,0;1,1|2", null, false)]
-        [InlineData("0100", "1,0;1,1|2", null, false)]
+        [InlineData("0100", "1,0;1,1|2", null, true)]
+        [InlineData("01", "1,0;1,1|2", null, false)]
         [InlineData("01000000", "1,0;1,1", null, false)]
         [InlineData(null, null, "", false)]
         [InlineData("00000000", null, "1", false)]
+        [InlineData("00000100", null, "2;0", false)]
+        [InlineData("00000000", null, "2;0", true)]
         public void DebugBitRules(string config_word, string special, string debug_bit, bool allowed)
         {
             Metadata metadata = new Metadata();
@@ -75,7 +79,8 @@ namespace DebugServerConsole.Tests
 
         /// <summary>
         /// The emulated chip's flash helper: its map gives the entry points, its FlashDevice
-        /// record the sectors; a map whose entry has no address fails.
+        /// record the sectors, each region's sectors up to the next region's start; a map whose
+        /// entry has no address fails.
         /// </summary>
         [Fact]
         public void FlashHelperMapAndSectorsLoad()
@@ -93,11 +98,39 @@ namespace DebugServerConsole.Tests
             Assert.Equal(Tuple.Create(0u, 0xFFFu), info.sectors[0]);
             Assert.Equal(0x3FFFFFu, info.sectors[info.sectors.Count - 1].Item2);
 
+            // Flash 0..0x2FFF: 0x1000 sectors from 0, then 0x800 sectors from 0x2000.
+            string table = Path.GetTempFileName();
+            File.WriteAllLines(table, new[]
+            {
+                ProbeRuleTests.Record(0x00, 0),
+                ProbeRuleTests.Record(0x84, 0, 0, 0, 0, 0, 0x30, 0, 0),
+                ProbeRuleTests.Record(0xA0, 0, 0x10, 0, 0, 0, 0, 0, 0, 0, 0x08, 0, 0, 0, 0x20, 0, 0),
+                ":00000001FF",
+            });
+            hex = new HexFile();
+            hex.load_hex(table, 0x10000, 0xff, 0, 0x10000, 1024);
+            hex.fill_jlink_buf();
+            info = new IAPInfo { iap_flash_device = 0 };
+            info.LoadSectors(hex);
+            Assert.Equal(new[] { Tuple.Create(0u, 0xFFFu), Tuple.Create(0x1000u, 0x1FFFu), Tuple.Create(0x2000u, 0x27FFu), Tuple.Create(0x2800u, 0x2FFFu) }, info.sectors);
+            File.Delete(table);
+
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.WriteAllLines(Path.Combine(dir, "bad.map"), new[] { "Image Symbol Table", "    Init       none   Thumb Code", "=================================" });
             Assert.False(new IAPInfo { filename = Path.Combine(dir, "bad.hex") }.LoadFromMap());
             Directory.Delete(dir, true);
+        }
+
+        /// <summary>
+        /// Before a session the chip is terminated: breakpoints are queued then, and removed
+        /// without a run-state error.
+        /// </summary>
+        [Fact]
+        public void ABreakpointIsRemovedBeforeASession()
+        {
+            BreakpointInfo breakpoint = new BreakpointInfo { Type = BreakpointInfo.BreakpointType.BT_Line, FileName = "main.c", LineNo = 1 };
+            Assert.Equal(0, new DebugProcessControl().RemoveBreakpoint(breakpoint));
         }
     }
 }

@@ -5,7 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using draleLia.iDebugger32;
+using IESDebugger;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -72,13 +74,24 @@ namespace DebugServerConsole.Tests
     {
         /// <summary>
         /// The step that ends a reset, and an interrupt or continue during a virtual break, are
-        /// answered to GDB without reaching the probe server; everything else is relayed.
+        /// answered to GDB without reaching the probe server; everything else is relayed, also
+        /// for a GDB that connects after the first one left. Terminate closes the probe server
+        /// connection and the listener, whether or not GDB ever connected.
         /// </summary>
         [Fact]
         public void SocketAgentAnswersTheFirstStepAndTheVirtualBreakItself()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
+            SocketAgent idle = new SocketAgent();
+            Assert.Equal(0, idle.ResetSocket(((IPEndPoint)probe.LocalEndpoint).Port.ToString(), out string _));
+            using (Socket server = probe.AcceptSocket())
+            {
+                Assert.Equal("+", Read(server, 1));
+                idle.Terminate();
+                Assert.Equal(0, server.Receive(new byte[1]));
+            }
+
             SocketAgent agent = new SocketAgent();
             Assert.Equal(0, agent.ResetSocket(((IPEndPoint)probe.LocalEndpoint).Port.ToString(), out string port));
             using (Socket server = probe.AcceptSocket())
@@ -97,7 +110,16 @@ namespace DebugServerConsole.Tests
                 Assert.Equal("$m0,4#fd", Exchange(gdb, "$m0,4#fd", 8, server));
                 agent.VirtualBreak = false;
                 Assert.Equal("\x03", Exchange(gdb, "\x03", 1, server));
-                agent.Terminate();
+
+                gdb.Close();
+                using (Socket next = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { NoDelay = true })
+                {
+                    next.Connect(IPAddress.Loopback, int.Parse(port));
+                    Assert.Equal("$m0,4#fd", Exchange(next, "$m0,4#fd", 8, server));
+                    agent.Terminate();
+                    Assert.Equal(0, server.Receive(new byte[1]));
+                    Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", int.Parse(port)));
+                }
             }
             probe.Stop();
         }
@@ -136,11 +158,63 @@ namespace DebugServerConsole.Tests
                 HexFile.Part bkpt = hex.GetGDBCmd(0x20000010, 0x20000000).Single();
                 Assert.Equal(0x20000000u, bkpt.address);
                 Assert.Equal(new byte[] { 0x00, 0xBE }, bkpt.buf);
+
+                // An image starting at 2 is placed from the aligned start 0.
+                File.WriteAllLines(file, new[] { Record(0x0002, 1, 2), ":00000001FF" });
+                Assert.Equal(new byte[] { 0xFF, 0xFF, 1, 2 }, Load(file).get_jlink_frame_data(ref address, ref percent, ref more));
+                Assert.Equal(0u, address);
             }
             finally
             {
                 File.Delete(file);
             }
+        }
+
+        /// <summary>
+        /// The default probe server's manager starts the target with no progress callback; after
+        /// its reader was stopped, a second start on it queries the probe again. A final state
+        /// reported before the progress dialog is shown releases it.
+        /// </summary>
+        [Fact]
+        public void ServerManagerStartsWithoutAProgressCallbackAndStartsAgain()
+        {
+            Metadata metadata = new Metadata();
+            metadata.SetMetadata("GDBServerPath", Path.Combine(DapClient.ServerDir, "BlocksReady.exe"));
+            metadata.SetMetadata("TargetFile", Path.ChangeExtension(DapClient.FirmwareHex, ".elf"));
+            metadata.SetMetadata("HexFile", DapClient.FirmwareHex);
+            ServerManager server = new ServerManager();
+            try
+            {
+                Assert.True(server.DeviceInitialize(metadata));
+                Task<bool> start = Task.Run(() => server.DebugInitialize(metadata));
+                Assert.True(start.Wait(60000) && start.Result);
+                server.Terminate();
+                Task<bool> again = Task.Run(() => server.DeviceInitialize(metadata));
+                Assert.True(again.Wait(10000) && again.Result);
+            }
+            finally
+            {
+                server.Terminate();
+            }
+
+            ProgressBar bar = new ProgressBar("", false);
+            bar.SetCallback((message, value) => { });
+            bar.UpdateState("done", 100);
+            Assert.True(Task.Run(() => bar.ShowDialog()).Wait(5000));
+        }
+
+        /// <summary>
+        /// A DAPLink reset connects without programming, and SkipDownloadHex is put back even
+        /// when the reset fails.
+        /// </summary>
+        [Fact]
+        public void DAPLinkResetPutsSkipDownloadHexBackWhenItFails()
+        {
+            Metadata metadata = new Metadata();
+            metadata.SetMetadata("SkipDownloadHex", 0);
+            Assert.False(new DAPLinkServerManager().Reset(metadata));
+            object skip = null;
+            Assert.Equal(0, metadata.GetMetadata("SkipDownloadHex", ref skip));
         }
 
         static HexFile Load(string file)
@@ -154,7 +228,7 @@ namespace DebugServerConsole.Tests
         /// <summary>
         /// An Intel HEX data record with its checksum.
         /// </summary>
-        static string Record(int address, params byte[] data)
+        internal static string Record(int address, params byte[] data)
         {
             byte[] bytes = new byte[] { (byte)data.Length, (byte)(address >> 8), (byte)address, 0 }.Concat(data).ToArray();
             byte sum = (byte)-bytes.Sum(b => (int)b);
