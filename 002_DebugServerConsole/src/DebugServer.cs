@@ -556,8 +556,8 @@ namespace DebugServerConsole
 
                     instruction_step = false;
                     breakpointManager = new BreakpointManager();
-                    Thread.Sleep(1000);
                     ProtocolHelper.RebindFlag = true;
+                    Thread.Sleep(1000);
                 }
                 else
                 {

@@ -27,7 +27,8 @@ namespace DebugServerConsole
         public static int Port = 3456;
         /// <summary>
         /// Listen reads this only between Receive calls. Setting it drops the current client after
-        /// its next received chunk, and Listen then waits for a new connection.
+        /// its next received chunk, and Listen then waits for a new connection. A client that
+        /// closes its end is dropped at once, and a new connection starts with the flag clear.
         /// </summary>
         public static bool RebindFlag = false;
         private static Socket server_socket;
@@ -61,10 +62,11 @@ namespace DebugServerConsole
                 int offset = 0;
                 int content_length = 0;
                 string request;
-                // A frame is decoded only when its header and whole body arrive in the same
-                // Receive, which returns at most 8192 bytes.
+                // A frame that arrives over several Receive calls is kept at the start of receive,
+                // offset bytes long, until the rest comes; receive grows for a larger frame.
                 byte[] receive = new byte[8192];
                 client_socket = server_socket.Accept();
+                RebindFlag = false;
                 while (true)
                 {
                     if (RebindFlag)
@@ -73,12 +75,13 @@ namespace DebugServerConsole
                         RebindFlag = false;
                         break;
                     }
-                    int receive_count = client_socket.Receive(receive);
+                    int receive_count = client_socket.Receive(receive, offset, receive.Length - offset, SocketFlags.None, out SocketError error);
                     if (receive_count > 0)
                     {
                         connected = true;
+                        LogStdin(Encoding.UTF8.GetString(receive, offset, receive_count));
+                        receive_count = offset + receive_count;
                         request = Encoding.UTF8.GetString(receive, 0, receive_count);
-                        LogStdin(request);
 
                         int index = 0;
                         while (true)
@@ -87,32 +90,51 @@ namespace DebugServerConsole
                             // 16. For "Content-Length: 57\r\n\r\n", i = 18 and content_length =
                             // 57.
                             int i = request.IndexOf("\r\n");
-                            if (i < 16 || !int.TryParse(request.Substring(0, i).Substring(16), out content_length))
+                            // A header not yet ended waits for the next Receive; one that cannot be
+                            // read is dropped with the rest of the chunk.
+                            if (i < 0)
                                 break;
+                            if (i < 16 || !int.TryParse(request.Substring(0, i).Substring(16), out content_length) || content_length < 0)
+                            {
+                                index = receive_count;
+                                break;
+                            }
                             i = i + 2;
                             // Skips the second CRLF without checking it; with i = 18 the header
                             // becomes 22 bytes. The header is ASCII, so its character count equals
                             // its byte count, which lets a string index advance a byte offset.
                             i = i + 2; //\r\n\r\n
-                            index = index + i;
-                            // Stops parsing this chunk when the body would run past the received
-                            // bytes.
-                            if (content_length < 0 || index > receive_count || content_length > receive_count - index)
+                            // A body not yet whole waits, with its header, for the next Receive.
+                            if (index + i > receive_count || content_length > receive_count - index - i)
                                 break;
+                            index = index + i;
                             // Content-Length counts UTF-8 bytes, so the body is cut from the byte
                             // buffer rather than from the string.
                             string content = Encoding.UTF8.GetString(receive, index, content_length);
                             DAP.ProtocolMessage pm = Decode(content);
-                            ReceiveQueue.Enqueue(pm);
+                            lock (ReceiveQueue)
+                            {
+                                ReceiveQueue.Enqueue(pm);
+                            }
 
                             // Bytes left after this body mean another frame in the same chunk.
                             // request is re-decoded from that point so that IndexOf finds the next
                             // header at its start.
-                            if (index + content_length >= receive_count)
-                                break;
                             index = index + content_length; //next request
+                            if (index >= receive_count)
+                                break;
                             request = Encoding.UTF8.GetString(receive, index, receive_count - index);
                         }
+                        offset = receive_count - index;
+                        Array.Copy(receive, index, receive, 0, offset);
+                        if (offset == receive.Length)
+                            Array.Resize(ref receive, receive.Length * 2);
+                    }
+                    else
+                    {
+                        // The client has closed its end or reset the connection.
+                        client_socket.Close();
+                        break;
                     }
                 }
 
@@ -130,7 +152,11 @@ namespace DebugServerConsole
             {
                 if (ReceiveQueue.Count > 0)
                 {
-                    DAP.ProtocolMessage pm = ReceiveQueue.Dequeue();
+                    DAP.ProtocolMessage pm;
+                    lock (ReceiveQueue)
+                    {
+                        pm = ReceiveQueue.Dequeue();
+                    }
                     Program.Server.MessageProc(pm);
                 }
                 Thread.Sleep(1);
@@ -347,8 +373,15 @@ namespace DebugServerConsole
                 json_str = content_length + "\r\n" + "\r\n" + json_str;
                 LogStdout(json_str);
                 // client_socket is null until Listen accepts a client, so nothing may be queued
-                // before then.
-                client_socket.Send(System.Text.Encoding.UTF8.GetBytes(json_str));
+                // before then. A reply to a client that has gone is dropped.
+                try
+                {
+                    client_socket.Send(System.Text.Encoding.UTF8.GetBytes(json_str));
+                }
+                catch (Exception e)
+                {
+                    LogStdout(e.Message);
+                }
             }
         }
 

@@ -108,7 +108,7 @@ namespace DebugServerConsole.Tests
             JObject msg = new JObject { ["seq"] = s, ["type"] = "request", ["command"] = command };
             if (arguments != null)
                 msg["arguments"] = JToken.FromObject(arguments);
-            // The server decodes a frame only when header and body arrive together: one write.
+            // Header and body go out in one write.
             byte[] body = Encoding.UTF8.GetBytes(msg.ToString(Formatting.None));
             SendRaw(Encoding.ASCII.GetBytes("Content-Length: " + body.Length + "\r\n\r\n").Concat(body).ToArray());
             return s;

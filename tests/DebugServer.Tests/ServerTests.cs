@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Linq;
 using System.Resources;
 using System.Text;
 using System.Threading;
@@ -23,12 +24,19 @@ namespace DebugServerConsole.Tests
                 Assert.False((bool)refused["success"]);
                 Assert.Equal(new ResourceManager(typeof(ResourceEn).Namespace + ".ResourceEn", typeof(ResourceEn).Assembly)
                     .GetString("clientIDError"), (string)refused["message"]);
+
+                // A client that leaves, even before its reply goes out, makes way for the next.
+                dap.Send("initialize", new { adapterID = "esdbg" });
+                dap.Close();
+                dap.Connect();
+                Assert.True((bool)dap.Initialize()["success"]);
             }
         }
 
         /// <summary>
-        /// Two frames in one chunk are both handled, a body's Content-Length counts UTF-8 bytes,
-        /// and without -en the messages are Chinese.
+        /// Two frames in one chunk are both handled, a frame split over two writes or larger than
+        /// one read is read whole, a body's Content-Length counts UTF-8 bytes, and without -en the
+        /// messages are Chinese.
         /// </summary>
         [Fact]
         public void FramesShareAChunkAndCountUtf8Bytes()
@@ -49,6 +57,13 @@ namespace DebugServerConsole.Tests
                 Assert.False((bool)refused["success"]);
                 Assert.Equal(new ResourceManager(typeof(ResourceZh).Namespace + ".ResourceZh", typeof(ResourceZh).Assembly)
                     .GetString("clientIDError"), (string)refused["message"]);
+
+                string third = "{\"seq\":3,\"type\":\"request\",\"command\":\"initialize\",\"arguments\":{\"adapterID\":\"esdbg\",\"clientName\":\"" + new string('x', 9000) + "\"}}";
+                bytes = Encoding.UTF8.GetBytes("Content-Length: " + third.Length + "\r\n\r\n" + third);
+                dap.SendRaw(bytes.Take(10).ToArray());
+                Thread.Sleep(200);
+                dap.SendRaw(bytes.Skip(10).ToArray());
+                Assert.True((bool)dap.WaitFor(m => (int?)m["request_seq"] == 3)["success"]);
             }
         }
 
