@@ -345,7 +345,7 @@ namespace DebugServerConsole{
             public string title;
             public string cwd;
             public string[] args;
-            Dictionary <string, string> env;
+            public Dictionary <string, string> env;
             public RunInTerminalRequestArguments(){}
         }
         public class RunInTerminalResponse: DAP.Response{
@@ -376,7 +376,7 @@ namespace DebugServerConsole{
             public bool columnsStartAt1;
             public string pathFormat;
             public bool supportsVariablePaging;
-            public bool supportsRunInTerminalResquest;
+            public bool supportsRunInTerminalRequest;
             public bool supportsMemoryReferences;
             public InitializeRequestArguments(){}
         }
@@ -535,7 +535,7 @@ namespace DebugServerConsole{
         }
         public class DisconnectArguments{
             public bool restart;
-            public bool terminatedDebuggee;
+            public bool terminateDebuggee;
             public DisconnectArguments(){}
         }
         public class DisconnectResponse: DAP.Response{
@@ -662,7 +662,7 @@ namespace DebugServerConsole{
             /// </summary>
             public string dataId;
             public string description;
-            public DAP.DataBreakpointAccessType[] accessType;
+            public string[] accessType;
             public bool canPersist;
             public DataBreakpointInfoResponse(){}
         }
@@ -1118,7 +1118,7 @@ namespace DebugServerConsole{
             public class ExceptionInfobody{
                 public string exceptionId;
                 public string description;
-                public DAP.ExceptionBreakMode breakMode;
+                public string breakMode;
                 public DAP.ExceptionDetails details;
                 public ExceptionInfobody(){}
             }
@@ -1206,7 +1206,7 @@ namespace DebugServerConsole{
             public string[] completionTriggerCharacters;
             public bool supportsModulesRequest;
             public DAP.ColumnDescriptor[] additionalModuleColumns;
-            public DAP.ChecksumAlgorithm[] supportedChecksumAlgorithms;
+            public string[] supportedChecksumAlgorithms;
             public bool supportsRestartRequest;
             public bool supportsExceptionOptions;
             public bool supportsValueFormattingOptions;
@@ -1222,7 +1222,7 @@ namespace DebugServerConsole{
             public bool supportsReadMemoryRequest;
             public bool supportsDisassembleRequest;
             public bool supportsCancelRequest;
-            public bool supportsBreakpointLocationRequest;
+            public bool supportsBreakpointLocationsRequest;
             public Capabilities(){}
         }
         public class ExceptionBreakpointsFilter{
@@ -1383,7 +1383,7 @@ namespace DebugServerConsole{
         }
         public class DataBreakpoint{
             public string dataId;
-            public DAP.DataBreakpointAccessType accessType;
+            public string accessType;
             public string condition;
             public string hitCondition;
             public DataBreakpoint(){}
@@ -1425,7 +1425,7 @@ namespace DebugServerConsole{
             public string label;
             public string text;
             public string sortText;
-            public DAP.CompletionItem type;
+            public string type;
             /// <summary>
             /// start is a position within CompletionsArguments.text, and length is the number of
             /// characters replaced. For example, completing "pri" to "print" uses the start of
@@ -1436,7 +1436,7 @@ namespace DebugServerConsole{
             public CompletionItem(){}
         }
         public class Checksum{
-            public DAP.ChecksumAlgorithm algorithm;
+            public string algorithm;
             public string checksum;
             public Checksum(){}
         }
@@ -1460,7 +1460,7 @@ namespace DebugServerConsole{
         }
         public class ExceptionOptions{
             public DAP.ExceptionPathSegment[] path;
-            public DAP.ExceptionBreakMode breakMode;
+            public string breakMode;
             public ExceptionOptions(){}
         }
         public class ExceptionPathSegment{

@@ -27,6 +27,10 @@ namespace DebugServerConsole.Tests
                     Assert.True((bool)reply["success"], command);
                     Assert.Empty(reply["body"]["breakpoints"]);
                 }
+                // A break mode, an access type and a checksum algorithm come as strings.
+                Assert.True((bool)dap.Request("setExceptionBreakpoints", new { filters = new string[0], exceptionOptions = new[] { new { breakMode = "always" } } })["success"]);
+                Assert.True((bool)dap.Request("setDataBreakpoints", new { breakpoints = new[] { new { dataId = "g_int", accessType = "write" } } })["success"]);
+                Assert.False((bool)dap.Request("gotoTargets", new { source = new { path = DapClient.MainC, checksums = new[] { new { algorithm = "MD5", checksum = "0" } } }, line = 1 })["success"]);
                 Assert.False((bool)dap.Request("goto", new { threadId = 1, targetId = 1 })["success"]);
                 Assert.False((bool)dap.Request("gotoTargets", new { source = new { path = DapClient.MainC }, line = 1 })["success"]);
                 Assert.True((bool)dap.Request("stepInTargets", new { frameId = 0 })["success"]);
