@@ -26,7 +26,7 @@ namespace DebugServerConsole
                 return iConstants.S_BreakpointMatched;
             else if (hr == iConstants.S_BreakpointUnmatched)
             {
-                if (hd_bks.Count == MaxHWBPNumber)
+                if (iBreakpointInfo.Address < 0x20000000 && hd_bks.Count == MaxHWBPNumber)
                     return iConstants.S_BreakpointPoolFull;
                 else return iConstants.S_OK;
             }

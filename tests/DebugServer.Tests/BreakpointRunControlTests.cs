@@ -226,6 +226,7 @@ namespace DebugServerConsole.Tests
                 manager.AddBreakpoint("data.c", data);
                 Assert.Equal(iConstants.S_BreakpointPoolFull, manager.FindBreakpoint("main.c", Bp("main.c", 32, 0x74)));
                 Assert.Equal(iConstants.S_BreakpointMatched, manager.FindBreakpoint("main.c", Bp("main.c", 25, 0x48)));
+                Assert.Equal(iConstants.S_OK, manager.FindBreakpoint("main.c", Bp("main.c", 34, 0x20000020)));
 
                 manager.RemoveBreakpoint("data.c", data);
                 Assert.Equal(iConstants.S_OK, manager.FindBreakpoint("main.c", Bp("main.c", 32, 0x74)));
