@@ -74,6 +74,7 @@ namespace DebugServerConsole.Tests
                 Assert.True(VisualUtils.IsPointerValueValid(new SymbolInfo { Value = "0x20000080 <s_nodes+8>" }));
                 Assert.False(VisualUtils.IsPointerValueValid(new SymbolInfo { Value = "0x20400000" }));
                 Assert.False(VisualUtils.IsPointerValueValid(new SymbolInfo { Value = "0x0" }));
+                Assert.False(VisualUtils.IsPointerValueValid(new SymbolInfo { Value = "<optimized out>" }));
             }
             finally
             {

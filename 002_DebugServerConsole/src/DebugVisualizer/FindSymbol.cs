@@ -163,7 +163,7 @@ namespace DebugServerConsole.DebugVisualizer
                             Utils.nodes_map.Add(child_full, child_node);
                             nodes.Add(child_node);
                             child_node.label = child_full.Name;
-                            GenSubGraph(child_full, child_node, nodes, edges);
+                            GenSubGraph(child_full, child_node, nodes, edges, expand_ptr);
                         }
                         else
                         {

@@ -19,7 +19,8 @@ namespace DebugServerConsole.DebugVisualizer
             
             // Takes the first run of up to 8 hex digits. It is read as hex only after a 0x or 0X
             // prefix, and as decimal otherwise. "0x12abc" gives 0x12ABC, which is 76476. Null,
-            // empty or unmatched text gives 0xFFFFFFFF.
+            // empty or unmatched text, or a run without the prefix that is not decimal, gives
+            // 0xFFFFFFFF.
             if (pointer.Value != null && pointer.Value != "")
             {
                 Match result = value_reg.Match(pointer.Value);
@@ -28,7 +29,8 @@ namespace DebugServerConsole.DebugVisualizer
                     string prefix = result.Result("${prefix}");
                     string value = result.Result("${value}");
                     if (prefix == "0x" || prefix == "0X") return Convert.ToUInt32(value, 16);
-                    return Convert.ToUInt32(value);
+                    uint number;
+                    if (uint.TryParse(value, out number)) return number;
                 }
             }
             
