@@ -16,7 +16,7 @@ namespace DebugServerConsole
         }
         public int GetHashCode(DeviceInfo obj)
         {
-            return obj.GetHashCode();
+            return (obj.Name + "#" + obj.Index).GetHashCode();
         }
     }
 }

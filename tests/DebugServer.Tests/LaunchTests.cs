@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using IESDebugger;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -69,6 +70,16 @@ namespace DebugServerConsole.Tests
                 Assert.False((bool)unknown["success"]);
                 Assert.Contains(Resource("E_UNKNOWNCHIPTYPE"), (string)unknown["message"]);
             }
+        }
+
+        /// <summary>
+        /// A probe listed twice, as two objects of one name and index, is one probe.
+        /// </summary>
+        [Fact]
+        public void ProbesOfOneNameAndIndexAreOne()
+        {
+            DeviceInfo[] probes = { new DeviceInfo { Name = "probeA", Index = 1 }, new DeviceInfo { Name = "probeA", Index = 1 } };
+            Assert.Single(probes.Distinct(new DeviceCompare()));
         }
 
         internal static string Resource(string key)
