@@ -72,7 +72,7 @@ namespace DebugServerConsole
         public void Clear()
         {
             // Only variable references are dropped; disassembly pages and file caches remain.
-            var_ref_dict.Clear();
+            var_ref_dict?.Clear();
         }
 
         public Dictionary<string, uint> RegisterDict { get => register_dict; set => register_dict = value; }

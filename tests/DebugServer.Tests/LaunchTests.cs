@@ -51,7 +51,7 @@ namespace DebugServerConsole.Tests
 
         /// <summary>
         /// A ConfigWord whose debug bit is set, and an unknown DebuggerType, fail the launch with
-        /// their resource messages.
+        /// their resource messages; after a refused launch disconnect still answers.
         /// </summary>
         [Fact]
         public void LaunchIsRefusedForALockedChipOrAnUnknownDebugger()
@@ -69,6 +69,13 @@ namespace DebugServerConsole.Tests
                 JObject unknown = dap.Request("launch", new { metadatas = DapClient.Metadata(new Dictionary<string, object> { ["DebuggerType"] = 8 }) });
                 Assert.False((bool)unknown["success"]);
                 Assert.Contains(Resource("E_UNKNOWNCHIPTYPE"), (string)unknown["message"]);
+            }
+            // A launch refused for a chip not listed still lets the client restart.
+            using (DapClient dap = new DapClient())
+            {
+                dap.Initialize();
+                Assert.False((bool)dap.Request("launch", new { metadatas = DapClient.Metadata(new Dictionary<string, object> { ["ChipName"] = "NO-SUCH-CHIP" }) })["success"]);
+                Assert.True((bool)dap.Request("disconnect", new { restart = true })["success"]);
             }
         }
 
