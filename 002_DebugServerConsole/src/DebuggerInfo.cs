@@ -252,6 +252,10 @@ namespace DebugServerConsole
                 int j = addr - DisOffset;
                 if (j < 0) j = 0;
                 int dis_addr = UpdateDisassembly(j, 80);
+                // A fetch that starts inside an instruction can pass over addr; the page then
+                // starts at addr itself.
+                if (dis_addr != -1 && !addr_lines[source_dict[dis_addr]].ContainsKey(addr))
+                    dis_addr = UpdateDisassembly(addr, 80);
                 if (dis_addr == -1)
                 {
                     line = -1;
