@@ -2224,8 +2224,9 @@ namespace DebugServerConsole
         /// </summary>
         void StepInThread(object msg)
         {
-            if (step_count > 0)
+            if (Interlocked.Increment(ref step_count) > 1)
             {
+                Interlocked.Decrement(ref step_count);
                 var response = new StepInResponse();
                 response.request_seq = (msg as StepInRequest).seq;
                 response.command = (msg as StepInRequest).command;
@@ -2235,14 +2236,13 @@ namespace DebugServerConsole
             }
             else
             {
-                step_count++;
 
                 while (is_refreshing)
                 {
 
                 }
                 StepIn(msg as StepInRequest);
-                step_count--;
+                Interlocked.Decrement(ref step_count);
             }
         }
 
