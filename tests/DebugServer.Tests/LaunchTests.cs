@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using IESDebugger;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -50,7 +51,7 @@ namespace DebugServerConsole.Tests
 
         /// <summary>
         /// A ConfigWord whose debug bit is set, and an unknown DebuggerType, fail the launch with
-        /// their resource messages.
+        /// their resource messages; after a refused launch disconnect still answers.
         /// </summary>
         [Fact]
         public void LaunchIsRefusedForALockedChipOrAnUnknownDebugger()
@@ -69,6 +70,23 @@ namespace DebugServerConsole.Tests
                 Assert.False((bool)unknown["success"]);
                 Assert.Contains(Resource("E_UNKNOWNCHIPTYPE"), (string)unknown["message"]);
             }
+            // A launch refused for a chip not listed still lets the client restart.
+            using (DapClient dap = new DapClient())
+            {
+                dap.Initialize();
+                Assert.False((bool)dap.Request("launch", new { metadatas = DapClient.Metadata(new Dictionary<string, object> { ["ChipName"] = "NO-SUCH-CHIP" }) })["success"]);
+                Assert.True((bool)dap.Request("disconnect", new { restart = true })["success"]);
+            }
+        }
+
+        /// <summary>
+        /// A probe listed twice, as two objects of one name and index, is one probe.
+        /// </summary>
+        [Fact]
+        public void ProbesOfOneNameAndIndexAreOne()
+        {
+            DeviceInfo[] probes = { new DeviceInfo { Name = "probeA", Index = 1 }, new DeviceInfo { Name = "probeA", Index = 1 } };
+            Assert.Single(probes.Distinct(new DeviceCompare()));
         }
 
         internal static string Resource(string key)
