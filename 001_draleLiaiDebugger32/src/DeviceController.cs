@@ -89,9 +89,9 @@ namespace draleLia.iDebugger32
                 lock (this.syn_info)
                 {
                     int count = 0;
-                    foreach (KeyValuePair<int, ReceiveInfo> var in this.syn_info)
+                    foreach (KeyValuePair<int, ReceiveInfo> entry in this.syn_info)
                     {
-                        if (var.Value.syn_output == null)
+                        if (entry.Value.syn_output == null)
                         {
                             count++;
                         }
@@ -235,7 +235,7 @@ namespace draleLia.iDebugger32
         private OnDebugCallback de_call_back = null;
         private OnMemoryCallback memory_call_back = null;
 
-        private Boolean flag = true;
+        private Boolean receive_flag = true;
         private int id = 1;
 
         private MIOutput asyn_output = null;
@@ -266,10 +266,10 @@ namespace draleLia.iDebugger32
         {
             private bool locked = true;
             private DateTime last_time;
-            private Object obj = new Object();
+            private Object interval_signal = new Object();
             internal void SetLastTime(bool locked)
             {
-                lock (this.obj)
+                lock (this.interval_signal)
                 {
                     this.locked = locked;
                     if (!locked)
@@ -285,13 +285,11 @@ namespace draleLia.iDebugger32
             /// </summary>
             internal long GetInterval()
             {
-                lock (this.obj)
+                lock (this.interval_signal)
                 {
                     if (!this.locked)
                     {
-                        System.DateTime time = System.DateTime.Now;
-                        TimeSpan ss = time.Subtract(this.last_time);
-                        return ss.Ticks;
+                        return System.DateTime.Now.Subtract(this.last_time).Ticks;
                     }
                     return -1;
                 }
@@ -318,15 +316,15 @@ namespace draleLia.iDebugger32
                     this.mem_call_back_event.WaitOne(-1,true);
                     while(true)
                     {
-                        long temp = this.interval_status.GetInterval();
-                        if (temp > 2000000)
+                        long interval = this.interval_status.GetInterval();
+                        if (interval > 2000000)
                         {
                             Logger.DebugMessage("MemCallBack: ", "");
                             this.memory_call_back();
                             this.mem_call_back_event.Reset();
                             break;
                         }
-                        else if (temp == -1)
+                        else if (interval == -1)
                         {
                             System.Threading.Thread.Sleep(200);
                         }
@@ -381,7 +379,7 @@ namespace draleLia.iDebugger32
         {
             this.mi_cmd_parser = new MICmdParser();
             DeviceController.syn_send_signal = new Object();
-            this.flag = true;
+            this.receive_flag = true;
             this.id = 1;
             this.c_filename = "";
 
@@ -443,45 +441,45 @@ namespace draleLia.iDebugger32
         /// </summary>
         internal Boolean StoreMetadata(Metadata metadata)
         {
-            Object obj =null;
+            Object value =null;
 
-            metadata.GetMetadata("ElfFile", ref obj);
-            if (obj != null)
+            metadata.GetMetadata("ElfFile", ref value);
+            if (value != null)
             {
-                this.ELF_file = (String)obj;
+                this.ELF_file = (String)value;
             }
             else
             {
                 return false;
             }
 
-            obj = null;
-            metadata.GetMetadata("GDBPath", ref obj);
-            if (obj != null)
+            value = null;
+            metadata.GetMetadata("GDBPath", ref value);
+            if (value != null)
             {
-                this.gdb_path = (String)obj;
+                this.gdb_path = (String)value;
             }
             else
             {
                 return false;
             }
 
-            obj = null;
-            metadata.GetMetadata("MemoryCallback", ref obj);
-            if (obj != null)
+            value = null;
+            metadata.GetMetadata("MemoryCallback", ref value);
+            if (value != null)
             {
-                this.memory_call_back = (OnMemoryCallback)obj;
+                this.memory_call_back = (OnMemoryCallback)value;
             }
             else
             {
                 return false;
             }
 
-            obj = null;
-            metadata.GetMetadata("GDBServerPath", ref obj);
-            if (obj != null)
+            value = null;
+            metadata.GetMetadata("GDBServerPath", ref value);
+            if (value != null)
             {
-                this.gdb_log_path = (String)obj;
+                this.gdb_log_path = (String)value;
                 // Logs go into the directory of the GDB server executable, with a "/" appended
                 // when it is missing. For example, "C:\srv\server.exe" becomes "C:\srv/".
                 this.gdb_log_path = Path.GetDirectoryName(this.gdb_log_path);
@@ -495,13 +493,13 @@ namespace draleLia.iDebugger32
                 return false;
             }
 
-            obj = null;
-            metadata.GetMetadata("DebugTool", ref obj);
-            if (obj == null)
+            value = null;
+            metadata.GetMetadata("DebugTool", ref value);
+            if (value == null)
             {
                 this.debug_tool = DebugToolType.TeltaLix;
             }
-            else if ((String)obj == "JLink")
+            else if ((String)value == "JLink")
             {
                 // "JLink" is treated as JLinkSDK when a JLinkSDK.ini sits next to the server
                 // executable.
@@ -514,19 +512,19 @@ namespace draleLia.iDebugger32
                     this.debug_tool = DebugToolType.JLink;
                 }
             }
-            else if ((String)obj == "Emulator")
+            else if ((String)value == "Emulator")
             {
                 this.debug_tool = DebugToolType.Emulator;
             }
-            else if ((String)obj == "DAPLink")
+            else if ((String)value == "DAPLink")
             {
                 this.debug_tool = DebugToolType.DAPLink;
             }
-            else if ((String)obj == "CKLink")
+            else if ((String)value == "CKLink")
             {
                 this.debug_tool = DebugToolType.CKLink;
             }
-            else if ((String)obj == "OpenOCD")
+            else if ((String)value == "OpenOCD")
             {
                 this.debug_tool = DebugToolType.OpenOCD;
             }
@@ -535,13 +533,13 @@ namespace draleLia.iDebugger32
                 this.debug_tool = DebugToolType.TeltaLix;
             }
 
-            obj = null;
-            metadata.GetMetadata("MaxPoint", ref obj);
-            if (obj != null)
+            value = null;
+            metadata.GetMetadata("MaxPoint", ref value);
+            if (value != null)
             {
                 // MaxPoint is stored minus one, so a value of 4 allows 3. It must be a boxed int,
                 // or the unboxing cast throws.
-                LineInfoManager.MaxHWBPNumber = (int)(obj) - 1;
+                LineInfoManager.MaxHWBPNumber = (int)(value) - 1;
             }
             else
             {
@@ -746,7 +744,7 @@ namespace draleLia.iDebugger32
             }
 
             Logger.Log("show target-charset");
-            cmd = CmdGen.Create(CmdKind.CK_other, cp.Add((uint)ParaType.PT_str, "show target-charset"));
+            cmd = CmdGen.Create(CmdKind.CK_other, cp.Add(ParaType.PT_str, "show target-charset"));
             if (this.SynSend(cmd, -1) != 0)
             {
                 Logger.Log("show target-charset failed");
@@ -799,7 +797,7 @@ namespace draleLia.iDebugger32
             this.breakpoint_pool.Clear();
             this.hw_breakpoint_pool.Clear();
             this.my_metadata = metadata;
-            Object obj = null;
+            Object value = null;
             if (!this.StoreMetadata(metadata))
             {
                 ErrorInfo.SetLastError(ErrorType.S_InitFail, "调试器启动失败，元数据无效[DebugInitialize]");
@@ -812,14 +810,14 @@ namespace draleLia.iDebugger32
             Thread mem_thread = new Thread(new ThreadStart(this.mem_call_back_process));
             mem_thread.IsBackground = true;
             mem_thread.Start();
-            metadata.GetMetadata("Processor", ref obj);
+            metadata.GetMetadata("Processor", ref value);
             // RV32I is checked before RV32E, and any other processor, or none, gets the Cortex-M0
             // register set.
-            if (obj != null && (obj.ToString().ToUpper()).Contains("RV32I"))
+            if (value != null && (value.ToString().ToUpper()).Contains("RV32I"))
             {
                 CoreRegInfo.InitRV32IReg();
             }
-            else if (obj != null && (obj.ToString().ToUpper()).Contains("RV32E"))
+            else if (value != null && (value.ToString().ToUpper()).Contains("RV32E"))
             {
                 CoreRegInfo.InitRV32EReg();
             }
@@ -828,12 +826,12 @@ namespace draleLia.iDebugger32
                 CoreRegInfo.InitCortexM0Reg();
             }
 
-            metadata.GetMetadata("CSRList", ref obj);
-            if (obj != null)
+            metadata.GetMetadata("CSRList", ref value);
+            if (value != null)
             {
                 // csr_map stays null unless CSRList is a Dictionary<string, int>, and ReadCSRs
                 // then returns -1.
-                this.csr_map = obj as Dictionary<string, int>;
+                this.csr_map = value as Dictionary<string, int>;
             }
 
             Logger.Log("StartGDBServer前");
@@ -860,7 +858,7 @@ namespace draleLia.iDebugger32
                 return -1;
             }
 
-            cmd = CmdGen.Create(CmdKind.CK_other, cp.Add((uint)ParaType.PT_str, "show target-charset"));
+            cmd = CmdGen.Create(CmdKind.CK_other, cp.Add(ParaType.PT_str, "show target-charset"));
             if (this.SynSend(cmd, -1) != 0)
             {
                 return -1;
@@ -1038,7 +1036,7 @@ namespace draleLia.iDebugger32
             StringBuilder stop_cache = new StringBuilder();
             string cs = "";
             byte asyn = 0;
-            while (this.flag)
+            while (this.receive_flag)
             {
                 try
                 {
@@ -1428,14 +1426,14 @@ namespace draleLia.iDebugger32
                 // exception is swallowed and still returns 0.
                 File.Delete(filename);
                 cp.Clear();
-                cmd = CmdGen.Create(CmdKind.CK_other, cp.Add((uint)ParaType.PT_str, "set logging file " + filename));
+                cmd = CmdGen.Create(CmdKind.CK_other, cp.Add(ParaType.PT_str, "set logging file " + filename));
                 if (this.SynSend(cmd, 10000) != 0)
                 {
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_other[Reset]");
                     return -1;
                 }
                 cp.Clear();
-                cmd = CmdGen.Create(CmdKind.CK_other, cp.Add((uint)ParaType.PT_str, "set logging on"));
+                cmd = CmdGen.Create(CmdKind.CK_other, cp.Add(ParaType.PT_str, "set logging on"));
                 if (this.SynSend(cmd, 10000) != 0)
                 {
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_other[Reset]");
@@ -1456,7 +1454,7 @@ namespace draleLia.iDebugger32
                 CmdPara cp = new CmdPara();
 
                 cp.Clear();
-                cmd = CmdGen.Create(CmdKind.CK_other, cp.Add((uint)ParaType.PT_str, "set remotelogfile " + filename));
+                cmd = CmdGen.Create(CmdKind.CK_other, cp.Add(ParaType.PT_str, "set remotelogfile " + filename));
                 if (this.SynSend(cmd, 10000) != 0)
                 {
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_other[Reset]");
@@ -1482,7 +1480,7 @@ namespace draleLia.iDebugger32
                 DebugProcessControl.Instance.VirtualStep = VirtualStepType.VST_none;
                 if (this.debug_tool == DebugToolType.JLink || this.debug_tool == DebugToolType.JLinkSDK || this.debug_tool == DebugToolType.OpenOCD || this.debug_tool == DebugToolType.CKLink)
                 {
-                    if (this.SynSend(CmdGen.Create(CmdKind.CK_other, cp.Add((uint)ParaType.PT_str, "disconnect")), -1) != 0)
+                    if (this.SynSend(CmdGen.Create(CmdKind.CK_other, cp.Add(ParaType.PT_str, "disconnect")), -1) != 0)
                     {
                         ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_other[Reset]");
                         return -1;
@@ -1521,7 +1519,7 @@ namespace draleLia.iDebugger32
             if (this.debug_tool != DebugToolType.TeltaLix)
             {
                 cp.Clear();
-                cmd = CmdGen.Create(CmdKind.CK_other, cp.Add((uint)ParaType.PT_str, "set remote noack-packet off"));
+                cmd = CmdGen.Create(CmdKind.CK_other, cp.Add(ParaType.PT_str, "set remote noack-packet off"));
                 if (this.SynSend(cmd, -1) != 0)
                 {
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败set remote noack-packet off[Reset]");
@@ -1535,7 +1533,7 @@ namespace draleLia.iDebugger32
             }
 
             cp.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_target_remote, cp.Add((uint)ParaType.PT_instr, port));
+            cmd = CmdGen.Create(CmdKind.CK_target_remote, cp.Add(ParaType.PT_instr, port));
             if (this.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_target_remote[Reset]");
@@ -1547,7 +1545,7 @@ namespace draleLia.iDebugger32
             if (this.debug_tool == DebugToolType.JLink || this.debug_tool == DebugToolType.JLinkSDK || this.debug_tool == DebugToolType.OpenOCD)
             {//JLink && JLink SDK的复位流程不一样
                 cp.Clear();
-                cmd = CmdGen.Create(CmdKind.CK_monitor, cp.Add((uint)ParaType.PT_monstr, "reset"));
+                cmd = CmdGen.Create(CmdKind.CK_monitor, cp.Add(ParaType.PT_monstr, "reset"));
                 if (this.SynSend(cmd, -1) != 0)
                 {
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Reset]");
@@ -1557,7 +1555,7 @@ namespace draleLia.iDebugger32
             else if (this.debug_tool == DebugToolType.CKLink)
             {
                 cp.Clear();
-                cmd = CmdGen.Create(CmdKind.CK_monitor, cp.Add((uint)ParaType.PT_monstr, "reset halt"));
+                cmd = CmdGen.Create(CmdKind.CK_monitor, cp.Add(ParaType.PT_monstr, "reset halt"));
                 if (this.SynSend(cmd, -1) != 0)
                 {
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Reset]");
@@ -1578,7 +1576,7 @@ namespace draleLia.iDebugger32
                 }
             // The first-instruction flag is set just before the single instruction step that ends
             // the reset.
-            if ((uint)DebugToolType.TeltaLix != (uint)this.debug_tool)
+            if (DebugToolType.TeltaLix != this.debug_tool)
             {
                 this.socket_agent.SetFirstInstFlag();
             }
@@ -1640,7 +1638,7 @@ namespace draleLia.iDebugger32
         {
             CmdPara cp = new CmdPara();
             // The address goes out as hex, for example 536870928 as "0x20000000".
-            cp.Add((uint)ParaType.PT_exp, "0x" + Convert.ToString((long)address, 16)).Add((uint)ParaType.PT_int, size);
+            cp.Add(ParaType.PT_exp, "0x" + Convert.ToString((long)address, 16)).Add(ParaType.PT_int, size);
 
             Command cmd = CmdGen.Create(CmdKind.CK_data_read_memory_bytes, cp);
             if (this.SynSend(cmd, 10000) == 0)
@@ -1680,7 +1678,7 @@ namespace draleLia.iDebugger32
             }
 
             CmdPara cp = new CmdPara();
-            cp.Add((uint)ParaType.PT_exp, "0x" + Convert.ToString((long)address, 16)).Add((uint)ParaType.PT_hexstr, str);
+            cp.Add(ParaType.PT_exp, "0x" + Convert.ToString((long)address, 16)).Add(ParaType.PT_hexstr, str);
 
             if (SynSend(CmdGen.Create(CmdKind.CK_data_write_memory_bytes, cp), -1) != 0)
             {
@@ -1787,7 +1785,7 @@ namespace draleLia.iDebugger32
                 {
                 }
             }
-            if ((uint)DebugToolType.TeltaLix != (uint)this.debug_tool)
+            if (DebugToolType.TeltaLix != this.debug_tool)
             {
                 Logger.Log("socket_agent Terminate");
                 this.socket_agent.Terminate();
@@ -1796,8 +1794,8 @@ namespace draleLia.iDebugger32
 
             if (this.read_thread != null)
             {
-                // Clearing flag ends the reader loop only after its current ReadLine returns.
-                this.flag = false;
+                // Clearing receive_flag ends the reader loop only after its current ReadLine returns.
+                this.receive_flag = false;
                 this.read_thread = null;
             }
             Logger.Log("kill gdb_handle");
@@ -1839,7 +1837,7 @@ namespace draleLia.iDebugger32
             Line temp = this.line_manager.GetLineInfo(file, line);
             if (temp != null)
             {
-                return new LineInfo((int)temp.StartAddress, temp.FileName, temp.LineNo, temp.FunctionName);
+                return new LineInfo(temp.StartAddress, temp.FileName, temp.LineNo, temp.FunctionName);
             }
             return null;
         }
@@ -1849,7 +1847,7 @@ namespace draleLia.iDebugger32
             Line temp = this.line_manager.GetLineInfo(address);
             if (temp != null)
             {
-                return new LineInfo((int)temp.StartAddress, temp.FileName, temp.LineNo, temp.FunctionName);
+                return new LineInfo(temp.StartAddress, temp.FileName, temp.LineNo, temp.FunctionName);
             }
             return null;
         }
@@ -1859,7 +1857,7 @@ namespace draleLia.iDebugger32
             Line temp = this.line_manager.GetLineInfo(function);
             if (temp != null)
             {
-                return new LineInfo((int)temp.StartAddress, temp.FileName, temp.LineNo, temp.FunctionName);
+                return new LineInfo(temp.StartAddress, temp.FileName, temp.LineNo, temp.FunctionName);
             }
             return null;
         }
@@ -2000,8 +1998,8 @@ namespace draleLia.iDebugger32
                 str_reg += " " + str;
             }
             CmdPara cp = new CmdPara();
-            cp.Add((uint)ParaType.PT_regstr, str_reg);
-            cp.Add((uint)ParaType.PT_dic, this.csr_map);
+            cp.Add(ParaType.PT_regstr, str_reg);
+            cp.Add(ParaType.PT_dic, this.csr_map);
             Command cmd = CmdGen.Create(CmdKind.CK_info_reg_ex, cp);
             if (SynSend(cmd, 10000) != 0)
             {
@@ -2026,9 +2024,9 @@ namespace draleLia.iDebugger32
 
             // The bytes are read in host byte order: { 0x10, 0x00, 0x00, 0x20 } on a little-endian
             // host gives 536870928, sent as decimal after "$name=".
-            UInt32 ui = BitConverter.ToUInt32(value, 0);
+            UInt32 reg_value = BitConverter.ToUInt32(value, 0);
 
-            cp.Add((uint)ParaType.PT_double, "$" + reg + "=" + ui.ToString());
+            cp.Add(ParaType.PT_double, "$" + reg + "=" + reg_value.ToString());
 
             Command cmd = CmdGen.Create(CmdKind.CK_set_reg, cp);
             if (SynSend(cmd, 10000) != 0)
@@ -2059,7 +2057,7 @@ namespace draleLia.iDebugger32
         public String CommandString(String str)
         {
             CmdPara cp = new CmdPara();
-            Command cmd = CmdGen.Create(CmdKind.CK_other, cp.Add((uint)ParaType.PT_str, str));
+            Command cmd = CmdGen.Create(CmdKind.CK_other, cp.Add(ParaType.PT_str, str));
 
             SynSend(cmd, -1);
             // Returns GDB's raw text for the command, or null when no reply was parsed.
