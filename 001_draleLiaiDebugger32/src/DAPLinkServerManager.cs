@@ -19,7 +19,7 @@ namespace draleLia.iDebugger32
 
         [DllImport("Winmm", EntryPoint = "timeEndPeriod")]
         private static extern int timeEndPeriod(uint uPeriod);
-        private const string V = "SUDO_PASSWORD";
+        private const string sudo_password = "SUDO_PASSWORD";
 
         private int time_count = 0;
         private string dev_name = "";
@@ -87,11 +87,11 @@ namespace draleLia.iDebugger32
                     CmdPara para_mem_wr = new CmdPara();
                     string para_wr_str = "";
                     
-                    foreach (byte bit in buf)
+                    foreach (byte b in buf)
                     {
                         // PadLeft keeps two hex digits per byte, so 0x0A becomes "0a" and the
                         // content string stays exactly twice the buffer length.
-                        para_wr_str += Convert.ToString(bit, 16).PadLeft(2, '0');
+                        para_wr_str += Convert.ToString(b, 16).PadLeft(2, '0');
                     }
 
                     // sector_addr is relative to the image, so the helper lands at ram_start + 16
@@ -121,9 +121,9 @@ namespace draleLia.iDebugger32
                 CmdPara para_mem_wr = new CmdPara();
                 string para_wr_str = "";
 
-                foreach (byte bit in p.buf)
+                foreach (byte b in p.buf)
                 {
-                    para_wr_str += Convert.ToString(bit, 16).PadLeft(2, '0');
+                    para_wr_str += Convert.ToString(b, 16).PadLeft(2, '0');
                 }
 
                 para_mem_wr.Add(ParaType.PT_address, "0x" + Convert.ToString(p.address, 16));
@@ -160,42 +160,42 @@ namespace draleLia.iDebugger32
         /// </summary>
         private bool StoreMetadata(Metadata metadata)
         {
-            object obj = null;
+            object val = null;
 
-            metadata.GetMetadata("HexFile", ref obj);
-            if (obj != null)
+            metadata.GetMetadata("HexFile", ref val);
+            if (val != null)
             {
-                hex_filename = (string)obj;
+                hex_filename = (string)val;
             }
             else
             {
                 return false;
             }
 
-            obj = null;
-            metadata.GetMetadata("RomSize", ref obj);
-            if (obj != null)
+            val = null;
+            metadata.GetMetadata("RomSize", ref val);
+            if (val != null)
             {
                 // RomSize arrives as a boxed int and has to be unboxed as int before it is
                 // converted to uint.
-                mem_info.rom_size = (uint)(int)obj;
+                mem_info.rom_size = (uint)(int)val;
             }
             else
             {
                 return false;
             }
 
-            obj = null;
-            metadata.GetMetadata("SkipDownloadHex", ref obj);
+            val = null;
+            metadata.GetMetadata("SkipDownloadHex", ref val);
             // erase_type 0 erases the whole chip, any other value erases only the sectors the hex
             // image touches, and 2 skips programming altogether in DebugInitialize.
-            erase_type = (int)obj;
+            erase_type = (int)val;
 
-            obj = null;
-            metadata.GetMetadata("IAP", ref obj);
-            if (obj != null)
+            val = null;
+            metadata.GetMetadata("IAP", ref val);
+            if (val != null)
             {
-                iap_info.filename = (string)obj;
+                iap_info.filename = (string)val;
                 if ((!File.Exists(iap_info.filename)) ||
                     (!File.Exists(Path.ChangeExtension(iap_info.filename, ".map"))))
                 {
@@ -207,12 +207,12 @@ namespace draleLia.iDebugger32
                 return false;
             }
 
-            metadata.GetMetadata("ProgressCallback", ref obj);
-            if (obj != null)
+            metadata.GetMetadata("ProgressCallback", ref val);
+            if (val != null)
             {
                 // With "as", a value of the wrong type leaves the callback null, just as a missing
                 // entry would.
-                progress_callback = obj as OnProgressCallback;
+                progress_callback = val as OnProgressCallback;
             }
             else
             {
@@ -393,8 +393,8 @@ namespace draleLia.iDebugger32
             }
 
             para_erase.Clear();
-            uint eraseSectoradddr = iap_info.ram_start + 16 + iap_info.iap_erase_sector;
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$pc = 0x" + Convert.ToString(eraseSectoradddr, 16)));
+            uint pc = iap_info.ram_start + 16 + iap_info.iap_erase_sector;
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para_erase.Add(ParaType.PT_expression, "$pc = 0x" + Convert.ToString(pc, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -579,9 +579,9 @@ namespace draleLia.iDebugger32
             CmdPara para = new CmdPara();
             string str = "";
 
-            foreach (byte bit in buf)
+            foreach (byte b in buf)
             {
-                str += Convert.ToString(bit, 16).PadLeft(2, '0').ToUpper();
+                str += Convert.ToString(b, 16).PadLeft(2, '0').ToUpper();
             }
             if (str == "")
             {
@@ -742,8 +742,7 @@ namespace draleLia.iDebugger32
                             List<Tuple<uint, uint>> sector_addr_list = user_hex.get_jlink_data_sectors(iap_info.sectors);
                             foreach (Tuple<uint, uint> it in sector_addr_list)
                             {
-                                int ret = EraseSector(it.Item1);
-                                if (ret != 0)
+                                if (EraseSector(it.Item1) != 0)
                                 {
                                     ErrorInfo.SetLastError(ErrorType.S_QueryStatusFailed, "error: 芯片擦除失败");
                                     progress_frm.UpdateState("error", 0);
@@ -837,7 +836,7 @@ namespace draleLia.iDebugger32
             try
             {
                 gdbserver_handle.Start();
-                gdbserver_handle.StandardInput.WriteLine(V);
+                gdbserver_handle.StandardInput.WriteLine(sudo_password);
                 gdbserver_handle.StandardInput.Flush();
             }
             catch (System.Exception ex)
@@ -874,21 +873,21 @@ namespace draleLia.iDebugger32
         public string[] GetDeviceList()
         {
             // A handle of its own, so a running gdbserver's handle is kept for Terminate.
-            Process gdbserver_handle = new Process();
-            ProcessStartInfo pg = new ProcessStartInfo();
+            Process list_process = new Process();
+            ProcessStartInfo start_info = new ProcessStartInfo();
             try
             {
-                pg.FileName = "/usr/bin/sudo";
-                pg.Arguments = "-S pyocd list";
+                start_info.FileName = "/usr/bin/sudo";
+                start_info.Arguments = "-S pyocd list";
 
-                pg.UseShellExecute = false;
-                pg.RedirectStandardInput = true;
-                pg.RedirectStandardOutput = true;
-                pg.RedirectStandardError = true;
-                gdbserver_handle.StartInfo = pg;
-                gdbserver_handle.Start();
-                gdbserver_handle.StandardInput.WriteLine(V);
-                gdbserver_handle.StandardInput.Flush();
+                start_info.UseShellExecute = false;
+                start_info.RedirectStandardInput = true;
+                start_info.RedirectStandardOutput = true;
+                start_info.RedirectStandardError = true;
+                list_process.StartInfo = start_info;
+                list_process.Start();
+                list_process.StandardInput.WriteLine(sudo_password);
+                list_process.StandardInput.Flush();
             }
             catch (System.Exception ex)
             {
@@ -899,7 +898,7 @@ namespace draleLia.iDebugger32
 
             try
             {
-                StreamReader standardoutput = gdbserver_handle.StandardOutput;
+                StreamReader standardoutput = list_process.StandardOutput;
 
                 List<String> devlist = new List<string>();
                 while (!standardoutput.EndOfStream)
@@ -912,12 +911,12 @@ namespace draleLia.iDebugger32
                             return new string[] { };
 
                         }
-                        string[] str = line.Split(new String[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] fields = line.Split(new String[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                         // Only lines with more than two space-separated fields count as probe
                         // rows. The first field is prefixed with "DAPLink" to form the device
                         // name.
-                        if (str.Length>2)
-                        devlist.Add("DAPLink" + str[0].Trim());
+                        if (fields.Length>2)
+                        devlist.Add("DAPLink" + fields[0].Trim());
                     }
                 }
                 return devlist.ToArray();

@@ -726,8 +726,7 @@ namespace draleLia.iDebugger32
                         List<Tuple<UInt32, UInt32>> sectors = user_hex.get_jlink_data_sectors(iap_info.sectors);
                         foreach (Tuple<UInt32, UInt32> sector in sectors)
                         {
-                            int ret = EraseSector(sector.Item1);
-                            if (ret != 0)
+                            if (EraseSector(sector.Item1) != 0)
                             {
                                 ErrorInfo.SetLastError(ErrorType.S_QueryStatusFailed, "error: 芯片擦除失败");
                                 progress_frm.UpdateState("error", 0);
@@ -934,7 +933,7 @@ namespace draleLia.iDebugger32
             Command cmd = null;
             CmdPara cmd_para = new CmdPara();
             Logger.Log("target remote");
-            cmd = CmdGen.Create(CmdKind.CK_target_remote, cmd_para.Add(ParaType.PT_file_path, port));
+            cmd = CmdGen.Create(CmdKind.CK_target_remote, cmd_para.Add(ParaType.PT_tcp_port, port));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 Logger.Log("发送命令失败CK_target_remote[Initialize]");
