@@ -52,7 +52,7 @@ namespace draleLia.iDebugger32
 
         Regex hart_regex = new Regex(@"Examined RISC-V core; found (?<count>[0-9]+) harts", RegexOptions.Compiled);
         Regex no_target_regex = new Regex(@"Target not examined yet", RegexOptions.Compiled);
-        Regex no_target_regex2 = new Regex(@"Unsupported DTM version", RegexOptions.Compiled);
+        Regex unsupported_dtm_regex = new Regex(@"Unsupported DTM version", RegexOptions.Compiled);
         Regex no_device_regex = new Regex(@"no device found", RegexOptions.Compiled);
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace draleLia.iDebugger32
         /// <summary>
         /// Cleared by StopReadThread so the OnReceived loop ends.
         /// </summary>
-        private bool flag = true;
+        private bool is_running = true;
         /// <summary>
         /// OnReceived stops calling ReadLine after each reply end. Every request sets this back to
         /// true before waiting for its reply.
@@ -80,7 +80,7 @@ namespace draleLia.iDebugger32
             {
                 if (read_thread != null && read_thread.IsAlive)
                 {
-                    flag = false;
+                    is_running = false;
                     read_thread.Abort();
                     read_thread = null;
                 }
@@ -138,8 +138,8 @@ namespace draleLia.iDebugger32
         /// </summary>
         private bool TestTcpPort()
         {
-            IPGlobalProperties prot = IPGlobalProperties.GetIPGlobalProperties();
-            IPEndPoint[] eps = prot.GetActiveTcpListeners();
+            IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
+            IPEndPoint[] eps = properties.GetActiveTcpListeners();
             HashSet<int> use_set = new HashSet<int>();
             foreach (IPEndPoint ep in eps)
             {
@@ -191,8 +191,8 @@ namespace draleLia.iDebugger32
             rd_stream = gdbserver_handle.StandardOutput;
             // Cleared before the reader starts so a reply from an earlier run cannot be matched.
             receive_buf.Clear();
-            // StopReadThread of an earlier run cleared flag; the new reader needs it set.
-            flag = true;
+            // StopReadThread of an earlier run cleared is_running; the new reader needs it set.
+            is_running = true;
             read_thread = new Thread(new ThreadStart(OnReceived));
             read_thread.Start();
             return true;
@@ -205,8 +205,7 @@ namespace draleLia.iDebugger32
 
         private string ReadLine()
         {
-            string tmp = rd_stream.ReadLine();
-            return tmp;
+            return rd_stream.ReadLine();
         }
 
         /// <summary>
@@ -214,8 +213,8 @@ namespace draleLia.iDebugger32
         /// </summary>
         private string GetName(string str)
         {
-            int a = str.IndexOf('=');
-            str = str.Substring(0, a).Trim();
+            int eq_pos = str.IndexOf('=');
+            str = str.Substring(0, eq_pos).Trim();
             return str;
         }
 
@@ -226,8 +225,8 @@ namespace draleLia.iDebugger32
         /// </summary>
         private string GetValue(string str)
         {
-            int a = str.IndexOf('=');
-            str = str.Substring(a + 1).Trim();
+            int eq_pos = str.IndexOf('=');
+            str = str.Substring(eq_pos + 1).Trim();
             if (str.StartsWith("\"") || str.StartsWith("'"))
                 str = str.Substring(1);
             if (str.EndsWith("\"") || str.EndsWith("'"))
@@ -461,7 +460,7 @@ namespace draleLia.iDebugger32
         private void OnReceived()
         {
             bool is_receiving = false;
-            while (flag == true)
+            while (is_running == true)
             {
                 string line = "";
                 if(is_continue_read == true)

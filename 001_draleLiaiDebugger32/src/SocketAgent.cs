@@ -85,7 +85,7 @@ namespace draleLia.iDebugger32
         private object gdb_signal = new object();
         private object gdb_server_signal = new object();
         private AutoResetEvent stopped_event = new AutoResetEvent(false);
-        private bool flag = true;
+        private bool is_running = true;
         private bool is_first_inst = false;
         private bool is_virtual_break = false;
         /// <summary>
@@ -100,8 +100,8 @@ namespace draleLia.iDebugger32
         {
             Logger.Log("TestTcpPort");
             port = "";
-            IPGlobalProperties prot = IPGlobalProperties.GetIPGlobalProperties();
-            IPEndPoint[] eps = prot.GetActiveTcpListeners();
+            IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
+            IPEndPoint[] eps = properties.GetActiveTcpListeners();
             HashSet<int> use_set = new HashSet<int>();
             foreach (IPEndPoint ep in eps)
             {
@@ -290,7 +290,7 @@ namespace draleLia.iDebugger32
             Byte[] buf = new Byte[8192];
             try
             {
-                while (flag == true)
+                while (is_running == true)
                 {
                     Array.Clear(buf, 0, buf.Length);
                     if (gdb_comm == null || gdb_comm.Connected == false)
@@ -322,7 +322,7 @@ namespace draleLia.iDebugger32
             Byte[] buf = new Byte[8192];
             try
             {
-                while (flag == true)
+                while (is_running == true)
                 {
                     // Spins until the server socket exists. A zero-byte read is ignored.
                     if (gdb_server_comm == null)
@@ -365,7 +365,7 @@ namespace draleLia.iDebugger32
                 socket_agent.Bind(my_ep);
                 socket_agent.Listen(1);
                 Logger.Log("socket_agent完成");
-                flag = true;
+                is_running = true;
                 // The accept thread starts before the server connection, so gdb can connect as
                 // soon as the port is returned.
                 gdb_thread = new Thread(new ThreadStart(gdb_fork));
@@ -399,7 +399,7 @@ namespace draleLia.iDebugger32
         internal int Terminate()
         {
             // Cleared first so both relay loops stop.
-            flag = false;
+            is_running = false;
             try
             {
                 // Teardown runs once a listener was made, whether or not gdb or the server ever
