@@ -67,16 +67,16 @@ namespace draleLia.iDebugger32
 
                     // The two hex bytes are combined by BitConverter in machine byte order. On a
                     // little-endian host "3412" gives 0x1234.
-                    byte[] numarray = new byte[2];
-                    numarray[0] = Convert.ToByte(config_word.Substring(word_index, 2), 16);
-                    numarray[1] = Convert.ToByte(config_word.Substring(word_index + 2, 2), 16);
-                    ushort num2 = BitConverter.ToUInt16(numarray, 0);
+                    byte[] word_bytes = new byte[2];
+                    word_bytes[0] = Convert.ToByte(config_word.Substring(word_index, 2), 16);
+                    word_bytes[1] = Convert.ToByte(config_word.Substring(word_index + 2, 2), 16);
+                    ushort word_value = BitConverter.ToUInt16(word_bytes, 0);
 
-                    ushort num3 = 1;
-                    num3 <<= bit_index;
+                    ushort bit_mask = 1;
+                    bit_mask <<= bit_index;
                     // Debugging is allowed only when the selected bit is clear. A set bit falls
                     // through to the failure below.
-                    if ((num2 & num3) == 0)
+                    if ((word_value & bit_mask) == 0)
                         return 0;
                 }
 
@@ -90,25 +90,25 @@ namespace draleLia.iDebugger32
                 // The format is "w,b;w,b;...|v1,v2,...". The part before '|' picks bits, and the
                 // part after lists the accepted combined values. Without '|' the check always
                 // fails.
-                string[] bits = debug_bit.Split('|');
-                if (bits.Length > 1)
+                string[] parts = debug_bit.Split('|');
+                if (parts.Length > 1)
                 {
-                    string[] bit0 = bits[0].Split(';');
-                    int num = 0;
-                    // The first pair becomes the most significant bit of num. Two pairs reading 1
-                    // then 0 give num = 2.
-                    int seg = bit0.Length - 1;
-                    foreach (string bit in bit0)
+                    string[] pairs = parts[0].Split(';');
+                    int combined = 0;
+                    // The first pair becomes the most significant bit of combined. Two pairs reading 1
+                    // then 0 give combined = 2.
+                    int shift = pairs.Length - 1;
+                    foreach (string pair in pairs)
                     {
                         // Pairs here are split by ',' rather than the ';' used by DebugBit.
-                        if (bit.IndexOf(',') == -1)
+                        if (pair.IndexOf(',') == -1)
                         {
                             ErrorInfo.SetLastError(ErrorType.S_DebugBitCheckFailed, "");
                             return (int)ErrorType.S_DebugBitCheckFailed;
                         }
 
-                        int word_index = Convert.ToInt32(bit.Substring(0, bit.IndexOf(',')).Trim()) - 1;
-                        int bit_index = Convert.ToInt32(bit.Substring(bit.IndexOf(',') + 1).Trim());
+                        int word_index = Convert.ToInt32(pair.Substring(0, pair.IndexOf(',')).Trim()) - 1;
+                        int bit_index = Convert.ToInt32(pair.Substring(pair.IndexOf(',') + 1).Trim());
 
                         word_index *= 4;
                         if ((word_index + 4) > config_word.Length)
@@ -117,24 +117,24 @@ namespace draleLia.iDebugger32
                             return (int)ErrorType.S_DebugBitCheckFailed;
                         }
 
-                        byte[] numarray = new byte[2];
-                        numarray[0] = Convert.ToByte(config_word.Substring(word_index, 2), 16);
-                        numarray[1] = Convert.ToByte(config_word.Substring(word_index + 2, 2), 16);
-                        int num2 = BitConverter.ToUInt16(numarray, 0);
+                        byte[] word_bytes = new byte[2];
+                        word_bytes[0] = Convert.ToByte(config_word.Substring(word_index, 2), 16);
+                        word_bytes[1] = Convert.ToByte(config_word.Substring(word_index + 2, 2), 16);
+                        int word_value = BitConverter.ToUInt16(word_bytes, 0);
 
                         // Shifting the wanted bit up to bit 15, masking to 16 bits and then
                         // shifting right by 15 leaves 0 or 1. For bit_index 3 and 0x0008: 0x0008
                         // << 12 = 0x8000, and >> 15 = 1.
-                        num2 = num2 << (15 - bit_index) & 65535;
-                        num2 >>= 15;
-                        num += num2 << seg--;
+                        word_value = word_value << (15 - bit_index) & 65535;
+                        word_value >>= 15;
+                        combined += word_value << shift--;
                     }
 
-                    List<int> vars = new List<int>();
+                    List<int> accepted = new List<int>();
                     // int.Parse throws on empty or non-numeric entries, such as a trailing ','.
-                    foreach (string var in bits[1].Split(','))
-                        vars.Add(int.Parse(var));
-                    if (vars.Contains(num))
+                    foreach (string entry in parts[1].Split(','))
+                        accepted.Add(int.Parse(entry));
+                    if (accepted.Contains(combined))
                         return 0;
                 }
                 ErrorInfo.SetLastError(ErrorType.S_DebugBitCheckFailed, "");
