@@ -240,7 +240,7 @@ namespace draleLia.iDebugger32
             foreach (var one_sector in all_sectors) // 从头到尾扫描sector
             {
                 bool has_data = false;
-                for (uint i = (uint)one_sector.Item1; i <= (uint)one_sector.Item2; i++)
+                for (uint i = one_sector.Item1; i <= one_sector.Item2; i++)
                 {
                     if (m_jlink_buf[i] != -1)
                     {
@@ -352,7 +352,7 @@ namespace draleLia.iDebugger32
         /// <summary>
         /// Caller must keep offset + len within buf.
         /// </summary>
-        private byte[] add_data(byte[] buf, uint offset, uint len)
+        private byte[] copy_data(byte[] buf, uint offset, uint len)
         {
             byte[] ret_buf = new byte[len];
             for (int i = 0; i < len; i++)
@@ -445,7 +445,7 @@ namespace draleLia.iDebugger32
                 }
                 uint length = part_data[0];
                 uint addr = (uint)(part_data[1] << 8) + part_data[2];
-                uint key = part_data[3];
+                uint record_type = part_data[3];
                 // Count byte, two address bytes, type byte, data, then checksum byte.
                 if (length + 5 != part_data.Length)
                 {
@@ -463,21 +463,21 @@ namespace draleLia.iDebugger32
                 {
                     return false;
                 }
-                if (key == 0x00)
+                if (record_type == 0x00)
                 {
                     Part one_part = new Part();
                     one_part.address = offset + addr;
                     one_part.length = length;
-                    one_part.buf = add_data(part_data, 4, one_part.length);
+                    one_part.buf = copy_data(part_data, 4, one_part.length);
                     program_data.Add(one_part);
                 }
-                else if (key == 0x04) // extended linear address record
+                else if (record_type == 0x04) // extended linear address record
                 {
                     // Upper 16 address bits, e.g. 00 01 gives 0x00010000. This replaces any
                     // segment offset.
                     offset = ((uint)part_data[4] << 24) + ((uint)part_data[5] << 16);
                 }
-                else if (key == 0x01)
+                else if (record_type == 0x01)
                 {
                     // The end-of-file record must carry no data. Records after it are still read.
                     if (length != 0)
@@ -485,7 +485,7 @@ namespace draleLia.iDebugger32
                         return false;
                     }
                 }
-                else if (key == 0x02)
+                else if (record_type == 0x02)
                 {
                     // Segment base times 16, e.g. 0x1234 gives 0x12340. This replaces any linear
                     // offset.

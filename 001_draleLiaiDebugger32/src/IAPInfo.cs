@@ -170,18 +170,18 @@ namespace draleLia.iDebugger32
             uint flash_end_addr = flash_address + flash_size - 1;
             uint sector_pos = iap_flash_device + sector_offset;
             uint cur_size;
-            uint cur_length;
+            uint cur_address;
             while (true)
             {
                 cur_size = iap_file.get_jlink_data_u32(sector_pos);
                 sector_pos += 4;
-                cur_length = iap_file.get_jlink_data_u32(sector_pos);
+                cur_address = iap_file.get_jlink_data_u32(sector_pos);
                 sector_pos += 4;
-                if (cur_size == 0xFFFFFFFF && cur_length == 0xFFFFFFFF)
+                if (cur_size == 0xFFFFFFFF && cur_address == 0xFFFFFFFF)
                 {
                     break;
                 }
-                sector_info.Add(new Tuple<uint, uint>(cur_size, cur_length));
+                sector_info.Add(new Tuple<uint, uint>(cur_size, cur_address));
             }
             var it = sector_info.GetEnumerator();
             Tuple<uint, uint> one_info;
@@ -195,8 +195,8 @@ namespace draleLia.iDebugger32
                     n = 0;
                     do
                     {
-                        uint start_addr = (uint)(one_info.Item2 + n * one_info.Item1);
-                        uint end_addr = (uint)(start_addr + one_info.Item1 - 1);
+                        uint start_addr = one_info.Item2 + n * one_info.Item1;
+                        uint end_addr = start_addr + one_info.Item1 - 1;
                         one_sector = new Tuple<uint, uint>(start_addr, end_addr);
                         sectors.Add(one_sector);
                         n++;
@@ -208,8 +208,8 @@ namespace draleLia.iDebugger32
                 // up to end 0xFFF gives four sectors.
                 do
                 {
-                    uint start_addr = (uint)(one_info.Item2 + n * one_info.Item1);
-                    uint end_addr = (uint)(start_addr + one_info.Item1 - 1);
+                    uint start_addr = one_info.Item2 + n * one_info.Item1;
+                    uint end_addr = start_addr + one_info.Item1 - 1;
                     one_sector = new Tuple<uint, uint>(start_addr, end_addr);
                     sectors.Add(one_sector);
                     n++;

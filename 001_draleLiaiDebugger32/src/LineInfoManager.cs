@@ -206,18 +206,18 @@ namespace draleLia.iDebugger32
 
             // ReadMemory may return several chunks keyed by start address; they are copied to
             // their offset relative to the requested address.
-            foreach(uint sp in data_map.Keys)
+            foreach(uint chunk_addr in data_map.Keys)
             {
-                byte[] arr = data_map[sp];
+                byte[] arr = data_map[chunk_addr];
 
                 for (int j = 0; j < arr.Length; ++j)
                 {
-                    if (sp + j - address >= 128)
+                    if (chunk_addr + j - address >= 128)
                     {
                         continue;
                     }
 
-                    data[sp + j - address] = arr[j];
+                    data[chunk_addr + j - address] = arr[j];
                 }
             }
 
@@ -257,14 +257,14 @@ namespace draleLia.iDebugger32
                 return addr_to_asm[address];
             }
 
-            uint tmp_address = (uint)address;
-            tmp_address = GetRealStartAddress(tmp_address);
+            uint start_address = (uint)address;
+            start_address = GetRealStartAddress(start_address);
 
             CmdPara para = new CmdPara();
-            para.Add(ParaType.PT_ASM_START_ADDRESS, (int)tmp_address);
+            para.Add(ParaType.PT_ASM_START_ADDRESS, (int)start_address);
             // Disassembles an 80-byte window, and every instruction in it is cached. Later
             // requests inside the window are served without a command.
-            para.Add(ParaType.PT_ASM_END_ADDRESS, (int)(tmp_address + 80));
+            para.Add(ParaType.PT_ASM_END_ADDRESS, (int)(start_address + 80));
             Command cmd = CmdGen.Create(CmdKind.CK_data_disassemble, para);
 
             if (my_device.SynSend(cmd, 10000) != (int)ErrorType.S_OK)
@@ -303,7 +303,7 @@ namespace draleLia.iDebugger32
                 addr_to_asm[dasm_info.Address] = dasm_info;
             }
 
-            return addr_to_asm[(int)tmp_address];
+            return addr_to_asm[(int)start_address];
         }
 
         /// <summary>
