@@ -66,7 +66,7 @@ namespace draleLia.iDebugger32
             symbol.Name = name;
 
             CmdPara para = new CmdPara();
-            Command cmd = CmdGen.Create(CmdKind.CK_var_info_type, para.Add(5u, var_name));
+            Command cmd = CmdGen.Create(CmdKind.CK_var_info_type, para.Add(ParaType.PT_var, var_name));
             if (my_device.SynSend(cmd, 10000) != 0)
             {
                 return null;
@@ -75,7 +75,7 @@ namespace draleLia.iDebugger32
             symbol.RealType = GetRealTypeInfo(symbol.Type);
 
             para = new CmdPara();
-            para.Add(5u, var_name).Add(23u, 2);
+            para.Add(ParaType.PT_var, var_name).Add(ParaType.PT_print_values, 2);
             cmd = CmdGen.Create(CmdKind.CK_var_list_children, para);
             if (my_device.SynSend(cmd, -1) != 0)
             {
@@ -153,7 +153,7 @@ namespace draleLia.iDebugger32
             { }
 
             CmdPara para = new CmdPara();
-            para.Add(5u, var_name).Add((uint)ParaType.PT_str, text);
+            para.Add(ParaType.PT_var, var_name).Add(ParaType.PT_str, text);
             int ret = my_device.SynSend(CmdGen.Create(CmdKind.CK_var_assign, para), -1);
             ClearBuffer();
             if (ret != 0)
@@ -186,7 +186,7 @@ namespace draleLia.iDebugger32
         internal int SetVarFormat(VarFormat format)
         {
             CmdPara para = new CmdPara();
-            para.Add((uint)ParaType.PT_int, format == VarFormat.VarFormat_hex ? 16 : 10);
+            para.Add(ParaType.PT_int, format == VarFormat.VarFormat_hex ? 16 : 10);
             int ret = my_device.SynSend(CmdGen.Create(CmdKind.CK_var_set_g_format, para), -1);
             ClearBuffer();
             return ret == 0 ? 0 : -1;
@@ -207,7 +207,7 @@ namespace draleLia.iDebugger32
             }
 
             CmdPara para = new CmdPara();
-            Command cmd = CmdGen.Create(CmdKind.CK_ptype, para.Add((uint)ParaType.PT_str, type));
+            Command cmd = CmdGen.Create(CmdKind.CK_ptype, para.Add(ParaType.PT_str, type));
             if (my_device.SynSend(cmd, 10000) != 0 || cmd.my_mi_output == null)
                 return "";
 
@@ -313,13 +313,13 @@ namespace draleLia.iDebugger32
             foreach (string var in stale)
             {
                 CmdPara del = new CmdPara();
-                my_device.SynSend(CmdGen.Create(CmdKind.CK_other, del.Add((uint)ParaType.PT_str, "-var-delete " + var)), -1);
+                my_device.SynSend(CmdGen.Create(CmdKind.CK_other, del.Add(ParaType.PT_str, "-var-delete " + var)), -1);
             }
 
             id++;
             string var_name = "symbol_" + id;
             CmdPara para = new CmdPara();
-            para.Add(3u, expression).Add(4u, var_name);
+            para.Add(ParaType.PT_exp, expression).Add(ParaType.PT_new_var, var_name);
             if (my_device.SynSend(CmdGen.Create(CmdKind.CK_var_create, para), -1) != 0)
                 return null;
             lock (buffer_lock)
@@ -332,7 +332,7 @@ namespace draleLia.iDebugger32
         private string EvaluateVar(string var_name)
         {
             CmdPara para = new CmdPara();
-            Command cmd = CmdGen.Create(CmdKind.CK_var_evaluate_expression, para.Add(5u, var_name));
+            Command cmd = CmdGen.Create(CmdKind.CK_var_evaluate_expression, para.Add(ParaType.PT_var, var_name));
             if (my_device.SynSend(cmd, -1) != 0)
                 return null;
             return ((MIVarEvaluateExpressionInfo)cmd.my_mi_info).GetValue();

@@ -47,7 +47,7 @@ namespace draleLia.iDebugger32
             List<SymbolInfo> local_symbols = new List<SymbolInfo>();
 
             CmdPara para = new CmdPara();
-            para.Add(23u, 2);
+            para.Add(ParaType.PT_print_values, 2);
 
             Command cmd = CmdGen.Create(CmdKind.CK_stack_list_locals, para);
             if (my_device.SynSend(cmd, -1) == 0)
@@ -231,8 +231,8 @@ namespace draleLia.iDebugger32
             if (!var_info_map.ContainsKey(mi_info.GetName()))
             {
                 CmdPara para = new CmdPara();
-                para.Add(3u, mi_info.GetName())
-                    .Add(4u, GetVarObjName());
+                para.Add(ParaType.PT_exp, mi_info.GetName())
+                    .Add(ParaType.PT_new_var, GetVarObjName());
 
                 Command cmd = CmdGen.Create(CmdKind.CK_var_create, para);
                 //var create is quite fast and has no time-out watch
@@ -272,7 +272,7 @@ namespace draleLia.iDebugger32
 
             Command cmd = null;
             CmdPara para = new CmdPara();
-            para.Add(5u, var_name);
+            para.Add(ParaType.PT_var, var_name);
             cmd = CmdGen.Create(CmdKind.CK_var_update, para);
             if (my_device.SynSend(cmd, -1) != 0)
             {
@@ -297,7 +297,7 @@ namespace draleLia.iDebugger32
             if (!child_info_map.ContainsKey(var_name))
             {
                 CmdPara para = new CmdPara();
-                para.Add(5u, var_name);
+                para.Add(ParaType.PT_var, var_name);
                 Command cmd = CmdGen.Create(CmdKind.CK_var_list_children, para);
                 if (my_device.SynSend(cmd, -1) == 0)
                 {
@@ -326,7 +326,7 @@ namespace draleLia.iDebugger32
             if (!type_info_map.ContainsKey(var_name))
             {
                 CmdPara para = new CmdPara();
-                para.Add(5u, var_name);
+                para.Add(ParaType.PT_var, var_name);
                 Command cmd = CmdGen.Create(CmdKind.CK_var_info_type, para);
                 if (my_device.SynSend(cmd, 10000) == 0)
                 {
@@ -346,7 +346,7 @@ namespace draleLia.iDebugger32
             Command cmd = null;
             CmdPara para = new CmdPara();
             MIVarEvaluateExpressionInfo info = null;
-            para.Add(5u, var_name);
+            para.Add(ParaType.PT_var, var_name);
             cmd = CmdGen.Create(CmdKind.CK_var_evaluate_expression, para);
 
             // If the send fails, info stays null and the caller gets null.

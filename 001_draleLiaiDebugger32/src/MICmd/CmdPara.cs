@@ -4,10 +4,8 @@ using System.Collections.Generic;
 namespace draleLia.iDebugger32.MICmd
 {
     /// <summary>
-    /// Keys of a CmdPara. Values are explicit because some callers pass raw numbers: 3, 4, 5 and
-    /// 23 are a variable object's expression, a new object's name, an existing object's name and
-    /// the print-values choice. Some members are other names for the same key, so that adding
-    /// one of them replaces a value added under another.
+    /// Keys of a CmdPara. Some members are other names for the same key, so that adding one of
+    /// them replaces a value added under another.
     /// </summary>
     public enum ParaType : uint
     {
