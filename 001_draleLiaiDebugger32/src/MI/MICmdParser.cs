@@ -65,8 +65,7 @@ namespace draleLia.iDebugger32.MI
             if (buffer.Length > 0 && buffer[0] == ',')
             {
                 buffer = buffer.Remove(0, 1);
-                MIResult[] mIResults = this.ProcessMIResults(new FSB(buffer));
-                miResultRecord.SetMIResults(mIResults);
+                miResultRecord.SetMIResults(this.ProcessMIResults(new FSB(buffer)));
             }
             return miResultRecord;
         }
@@ -83,12 +82,11 @@ namespace draleLia.iDebugger32.MI
             {
                 buffer = buffer.Remove(0, 1);
                 MIAsyncRecord mIAsyncRecord = null;
-                char c2 = c;
-                if (c2 != '*')
+                if (c != '*')
                 {
-                    if (c2 != '+')
+                    if (c != '+')
                     {
-                        if (c2 == '=')
+                        if (c == '=')
                         {
                             mIAsyncRecord = new MINotifyAsyncOutput();
                         }
@@ -105,13 +103,11 @@ namespace draleLia.iDebugger32.MI
                 mIAsyncRecord.SetToken(id);
                 // The async class runs up to the first comma. For example, "stopped,reason=..."
                 // gives class "stopped" and results parsed from "reason=...".
-                int num = buffer.IndexOf(',');
-                MIResult[] mIResults;
-                if (num != -1)
+                int commaIndex = buffer.IndexOf(',');
+                if (commaIndex != -1)
                 {
-                    string aAsyncClass = buffer.Substring(0, num);
-                    mIAsyncRecord.SetAsyncClass(aAsyncClass);
-                    buffer = buffer.Remove(0, num + 1);
+                    mIAsyncRecord.SetAsyncClass(buffer.Substring(0, commaIndex));
+                    buffer = buffer.Remove(0, commaIndex + 1);
                 }
                 else
                 {
@@ -120,8 +116,7 @@ namespace draleLia.iDebugger32.MI
                     mIAsyncRecord.SetAsyncClass(buffer.Trim());
                     buffer = "";
                 }
-                mIResults = this.ProcessMIResults(new FSB(buffer));
-                mIAsyncRecord.SetMIResults(mIResults);
+                mIAsyncRecord.SetMIResults(this.ProcessMIResults(new FSB(buffer)));
                 result = mIAsyncRecord;
             }
             else
@@ -130,12 +125,11 @@ namespace draleLia.iDebugger32.MI
                 {
                     buffer = buffer.Remove(0, 1);
                     MIStreamRecord mIStreamRecord = null;
-                    char c2 = c;
-                    if (c2 != '&')
+                    if (c != '&')
                     {
-                        if (c2 != '@')
+                        if (c != '@')
                         {
-                            if (c2 == '~')
+                            if (c == '~')
                             {
                                 mIStreamRecord = new MIConsoleStreamOutput();
                             }
@@ -200,15 +194,13 @@ namespace draleLia.iDebugger32.MI
         private MIResult ProcessMIResult(FSB buffer)
         {
             MIResult mIResult = new MIResult();
-            int num;
-            if (buffer.Length() > 0 && char.IsLetter(buffer.CharAt(0)) && (num = buffer.IndexOf('=')) != -1)
+            int eqIndex;
+            if (buffer.Length() > 0 && char.IsLetter(buffer.CharAt(0)) && (eqIndex = buffer.IndexOf('=')) != -1)
             {
-                string aVariable = buffer.SubString(0, num - 1);
-                mIResult.SetVariable(aVariable);
+                mIResult.SetVariable(buffer.SubString(0, eqIndex - 1));
                 // Drops the name and the '=' so the value starts at index 0.
-                buffer.Delete(0, num + 1);
-                MIValue aMIValue = this.ProcessMIValue(buffer);
-                mIResult.SetMIValue(aMIValue);
+                buffer.Delete(0, eqIndex + 1);
+                mIResult.SetMIValue(this.ProcessMIValue(buffer));
             }
             else
             {
@@ -285,21 +277,21 @@ namespace draleLia.iDebugger32.MI
         private MIValue ProcessMIList(FSB buffer)
         {
             MIList mIList = new MIList();
-            List<MIValue> list = new List<MIValue>();
-            List<MIResult> list2 = new List<MIResult>();
+            List<MIValue> values = new List<MIValue>();
+            List<MIResult> results = new List<MIResult>();
             while (buffer.Length() > 0 && buffer.CharAt(0) != ']')
             {
                 MIValue mIValue = this.ProcessMIValue(buffer);
                 if (mIValue != null)
                 {
-                    list.Add(mIValue);
+                    values.Add(mIValue);
                 }
                 else
                 {
                     MIResult mIResult = this.ProcessMIResult(buffer);
                     if (mIResult != null)
                     {
-                        list2.Add(mIResult);
+                        results.Add(mIResult);
                     }
                 }
                 // Skips the separator after an item; the loop stops at ']' or at the end of input.
@@ -312,8 +304,8 @@ namespace draleLia.iDebugger32.MI
             {
                 buffer.DeleteCharAt(0);
             }
-            MIValue[] mIValues = list.ToArray();
-            MIResult[] mIResults = list2.ToArray();
+            MIValue[] mIValues = values.ToArray();
+            MIResult[] mIResults = results.ToArray();
             mIList.SetMIValues(mIValues);
             mIList.SetMIResults(mIResults);
             return mIList;
@@ -321,86 +313,86 @@ namespace draleLia.iDebugger32.MI
         private string DecodeUTF8(byte[] codes)
         {
             int charCount = MICmdParser.Decoder.GetCharCount(codes, 0, codes.Length);
-            char[] array = new char[charCount];
-            MICmdParser.Decoder.GetChars(codes, 0, codes.Length, array, 0);
-            return new string(array);
+            char[] chars = new char[charCount];
+            MICmdParser.Decoder.GetChars(codes, 0, codes.Length, chars, 0);
+            return new string(chars);
         }
         /// <summary>
         /// Reads a C string whose opening quote is already removed, up to and including the
-        /// unescaped closing quote. Everything read is removed from buffer. flag marks a pending
-        /// backslash and flag2 the closing quote.
+        /// unescaped closing quote. Everything read is removed from buffer. escaped marks a pending
+        /// backslash and closed the closing quote.
         /// </summary>
         private string TranslateCString(FSB buffer)
         {
-            bool flag = false;
-            bool flag2 = false;
+            bool escaped = false;
+            bool closed = false;
             string text = "";
-            string text2 = "";
-            List<byte> list = new List<byte>();
-            int num;
-            for (num = 0; num < buffer.Length() && !flag2; num++)
+            string octalDigits = "";
+            List<byte> pendingBytes = new List<byte>();
+            int index;
+            for (index = 0; index < buffer.Length() && !closed; index++)
             {
-                char c = buffer.CharAt(num);
+                char c = buffer.CharAt(index);
                 if (c == '\\')
                 {
                     // Two backslashes yield one.
-                    if (flag)
+                    if (escaped)
                     {
                         text += c.ToString();
-                        flag = false;
+                        escaped = false;
                     }
                     else
                     {
-                        flag = true;
-                        text2 = ""; ;
+                        escaped = true;
+                        octalDigits = ""; ;
                         // A backslash followed by three digits is an octal escape for one byte,
                         // e.g. \344 is 0xE4. Bytes of consecutive escapes are gathered and decoded
                         // as UTF-8 only when no further backslash follows. A character written as
                         // several escapes therefore comes out as one character.
-                        if (num + 3 < buffer.Length())
+                        if (index + 3 < buffer.Length())
                         {
-                            for (int i = num + 1; i <= num + 3; i++)
+                            for (int i = index + 1; i <= index + 3; i++)
                             {
-                                char c2 = buffer.CharAt(i);
+                                char escapeChar = buffer.CharAt(i);
                                 if (char.IsDigit(buffer.CharAt(i)))
                                 {
-                                    text2 += c2.ToString();
+                                    octalDigits += escapeChar.ToString();
                                 }
                             }
-                            if (text2.Length == 3)
+                            if (octalDigits.Length == 3)
                             {
-                                list.Add(Convert.ToByte(text2, 8));
-                                if (num + 4 >= buffer.Length() || buffer.CharAt(num + 4) != '\\')
+                                pendingBytes.Add(Convert.ToByte(octalDigits, 8));
+                                if (index + 4 >= buffer.Length() || buffer.CharAt(index + 4) != '\\')
                                 {
-                                    text += this.DecodeUTF8(list.ToArray());
-                                    list.Clear();
+                                    text += this.DecodeUTF8(pendingBytes.ToArray());
+                                    pendingBytes.Clear();
                                 }
                                 // Skips the three digits; the loop increment then moves past the
                                 // last one.
-                                num += 3;
-                                text2 = "";
-                                flag = false;
+                                index += 3;
+                                octalDigits = "";
+                                escaped = false;
                             }
                             else
                             {
                                 // Not an octal escape, so bytes gathered so far are flushed first
-                                // to keep the text in order. flag stays set and the next character
+                                // to keep the text in order. escaped stays set and the next character
                                 // decides.
-                                if (list.Count > 0)
+                                if (pendingBytes.Count > 0)
                                 {
-                                    text += this.DecodeUTF8(list.ToArray());
-                                    list.Clear();
+                                    text += this.DecodeUTF8(pendingBytes.ToArray());
+                                    pendingBytes.Clear();
                                 }
-                                text2 = "";
+                                octalDigits = "";
                             }
                         }
                         else
                         {
-                            if (list.Count > 0)
+                            if (pendingBytes.Count > 0)
                             {
-                                text += this.DecodeUTF8(list.ToArray());
-                                list.Clear();
-                                text2 = "";
+                                text += this.DecodeUTF8(pendingBytes.ToArray());
+                                pendingBytes.Clear();
+                                octalDigits = "";
                             }
                         }
                     }
@@ -410,14 +402,14 @@ namespace draleLia.iDebugger32.MI
                     // An escaped quote is kept as a quote; an unescaped one ends the string.
                     if (c == '"')
                     {
-                        if (flag)
+                        if (escaped)
                         {
                             text += c.ToString();
-                            flag = false;
+                            escaped = false;
                         }
                         else
                         {
-                            flag2 = true;
+                            closed = true;
                         }
                     }
                     else
@@ -425,17 +417,17 @@ namespace draleLia.iDebugger32.MI
                         // Other escapes such as \n are kept as backslash plus letter, not turned
                         // into control characters. Readers of stream text match these
                         // two-character forms.
-                        if (flag)
+                        if (escaped)
                         {
                             text += "\\";
                         }
                         text += c.ToString();
-                        flag = false;
+                        escaped = false;
                     }
                 }
             }
-            // num already points past the closing quote, so the quote is consumed too.
-            buffer.Delete(0, num);
+            // index already points past the closing quote, so the quote is consumed too.
+            buffer.Delete(0, index);
             return text;
         }
         /// <summary>
@@ -446,28 +438,26 @@ namespace draleLia.iDebugger32.MI
         {
             MIOutput mIOutput = new MIOutput();
             MIResultRecord aRecord = null;
-            List<MIOOBRecord> list = new List<MIOOBRecord>(1);
+            List<MIOOBRecord> oobRecords = new List<MIOOBRecord>(1);
             // token is not reset per line. A line without its own digits takes the token of the
             // last line that had one, and the token is -1 until any is seen.
             int token = -1;
-            string[] array = buffer.Split(new char[]{'\n'});
+            string[] lines = buffer.Split(new char[]{'\n'});
             mIOutput.SetOriTxt(buffer);
-            string[] array2 = array;
-            for (int i = 0; i < array2.Length; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
-	            var text = array2[i];
-                string text2 = text;
-                if (text2.Length > 0 && char.IsDigit(text2[0]))
+                string line = lines[i];
+                if (line.Length > 0 && char.IsDigit(line[0]))
                 {
                     int j;
-                    for (j = 1; j < text2.Length; j++)
+                    for (j = 1; j < line.Length; j++)
                     {
-                        if (!char.IsDigit(text2[j]))
+                        if (!char.IsDigit(line[j]))
                         {
                             break;
                         }
                     }
-                    string s = text2.Substring(0, j);
+                    string s = line.Substring(0, j);
                     // A digit run too long for Int32 is dropped and the previous token stays in
                     // effect. The digits are still removed from the line.
                     try
@@ -477,28 +467,28 @@ namespace draleLia.iDebugger32.MI
                     catch (Exception)
                     {
                     }
-                    text2 = text2.Remove(0, j);
+                    line = line.Remove(0, j);
                 }
-                if (text2.Length > 0)
+                if (line.Length > 0)
                 {
-                    if (text2[0] == '^')
+                    if (line[0] == '^')
                     {
-                        text2 = text2.Remove(0, 1);
-                        aRecord = ProcessMIResultRecord(text2, token);
+                        line = line.Remove(0, 1);
+                        aRecord = ProcessMIResultRecord(line, token);
                         continue;
                     }
-                    if (text2.StartsWith("(gdb)"))
+                    if (line.StartsWith("(gdb)"))
                     {
                         continue;
                     }
-                    MIOOBRecord mIOOBRecord = this.ProcessMIOOBRecord(text2, token);
+                    MIOOBRecord mIOOBRecord = this.ProcessMIOOBRecord(line, token);
                     if (mIOOBRecord != null)
                     {
-                        list.Add(mIOOBRecord);
+                        oobRecords.Add(mIOOBRecord);
                     }
                 }
             }
-            mIOutput.SetMIOOBRecords(list.ToArray());
+            mIOutput.SetMIOOBRecords(oobRecords.ToArray());
             mIOutput.SetMIResultRecord(aRecord);
             mIOutput.Reindex();
             return mIOutput;

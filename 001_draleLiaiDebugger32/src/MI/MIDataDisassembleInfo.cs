@@ -15,10 +15,10 @@ namespace draleLia.iDebugger32.MI
         private bool mixed;
         Dictionary<long, MIAsm> addr_to_asm = null;
 
-        public MIDataDisassembleInfo(MIOutput rr)
+        public MIDataDisassembleInfo(MIOutput output)
         {
             addr_to_asm = new Dictionary<long, MIAsm>();
-            miOutput = rr;
+            miOutput = output;
             mixed = false;
             Parse();
         }

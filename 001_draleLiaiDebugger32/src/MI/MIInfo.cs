@@ -94,8 +94,7 @@ namespace draleLia.iDebugger32.MI
                             MIValue value = rs[i].GetMIValue();
                             if (value.GetType().Name == "MIConst")
                             {
-                                string msg = ((MIConst)value).GetCString();
-                                return msg;
+                                return ((MIConst)value).GetCString();
                             }
                         }
                     }

@@ -187,13 +187,13 @@ namespace draleLia.iDebugger32.MI
         /// </summary>
         public string GetNumber(string str, ref int pos)
         {
-            string end = "";
+            string number = "";
             pos = 0;
             foreach (char c in str)
             {
                 if (char.IsLetterOrDigit(c))
                 {
-                    end += c;
+                    number += c;
                 }
                 else
                 {
@@ -201,7 +201,7 @@ namespace draleLia.iDebugger32.MI
                 }
                 pos++;
             }
-            return end;
+            return number;
         }
     }
 }
