@@ -33,9 +33,9 @@ namespace draleLia.iDebugger32
         }
 
         /// <summary>
-        /// Despite the name, this matches only a whole register name and returns -1 otherwise.
+        /// Matches only a whole register name and returns -1 otherwise.
         /// </summary>
-        internal static int IsStartWithReg(string str)
+        internal static int MatchRegName(string str)
         {
             return GetRegId(str);
         }

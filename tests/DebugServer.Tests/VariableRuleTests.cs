@@ -39,7 +39,7 @@ namespace DebugServerConsole.Tests
             MIGlobalVariable[] all = globals.Values.SelectMany(l => l).ToArray();
             Assert.Equal(new[] { "g_data_byte", "s_data_count", "g_int_ptr", "s_nodes" }, all.Select(v => v.GetName()));
             Assert.Equal(new[] { false, true, false, true }, all.Select(v => v.IsStatic()));
-            Assert.Equal(new[] { "unsigned char ", "int ", "int *", "struct node  [3]" }, all.Select(v => v.GetType()));
+            Assert.Equal(new[] { "unsigned char ", "int ", "int *", "struct node  [3]" }, all.Select(v => v.GetVarType()));
             Assert.Equal("data.c", all[1].GetFile());
         }
 

@@ -76,8 +76,8 @@ namespace draleLia.iDebugger32.MI
                         }
                         // Only the first word is checked; -1 means it is not a core register and
                         // the line is skipped.
-                        int num = CoreRegInfo.IsStartWithReg(value.Substring(0, pos));
-                        if (num != -1)
+                        int regIndex = CoreRegInfo.MatchRegName(value.Substring(0, pos));
+                        if (regIndex != -1)
                         {
                             UInt32 regValue = 0;
                             value = value.Substring(pos + 1).Trim();
@@ -103,19 +103,19 @@ namespace draleLia.iDebugger32.MI
                                 }
                                 // Each register adds five bytes: its index, then the four bytes of
                                 // BitConverter.GetBytes(regValue).
-                                buffer.Add((byte)num);
+                                buffer.Add((byte)regIndex);
                                 buffer.AddRange(BitConverter.GetBytes(regValue));
 
                                 // Indexes 14, 13 and 0 are also kept separately as LR, SP and R0.
-                                if(num == 14)
+                                if(regIndex == 14)
                                 {
                                     lr_reset_value = regValue;
                                 }
-                                else if (num == 13)
+                                else if (regIndex == 13)
                                 {
                                     sp_value = regValue;
                                 }
-                                else if (num == 0)
+                                else if (regIndex == 0)
                                 {
                                     r0_value = regValue;
                                 }

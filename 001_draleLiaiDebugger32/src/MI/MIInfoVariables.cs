@@ -31,7 +31,7 @@ namespace draleLia.iDebugger32.MI
             return name;
         }
 
-        public string GetType()
+        public string GetVarType()
         {
             return type;
         }
