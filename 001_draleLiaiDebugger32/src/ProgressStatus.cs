@@ -4,7 +4,7 @@ namespace draleLia.iDebugger32{
     {
         internal void SetStatus(string cur_title,int cur_percent)
         {
-            lock(obj)
+            lock(status_lock)
             {
                 title = cur_title;
                 percent = cur_percent;
@@ -12,7 +12,7 @@ namespace draleLia.iDebugger32{
         }
         internal void GetStatus(ref string cur_title,ref int cur_percent)
         {
-            lock(obj)
+            lock(status_lock)
             {
                 // Both are copied under the lock, so the pair never mixes values from two
                 // SetStatus calls.
@@ -25,7 +25,7 @@ namespace draleLia.iDebugger32{
         /// <summary>
         /// Guards title and percent as one pair.
         /// </summary>
-        private object obj = new object();
+        private object status_lock = new object();
     }
 
 }

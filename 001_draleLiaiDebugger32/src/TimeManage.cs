@@ -58,11 +58,11 @@ namespace draleLia.iDebugger32
         public string GetResult()
         {
             string res = "";
-            foreach (string str in status.Keys)
+            foreach (string tag in status.Keys)
             {
                 // sum is in DateTime ticks of 100 ns, so dividing by 10000 gives whole
                 // milliseconds. For example, 25,000,000 ticks prints as 2500.
-                res += str + ":" + Convert.ToString(status[str].sum / 10000) + "(" + status[str].count.ToString() + ")" + "\n";
+                res += tag + ":" + Convert.ToString(status[tag].sum / 10000) + "(" + status[tag].count.ToString() + ")" + "\n";
             }
             return res;
         }
