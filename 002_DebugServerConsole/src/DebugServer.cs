@@ -757,14 +757,14 @@ namespace DebugServerConsole
                 response.success = false;
 
                 msg = iConstants.Message(ret);
-                string msg2 = "";
+                string debugger_msg = "";
                 if (debugger != null)
                 {
-                    debugger.GetMessageInfo(ret, out msg2);
+                    debugger.GetMessageInfo(ret, out debugger_msg);
                 }
-                // msg2 holds the debugger's own text and goes to the log. The client sees the
+                // debugger_msg holds the debugger's own text and goes to the log. The client sees the
                 // generic message for ret.
-                Utils.Instance.Logger.LogError(msg2);
+                Utils.Instance.Logger.LogError(debugger_msg);
                 response.message = Program.Resource.GetString("StartDeviceFailed") + msg;
                 ProtocolHelper.SendResponse(response);
                 return;
@@ -783,7 +783,7 @@ namespace DebugServerConsole
         Configuration.DebugConfig debug_config = new Configuration.DebugConfig();
         
  
-        object datatmp = null;
+        object data_watchpoint = null;
         /// <summary>
         /// Creates the debugger for DebuggerType, fills the metadata, finds and opens a probe,
         /// initializes the device and then the debugger, applies the condition breakpoint and
@@ -824,7 +824,7 @@ namespace DebugServerConsole
                 imetadata.SetMetadata("TargetFile", debug_config.TargetFile);
                 ApplyChipInfo(imetadata);
 
-                imetadata.GetMetadata("DataWatchPoint", ref datatmp);
+                imetadata.GetMetadata("DataWatchPoint", ref data_watchpoint);
 
                 imetadata.SetMetadata("ProgressCallback", progress_callback);
 
@@ -954,7 +954,7 @@ namespace DebugServerConsole
                 if (condition_bk != null && condition_breakpoint != "")
                 {
                     condition_breakpoint = condition_breakpoint.Replace(" ", "");
-                    imetadata.SetMetadata("ConditionBreakpoint", (string)condition_breakpoint);
+                    imetadata.SetMetadata("ConditionBreakpoint", condition_breakpoint);
                     var ret2 = debugger.SetMetadata(imetadata);
                     if (ret2 != 0)
                     {
@@ -986,7 +986,7 @@ namespace DebugServerConsole
                 // the current chip.
                 DebugVisualizer.Utils.valid_addrs.Clear();
 
-                DebugVisualizer.Utils.valid_addrs.Add(new Tuple<uint, int>(debug_config.RomStartAddress, (int)debug_config.RomSize));
+                DebugVisualizer.Utils.valid_addrs.Add(new Tuple<uint, int>(debug_config.RomStartAddress, debug_config.RomSize));
                 DebugVisualizer.Utils.valid_addrs.Add(new Tuple<uint, int>(debug_config.RamStartAddress, (int)debug_config.RamSize));
 
                 return iConstants.S_OK;
@@ -1023,7 +1023,7 @@ namespace DebugServerConsole
             imetadata.GetMetadata("DebuggerType", ref tmp);
             int type = (int)tmp;
             imetadata.SetMetadata("RomSize", debug_config.RomSize);
-            imetadata.SetMetadata("RamSize", (uint)debug_config.RamSize);
+            imetadata.SetMetadata("RamSize", debug_config.RamSize);
             imetadata.SetMetadata("Processor", c_info[8]);
             if (type == 8)
             {
@@ -1161,12 +1161,12 @@ namespace DebugServerConsole
         /// <summary>
         /// Check operation
         /// </summary>
-        /// <param name="ID"></param>
+        /// <param name="code"></param>
         /// <returns></returns>
-        public static bool Succeed(int ID)
+        public static bool Succeed(int code)
         {
             // Only 0 counts as success. Any other code is a failure.
-            return ID == 0;
+            return code == 0;
         }
 
         void Attach()
@@ -1392,14 +1392,14 @@ namespace DebugServerConsole
             response.command = request.command;
             // Any other interruptState leaves DebugInterrupt unset in the metadata sent to the
             // debugger.
-            var f = request.arguments.interruptState;
+            var interruptState = request.arguments.interruptState;
             var metadata = new IESDebugger.Metadata();
-            if (f == "SkipInterrupt")
+            if (interruptState == "SkipInterrupt")
             {
                 metadata.SetMetadata("DebugInterrupt", false);
 
             }
-            else if (f == "DebugInterrupt")
+            else if (interruptState == "DebugInterrupt")
             {
                 metadata.SetMetadata("DebugInterrupt", true);
 
@@ -1431,15 +1431,15 @@ namespace DebugServerConsole
             response.command = request.command;
 
             var  addrStr = "0xE000EDFC";
-            var dwtCtrlAddr = int.Parse(addrStr.Substring(2), System.Globalization.NumberStyles.HexNumber);
-            debugger.ReadMemory((uint)dwtCtrlAddr, 4, out var data);
+            var demcrAddr = int.Parse(addrStr.Substring(2), System.Globalization.NumberStyles.HexNumber);
+            debugger.ReadMemory((uint)demcrAddr, 4, out var data);
             // Byte 3 of the little-endian word holds bits 24 to 31, including the bit 24 that is
             // set below. A null argument list zeroes that byte, which turns all watchpoints off.
             if (request.arguments == null)
             {
                 //set DEMCR.TRCENA = 0;
-                data[(uint)dwtCtrlAddr][3] = (byte)0x00;
-                debugger.WriteMemory((uint)dwtCtrlAddr, data[(uint)dwtCtrlAddr]);
+                data[(uint)demcrAddr][3] = 0x00;
+                debugger.WriteMemory((uint)demcrAddr, data[(uint)demcrAddr]);
                 // Disable all data watch point
             }
             else
@@ -1448,15 +1448,15 @@ namespace DebugServerConsole
                 // oldValue, so the final word keeps bits 0 to 23 and has only bit 24 set in the
                 // top byte. Example: a read of 0x03000F00 is written back as 0x00000F00, then as
                 // 0x01000F00.
-                data[(uint)dwtCtrlAddr][3] = (byte)0x00;
-                debugger.WriteMemory((uint)dwtCtrlAddr, data[(uint)dwtCtrlAddr]);
+                data[(uint)demcrAddr][3] = 0x00;
+                debugger.WriteMemory((uint)demcrAddr, data[(uint)demcrAddr]);
 
                 //set DEMCR.TRCENA = 1;
                 uint dwtEnMask = (uint)0b00000001 << 24;
-                uint oldValue = BitConverter.ToUInt32(data[(uint)dwtCtrlAddr], 0);
+                uint oldValue = BitConverter.ToUInt32(data[(uint)demcrAddr], 0);
                 uint newValue = oldValue | dwtEnMask;
                 byte[] newvaluebyte = BitConverter.GetBytes(newValue);
-                debugger.WriteMemory((uint)dwtCtrlAddr, newvaluebyte);
+                debugger.WriteMemory((uint)demcrAddr, newvaluebyte);
 
                 // Each requested watchpoint i is programmed into comparator set dwt[i]. The
                 // request may hold at most two entries, since dwt has only indexes 0 and 1.
@@ -1497,8 +1497,7 @@ namespace DebugServerConsole
                     // 0x20000013. The low bytes 00010000 and 00010011 first differ two bits from
                     // the right, so maskBitCount is 2. A size of 1 gives 0.
                     uint baseAddress = Convert.ToUInt32(compAddress, 16);
-                    int count = size;
-                    uint endAddress = baseAddress + ((uint)count - 1);
+                    uint endAddress = baseAddress + ((uint)size - 1);
                     byte[] baseAddressByteArr = BitConverter.GetBytes(baseAddress);
                     byte[] endAddressByteArr = BitConverter.GetBytes(endAddress);
                     //the number of bit to be mask
@@ -1507,13 +1506,11 @@ namespace DebugServerConsole
                     // byte on a little-endian host, so maskBitCount is at most 8.
                     string resultbaseAddress = Convert.ToString(baseAddressByteArr[0], 2).PadLeft(8, '0');
                     string resultendAddress = Convert.ToString(endAddressByteArr[0], 2).PadLeft(8, '0');
-                    for (int i2 = 0; i2 < resultendAddress.Length; i2++)
+                    for (int bit = 0; bit < resultendAddress.Length; bit++)
                     {
-                        int count2 = 0;
-                        if (resultendAddress[i2] != resultbaseAddress[i2])
+                        if (resultendAddress[bit] != resultbaseAddress[bit])
                         {
-                            count2 = resultendAddress.Length - i2;
-                            maskBitCount = count2;
+                            maskBitCount = resultendAddress.Length - bit;
                             break;
                         }
                     }
@@ -1526,17 +1523,17 @@ namespace DebugServerConsole
                     int resultvaluefunc = BitConverter.ToInt32(datafunc[(uint)(dwt[1].funcAddr)], 0);//convert byte[] to int17:16
                     if (request.arguments.Length == 1 && resultvaluefunc != 0)
                     {
-                        byte[] valuebyte = BitConverter.GetBytes((int)0);
+                        byte[] valuebyte = BitConverter.GetBytes(0);
                         debugger.WriteMemory((uint)dwt[1].funcAddr, valuebyte);
                     }
                     #endregion
 
                     // The bit count, the base address and func are each written as 4 bytes in host
                     // byte order.
-                    byte[] compAddressBytes = BitConverter.GetBytes(maskBitCount);
+                    byte[] maskBytes = BitConverter.GetBytes(maskBitCount);
                     byte[] funcBytes = BitConverter.GetBytes(func);
                     debugger.WriteMemory((uint)dwt[i].compAddress, baseAddressByteArr);
-                    debugger.WriteMemory((uint)dwt[i].maskAddr, compAddressBytes);
+                    debugger.WriteMemory((uint)dwt[i].maskAddr, maskBytes);
                     debugger.WriteMemory((uint)dwt[i].funcAddr, funcBytes);
                 }
 
@@ -1575,7 +1572,7 @@ namespace DebugServerConsole
             for (int i = old_break_list.Count - 1; i >= 0; i--)
             {
 
-                bool flag = true;
+                bool is_stale = true;
 
                 var old_bk = old_break_list[i];
 
@@ -1585,12 +1582,12 @@ namespace DebugServerConsole
                         new_bk.LineNo == old_bk.LineNo &&
                         new_bk.Address == old_bk.Address)
                     {
-                        flag = false;
+                        is_stale = false;
                         break;
                     }
                 }
 
-                if (flag)
+                if (is_stale)
                 {
                     // An old breakpoint with no match on type, line and address is removed from
                     // the target. If that fails, the manager keeps it, so the next request
