@@ -43,8 +43,8 @@ namespace DebugServerConsole
         /// </summary>
         private static string quavonix_dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QUAVONIX");
         private static string log_dir = Path.Combine(quavonix_dir, "Log");
-        private static string sdtin_log = Path.Combine(log_dir, "ds_stdin.log");
-        private static string sdtout_log = Path.Combine(log_dir, "ds_stdout.log");
+        private static string stdin_log = Path.Combine(log_dir, "ds_stdin.log");
+        private static string stdout_log = Path.Combine(log_dir, "ds_stdout.log");
 
         public static string ds_log = Path.Combine(log_dir, "ds.log");
 
@@ -324,14 +324,12 @@ namespace DebugServerConsole
             // renamed too.
             content = content.Replace("\"event\":", "\"EventType\":");
             // Every event is read as InitializedEvent, whatever its name.
-            DAP.Event e = Newtonsoft.Json.JsonConvert.DeserializeObject<DAP.InitializedEvent>(content);
-            return e;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<DAP.InitializedEvent>(content);
         }
 
         private static DAP.Response DecodeResponse(string content)
         {
-            DAP.Response r = Newtonsoft.Json.JsonConvert.DeserializeObject<DAP.Response>(content);
-            return r;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<DAP.Response>(content);
         }
 
         /// <summary>
@@ -417,10 +415,10 @@ namespace DebugServerConsole
         {
             lock(log_lock)
             {
-                if(File.Exists(sdtin_log))
+                if(File.Exists(stdin_log))
                 {
-                    File.AppendAllText(sdtin_log, GetCurrentTime() + ":\r\n");
-                    File.AppendAllText(sdtin_log, content + "\r\n"); 
+                    File.AppendAllText(stdin_log, GetCurrentTime() + ":\r\n");
+                    File.AppendAllText(stdin_log, content + "\r\n"); 
                 }
             }           
         }
@@ -429,10 +427,10 @@ namespace DebugServerConsole
         {
             lock (log_lock)
             {
-                if (File.Exists(sdtout_log))
+                if (File.Exists(stdout_log))
                 {
-                    File.AppendAllText(sdtout_log, GetCurrentTime() + ":\r\n");
-                    File.AppendAllText(sdtout_log, content + "\r\n");
+                    File.AppendAllText(stdout_log, GetCurrentTime() + ":\r\n");
+                    File.AppendAllText(stdout_log, content + "\r\n");
                 }
             }
         }
