@@ -92,7 +92,7 @@ namespace DebugServerConsole
                     // registers.
                     for (int i = 0; i < buffer.Length / 5; i++)
                     {
-                        core_regs.Add((int)buffer[i * 5], BitConverter.ToUInt32(buffer, i * 5 + 1));
+                        core_regs.Add(buffer[i * 5], BitConverter.ToUInt32(buffer, i * 5 + 1));
                     }
                 }
             }
@@ -100,11 +100,11 @@ namespace DebugServerConsole
             {
                 // These cores are read one register at a time by address; a failed read just
                 // leaves that register out.
-                foreach (var t in register_addrs)
+                foreach (var register in register_addrs)
                 {
-                    if (debugger.ReadRegisters(t.Value, out buffer) == iConstants.S_OK)
+                    if (debugger.ReadRegisters(register.Value, out buffer) == iConstants.S_OK)
                     {
-                        core_regs.Add(t.Value, BitConverter.ToUInt32(buffer, 0));
+                        core_regs.Add(register.Value, BitConverter.ToUInt32(buffer, 0));
                     }
                 }
             }

@@ -192,8 +192,7 @@ namespace DebugServerConsole.DebugVisualizer
         {
             // Produces "name (type): value", for example "count (int): 5".
             Text text = new Text();
-            string content = symbol.Name + " (" + Utils.GetType(symbol) + "): " + symbol.Value;
-            text.text = content;
+            text.text = symbol.Name + " (" + Utils.GetType(symbol) + "): " + symbol.Value;
             return text;
         }
 

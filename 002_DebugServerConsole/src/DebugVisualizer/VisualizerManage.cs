@@ -46,12 +46,12 @@ namespace DebugServerConsole.DebugVisualizer
             
         }
 
-        private static string GetJSON(Object obj)
+        private static string GetJSON(Object data)
         {
-            JObject rss = JObject.FromObject(obj);
+            JObject json = JObject.FromObject(data);
             // Starts at the root's first property, so the root object itself is never removed.
-            RemoveAttributes(rss.First);
-            return rss.ToString();
+            RemoveAttributes(json.First);
+            return json.ToString();
         }
         private static void RemoveAttributes(JToken token)
         {
