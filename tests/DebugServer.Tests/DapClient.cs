@@ -27,7 +27,7 @@ namespace DebugServerConsole.Tests
         /// <summary>
         /// The server's own output folder, of the configuration these tests were built in.
         /// </summary>
-        public static readonly string ServerDir = Path.Combine(RepoDir, "002_DebugServerConsole", "bin",
+        public static readonly string ServerDir = Path.Combine(RepoDir, "DebugServerConsole", "bin",
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name, "net48");
         public static readonly string FirmwareDir = Path.Combine(RepoDir, "tests", "firmware");
         public static readonly string FirmwareHex = Path.Combine(FirmwareDir, "firmware.hex");
